@@ -19,6 +19,14 @@ namespace CyneRa.Exporters
     private bool m_DecoratorPage;
     private Queue m_ListPage;
     private ManualResetEvent _ReaderPage;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal InterpreterPage(AwnDebug message)
+    {
+      this.messagePage = message;
+      this.m_ListPage = new Queue();
+      this._ReaderPage = new ManualResetEvent(false);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
     internal int ValidatePage() => this.m_ListPage.Count;

@@ -4,7 +4,7 @@ namespace CyneRa.Identifiers
 	using System.Net;
 
 
-	internal sealed class Parameter
+	public sealed class Parameter
 		: EventArgs
 	{
 		#region Реализация переменных
@@ -13,10 +13,16 @@ namespace CyneRa.Identifiers
 		private readonly string m_Container;
 		#endregion
 
+		internal Parameter(string name, IPAddress address)
+		{
+			m_Container = name;
+			m_Parser = address;
+		}
+
 		/// <summary>
 		/// Returns the stored address as is; nothing here checks it for null.
 		/// </summary>
-		internal IPAddress EnableMapping() => m_Parser;
-		internal string Version => m_Container;
+		public IPAddress EnableMapping() => m_Parser;
+		public string Version => m_Container;
 	}
 }

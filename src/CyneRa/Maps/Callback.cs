@@ -18,6 +18,15 @@ namespace CyneRa.Maps
 		private readonly int _Database;
 		#endregion
 
+		internal Callback(string customer, bool isStandard, bool isExpiredTrial, int expiringBy, int version)
+		{
+			token = customer;
+			value = isStandard;
+			m_Manager = isExpiredTrial;
+			stub = expiringBy;
+			_Database = version;
+		}
+
 		internal string Customer => token;
 		internal int FlushMapping() => stub;
 		internal bool CountMapping() => value;

@@ -14,6 +14,15 @@ namespace CyneRa.Serialization
         readonly System.Boolean m_Proxy;
         readonly System.Boolean m_Template;
         readonly System.Int32 composer;
+        internal CodeComparatorSerializer(System.String customer, System.Boolean isStandard, System.Boolean isTrialExpired, System.Int32 daysLeft, System.Int32 version)
+        {
+            m_Algo = customer;
+            m_Proxy = isStandard;
+            m_Template = isTrialExpired;
+            _Setter = daysLeft;
+            composer = version;
+        }
+
         internal System.String Customer => m_Algo;
         internal System.Int32 ChangeInstance()
         {

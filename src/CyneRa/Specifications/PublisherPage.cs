@@ -33,6 +33,18 @@ namespace CyneRa.Specifications
         AwnSend m_FieldPage;
         Thread _InvocationPage;
 
+        /// <summary>
+        /// Starts reading the stream on its own thread at once.
+        /// </summary>
+        internal PublisherPage(AwnService initializer, Stream connection, AwnDebug serializer)
+        {
+            m_InitializerPage = initializer;
+            m_ConnectionPage = connection;
+            serializerPage = serializer;
+            MovePage(true);
+            AwakePage();
+        }
+
         internal bool TestPage()
         {
             return _ProxyPage;
@@ -249,7 +261,7 @@ namespace CyneRa.Specifications
         }
 
         /// <summary>
-        /// Reads one sequence chunk and appends it to the buffer. A chunk that reports Login ends
+        /// Reads one sequence chunk and appends it to the buffer. The last chunk, flagged No, ends
         /// the transfer. Any other chunk is acknowledged with a ready notice so the sender sends
         /// the next one.
         /// </summary>
@@ -279,7 +291,7 @@ namespace CyneRa.Specifications
                     _QueuePage.Flush();
                 }
 
-                if (tokenData.AssetMapping() == StrategyCollectionItem.DtcIsolationLevel.Login)
+                if (tokenData.AssetMapping() == StrategyCollectionItem.DtcIsolationLevel.No)
                 {
                     LoginMapping();
                 }

@@ -50,6 +50,23 @@ namespace CyneRa.Watchers
         private EndPoint _Filter;
         private string _Writer;
 
+        /// <summary>
+        /// Size of the buffer a reply is received into.
+        /// </summary>
+        private const int m_Buffer = 1024;
+
+        private AttributeSystemWatcher(AwnDebug network)
+        {
+            identifier = network;
+            m_Template = new List<IPAddress>();
+            m_Base = new byte[m_Buffer];
+            m_Policy = System.Text.Encoding.ASCII.GetBytes(helper);
+            _Predicate = new List<Socket>();
+            _Val = IPAddress.None;
+            _Writer = string.Empty;
+            _Filter = new IPEndPoint(IPAddress.Any, 0);
+        }
+
         private StubValDic m_Printer;
         public event StubValDic CalcMapping
         {

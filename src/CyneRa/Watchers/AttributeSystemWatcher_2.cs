@@ -18,7 +18,7 @@ namespace CyneRa.Watchers
                     ItemCollectionItem.ce4DmfsmSrOT856tDgfrkMb();
             }
 
-            RoleCustomer.SLV0fFIsptsZtjvFft17();
+            RoleCustomer.Initialize();
 
             // Created last; FillMapping locks on it, so the type cannot be used until this line
             // runs.

@@ -23,6 +23,20 @@ namespace CyneRa.Watchers
     private readonly AwnService _StrategyPage;
     private volatile bool m_ItemPage;
     private Thread reponsePage;
+
+    /// <summary>
+    /// Starts writing the queue to the stream on its own thread at once.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal ErrorSystemWatcher(AwnService strategy, Stream role, InterpreterPage watcher, AwnDebug param)
+    {
+      this._StrategyPage = strategy;
+      this._RolePage = role;
+      this.watcherPage = watcher;
+      this.m_ParamPage = param;
+      this.DestroyPage(true);
+      this.UpdatePage();
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
     internal bool AddPage() => this.m_ItemPage;
@@ -74,9 +88,9 @@ namespace CyneRa.Watchers
               this.m_ParamPage.WriteLine("Write " + awnObject.ToString());
               awnObject.SaveToStream(this._RolePage, true);
               this._RolePage.Flush();
-              // A Logoff sent while DisableOnLogout is set, or an Announce when PrepareCustomer
+              // A Logoff sent while DisableOnLogout is set, or an Announce when RunPredicate
               // returns true, stops exporting once the loop drains.
-              if (awnObject is ExporterSpecificationList exporterSpecificationList && (exporterSpecificationList.RevertCustomer() == AwnAction.Logoff && this._StrategyPage.DisableOnLogout || exporterSpecificationList.RevertCustomer() == AwnAction.Announce && this._StrategyPage.PrepareCustomer()))
+              if (awnObject is ExporterSpecificationList exporterSpecificationList && (exporterSpecificationList.RevertCustomer() == AwnAction.Logoff && this._StrategyPage.DisableOnLogout || exporterSpecificationList.RevertCustomer() == AwnAction.Announce && this._StrategyPage.RunPredicate()))
               {
                 this.m_ParamPage.WriteLine("Disable asynchronous exports, because server you logout from server...");
                 this.m_ItemPage = false;
@@ -94,9 +108,9 @@ namespace CyneRa.Watchers
             catch (IOException ex)
             {
               this.m_ParamPage.WriteLine("> [ERROR][IOException] on writing the data to stream" + ex.Message);
-              // Other IO errors also retry unless PrepareCustomer says to stop. In that case the
+              // Other IO errors also retry unless RunPredicate says to stop. In that case the
               // packet is dropped and exporting is turned off.
-              if (this._StrategyPage.PrepareCustomer())
+              if (this._StrategyPage.RunPredicate())
               {
                 this.m_ItemPage = false;
                 this._StrategyPage.Active = false;
@@ -116,7 +130,7 @@ namespace CyneRa.Watchers
             catch (Exception ex)
             {
               this.m_ParamPage.WriteLine("> [ERROR][Exception] on writing packet" + ex.Message);
-              if (this._StrategyPage.PrepareCustomer())
+              if (this._StrategyPage.RunPredicate())
               {
                 this.m_ItemPage = false;
                 this._StrategyPage.Active = false;

@@ -33,6 +33,14 @@ internal sealed class StatePredicate : IDisposable
         private readonly ManualResetEvent _AdvisorPredicate;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        internal StatePredicate(AwnDebug page)
+        {
+            _PagePredicate = page;
+            m_IteratorPredicate = new Queue();
+            _AdvisorPredicate = new ManualResetEvent(false);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal int CheckPredicate() => m_IteratorPredicate?.Count ?? 0;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()

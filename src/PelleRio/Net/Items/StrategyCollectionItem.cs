@@ -24,6 +24,21 @@ namespace PelleRio.Net.Items
         private readonly byte[] _Page;
         private readonly byte[] _Customer;
         private byte[] m_Heap;
+
+        public StrategyCollectionItem()
+        {
+            _Page = new byte[NumberFieldLength];
+            _Customer = new byte[CharFieldLength];
+            m_Heap = Array.Empty<byte>();
+        }
+
+        private StrategyCollectionItem(StrategyCollectionItem other)
+        {
+            Header = other.Header;
+            _Page = (byte[])other._Page.Clone();
+            _Customer = (byte[])other._Customer.Clone();
+            m_Heap = (byte[])other.m_Heap.Clone();
+        }
         /// <summary>
         /// Copies at most m_Mapping bytes, so a 5000-byte value keeps only its first 4006.
         /// </summary>

@@ -32,6 +32,32 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
 
     private byte[] m_ProxyPool;
 
+    public RulesItemListener()
+    {
+        m_DefinitionPool = new byte[CharFieldLength];
+        _ValuePool = new byte[NameFieldLength];
+        _StructPool = new byte[CharFieldLength];
+        paramsPool = new byte[CharFieldLength];
+        interceptorPool = new byte[CharFieldLength];
+        m_RefPool = new byte[NameFieldLength];
+        m_AlgoPool = new byte[CharFieldLength];
+        m_SetterPool = new byte[TextFieldLength];
+        m_ProxyPool = new AwnDateTime(AwnDateTimeType.NotUsed).GetData();
+    }
+
+    private RulesItemListener(RulesItemListener other)
+    {
+        Header = other.Header;
+        m_DefinitionPool = (byte[])other.m_DefinitionPool.Clone();
+        _ValuePool = (byte[])other._ValuePool.Clone();
+        _StructPool = (byte[])other._StructPool.Clone();
+        paramsPool = (byte[])other.paramsPool.Clone();
+        interceptorPool = (byte[])other.interceptorPool.Clone();
+        m_RefPool = (byte[])other.m_RefPool.Clone();
+        m_AlgoPool = (byte[])other.m_AlgoPool.Clone();
+        m_SetterPool = (byte[])other.m_SetterPool.Clone();
+        m_ProxyPool = (byte[])other.m_ProxyPool.Clone();
+    }
 
     public AwnAction ChangeTag()
     {

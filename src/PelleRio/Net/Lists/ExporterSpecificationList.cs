@@ -175,6 +175,33 @@ namespace PelleRio.Net.Lists
 
     #region Constructors
 
+    public ExporterSpecificationList()
+    {
+      m_Configuration = new byte[CharFieldLength];
+      m_Consumer = new byte[NameFieldLength];
+      m_Info = new byte[CharFieldLength];
+      _Proc = new byte[CharFieldLength];
+      mappingPage = new byte[CharFieldLength];
+      _PagePage = new byte[NameFieldLength];
+      customerPage = new byte[CharFieldLength];
+      _ModelPage = new byte[TextFieldLength];
+      exceptionPage = new AwnDateTime(AwnDateTimeType.NotUsed).GetData();
+    }
+
+    private ExporterSpecificationList(ExporterSpecificationList other)
+    {
+      Header = other.Header;
+      m_Configuration = (byte[])other.m_Configuration.Clone();
+      m_Consumer = (byte[])other.m_Consumer.Clone();
+      m_Info = (byte[])other.m_Info.Clone();
+      _Proc = (byte[])other._Proc.Clone();
+      mappingPage = (byte[])other.mappingPage.Clone();
+      _PagePage = (byte[])other._PagePage.Clone();
+      customerPage = (byte[])other.customerPage.Clone();
+      _ModelPage = (byte[])other._ModelPage.Clone();
+      exceptionPage = (byte[])other.exceptionPage.Clone();
+    }
+
     static ExporterSpecificationList()
     {
       if (ItemCollectionItem.RemoveCustomer(Convert.ToBase64String(typeof(ExporterSpecificationList).Assembly.GetName().GetPublicKeyToken()), "mP") != "jF8GJ6cPtlZDXxQ/N4SDA8U9G5UdgZ5eZppRQwximVE=") { for (; true;) 

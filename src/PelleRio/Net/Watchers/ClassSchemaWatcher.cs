@@ -26,6 +26,20 @@ namespace PelleRio.Net.Watchers
         private volatile bool m_RolePredicate;
         private Thread wrapperPredicate;
 
+        /// <summary>
+        /// Starts writing the queue to the stream on its own thread at once.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal ClassSchemaWatcher(AwnService client, Stream collection, StatePredicate worker, AwnDebug system)
+        {
+            m_ClientPredicate = client;
+            _CollectionPredicate = collection;
+            _WorkerPredicate = worker;
+            _SystemPredicate = system;
+            ForgotPredicate(true);
+            UpdatePredicate();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal bool RegisterPredicate() => m_RolePredicate;
         [MethodImpl(MethodImplOptions.NoInlining)]
