@@ -95,23 +95,24 @@ namespace CyneRa.Tests
         public void FileSendIsAnsweredAndOpensItsTarget()
         {
             var dir = Directory.CreateTempSubdirectory("awn-test").FullName;
+            var pairs = new System.Collections.Generic.List<Loopback>();
             try
             {
                 // File mode: a temp file in TempDir.
                 var service = new AwnService { DId = "client", TempDir = dir };
-                OpenFileTransfer(service);
+                pairs.Add(OpenFileTransfer(service));
                 Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(dir, "*.tmp").Length == 1, 5000));
 
                 // Memory mode: no file.
                 var memory = new AwnService { UseMemory = true, TempDir = dir };
-                OpenFileTransfer(memory);
+                pairs.Add(OpenFileTransfer(memory));
                 Thread.Sleep(300);
                 Assert.Single(Directory.GetFiles(dir));
 
                 // A missing TempDir falls back to the system temp folder.
                 var before = Directory.GetFiles(Path.GetTempPath(), "*.tmp");
                 var fallback = new AwnService { TempDir = Path.Combine(dir, "missing") };
-                OpenFileTransfer(fallback);
+                pairs.Add(OpenFileTransfer(fallback));
                 Assert.True(SpinWait.SpinUntil(() => fallback.TempDir == Path.GetTempPath(), 5000));
                 Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(Path.GetTempPath(), "*.tmp").Length > before.Length, 5000));
                 foreach (var file in Directory.GetFiles(Path.GetTempPath(), "*.tmp").Except(before))
@@ -119,6 +120,7 @@ namespace CyneRa.Tests
             }
             finally
             {
+                pairs.ForEach(pair => pair.Dispose());
                 Directory.Delete(dir, true);
             }
         }
@@ -126,7 +128,7 @@ namespace CyneRa.Tests
         /// <summary>
         /// Sends a File send and reads the ready notice that answers it; the connection stays open.
         /// </summary>
-        private static void OpenFileTransfer(AwnService service)
+        private static Loopback OpenFileTransfer(AwnService service)
         {
             var pair = new Loopback();
             new PublisherPage(service, pair.Library, new AwnDebug());
@@ -138,6 +140,7 @@ namespace CyneRa.Tests
             var ready = pair.Read(new AwnReady(null), ReadyLength);
             Assert.Equal(AwnHeaderId.ReadyId, ((AwnHeader)ready.Header).Id);
             Assert.Equal(AwnRepeat.Last, ready.Repeat);
+            return pair;
         }
     }
 }
