@@ -1,6 +1,9 @@
+using System;
 using System.IO;
 using System.Threading;
 using CyneRa.PelleRio;
+using CyneRa.PelleRio.Interfaces;
+using PelleRio.Net.Collections;
 using PelleRio.Net.Watchers;
 using Xunit;
 
@@ -63,6 +66,68 @@ namespace CyneRa.Tests
             service.EnablePage();
             Assert.True(SpinWait.SpinUntil(() => !writer.RegisterPredicate(), 5000));
             Assert.False(service.Active);
+        }
+
+        [Fact]
+        public void FailedWriteIsRetriedAfterAPauseAndAStoppedWriterGivesUp()
+        {
+            var service = new AwnService { Active = true };
+            var stream = new BrokenStream();
+            var writer = new ClassSchemaWatcher(service, stream, service.Queue, new AwnDebug());
+
+            service.Send(new AwnMessage { Text = "one" });
+            service.Send(new AwnMessage { Text = "two" });
+            Thread.Sleep(300);
+            Assert.InRange(stream.Writes, 1, 10);
+
+            writer.ForgotPredicate(false);
+            Assert.True(SpinWait.SpinUntil(() => stream.Closed, 5000));
+        }
+
+        [Fact]
+        public void DisposingTheQueueWakesAWaitingWriter()
+        {
+            var queue = new StatePredicate(new AwnDebug());
+            IAwnObject taken = new AwnMessage();
+            var consumer = new Thread(() => taken = queue.LoginPredicate()) { IsBackground = true };
+            consumer.Start();
+            Thread.Sleep(200);
+
+            queue.Dispose();
+
+            Assert.True(consumer.Join(5000));
+            Assert.Null(taken);
+        }
+
+        /// <summary>
+        /// A link that is broken for good: every write fails.
+        /// </summary>
+        private sealed class BrokenStream : Stream
+        {
+            internal int Writes;
+            internal volatile bool Closed;
+
+            public override bool CanRead => false;
+            public override bool CanSeek => false;
+            public override bool CanWrite => true;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() { }
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                Interlocked.Increment(ref Writes);
+                throw new IOException("broken link");
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                Closed = true;
+                base.Dispose(disposing);
+            }
         }
     }
 }

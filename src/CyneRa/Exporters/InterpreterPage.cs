@@ -19,6 +19,7 @@ namespace CyneRa.Exporters
     private bool m_DecoratorPage;
     private Queue m_ListPage;
     private ManualResetEvent _ReaderPage;
+    private readonly object m_SyncPage = new object();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal InterpreterPage(AwnDebug message)
@@ -29,7 +30,11 @@ namespace CyneRa.Exporters
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
-    internal int ValidatePage() => this.m_ListPage.Count;
+    internal int ValidatePage()
+    {
+      lock (this.m_SyncPage)
+        return this.m_ListPage.Count;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Dispose()
@@ -42,7 +47,11 @@ namespace CyneRa.Exporters
     internal void ChangePage() => this._ReaderPage.Set();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void RunPage() => this.m_ListPage.Clear();
+    internal void RunPage()
+    {
+      lock (this.m_SyncPage)
+        this.m_ListPage.Clear();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void ExcludePage() => this.ManagePage(true);
@@ -54,13 +63,15 @@ namespace CyneRa.Exporters
       // throwing.
       if (this.m_ListPage == null)
         return null;
-      if (this.m_ListPage.Count == 0)
+      if (this.ValidatePage() == 0)
       {
         this.messagePage.WriteLine("> [Waiting] for packet...");
         // This wakes either from OrderPage with a packet or from ChangePage with nothing queued.
         // The second case falls through to the empty check below and returns null.
         this._ReaderPage.WaitOne();
       }
+      lock (this.m_SyncPage)
+      {
       ManualResetEvent readerPage = this._ReaderPage;
       // Reset after waking so the next call on an empty queue blocks again. The null check covers
       // disposal while this thread was waiting.
@@ -73,13 +84,16 @@ namespace CyneRa.Exporters
       if (this.m_ListPage.Count == 0)
         return null;
       return (IAwnObject) this.m_ListPage.Dequeue();
+      }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void OrderPage(IAwnObject dictPage)
     {
-      // The non-generic Queue has no locking of its own. The count logged below includes this
-      // packet, so the first push logs "Buffer size: 1".
+      // The non-generic Queue has no locking of its own, so every use of it takes m_SyncPage.
+      // The count logged below includes this packet, so the first push logs "Buffer size: 1".
+      lock (this.m_SyncPage)
+      {
       this.m_ListPage.Enqueue((object) dictPage);
       AwnDebug messagePage = this.messagePage;
       string[] strArray = new string[5];
@@ -91,6 +105,7 @@ namespace CyneRa.Exporters
       messagePage.WriteLine(string.Concat(strArray));
       // Set after the enqueue so a woken reader always finds the packet.
       this._ReaderPage.Set();
+      }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -98,13 +113,18 @@ namespace CyneRa.Exporters
     {
       // Only the first explicit Dispose releases the event and queue. The finalizer passes false
       // and just marks the page disposed.
+      lock (this.m_SyncPage)
+      {
       if (!this.m_DecoratorPage && isNewObj)
       {
+        // Wakes a reader blocked on the empty queue, so it returns null.
+        this._ReaderPage.Set();
         this._ReaderPage.Close();
         this._ReaderPage = null;
         this.m_ListPage = null;
       }
       this.m_DecoratorPage = true;
+      }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

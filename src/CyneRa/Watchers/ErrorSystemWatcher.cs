@@ -17,6 +17,8 @@ namespace CyneRa.Watchers
   /// </summary>
   internal sealed class ErrorSystemWatcher
   {
+    /// <summary>Pause in milliseconds before a failed write is tried again.</summary>
+    private const int m_PausePage = 100;
     private readonly AwnDebug m_ParamPage;
     private readonly Stream _RolePage;
     private readonly InterpreterPage watcherPage;
@@ -102,21 +104,27 @@ namespace CyneRa.Watchers
             catch (SocketException ex)
             {
               this.m_ParamPage.WriteLine("> [ERROR][SocketException] on writing the data to stream" + ex.Message);
-              // Socket errors keep the same packet for retry, with no limit on attempts.
+              // Socket errors keep the same packet for retry after a pause while the watcher runs; a
+              // stopped watcher drops it, so the loop ends once the queue is empty.
+              if (!this.AddPage())
+                awnObject = (IAwnObject) null;
+              else
+                Thread.Sleep(m_PausePage);
               continue;
             }
             catch (IOException ex)
             {
               this.m_ParamPage.WriteLine("> [ERROR][IOException] on writing the data to stream" + ex.Message);
-              // Other IO errors also retry unless RunPredicate says to stop. In that case the
-              // packet is dropped and exporting is turned off.
-              if (this._StrategyPage.RunPredicate())
+              // Other IO errors also retry after a pause unless RunPredicate says to stop or the
+              // watcher was stopped. In that case the packet is dropped and exporting is turned off.
+              if (this._StrategyPage.RunPredicate() || !this.AddPage())
               {
                 this.m_ItemPage = false;
                 this._StrategyPage.Active = false;
                 awnObject = (IAwnObject) null;
                 continue;
               }
+              Thread.Sleep(m_PausePage);
               continue;
             }
             catch (NotSupportedException ex)
@@ -130,13 +138,14 @@ namespace CyneRa.Watchers
             catch (Exception ex)
             {
               this.m_ParamPage.WriteLine("> [ERROR][Exception] on writing packet" + ex.Message);
-              if (this._StrategyPage.RunPredicate())
+              if (this._StrategyPage.RunPredicate() || !this.AddPage())
               {
                 this.m_ItemPage = false;
                 this._StrategyPage.Active = false;
                 awnObject = (IAwnObject) null;
                 continue;
               }
+              Thread.Sleep(m_PausePage);
               continue;
             }
           }

@@ -31,6 +31,10 @@ internal sealed class StatePredicate : IDisposable
     private bool m_PrinterPredicate;
     private Queue m_IteratorPredicate;
         private readonly ManualResetEvent _AdvisorPredicate;
+    /// <summary>
+    /// Guards the queue and the event against the producer, the consumer and disposal at once.
+    /// </summary>
+    private readonly object _SyncPredicate = new object();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal StatePredicate(AwnDebug page)
@@ -41,7 +45,7 @@ internal sealed class StatePredicate : IDisposable
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal int CheckPredicate() => m_IteratorPredicate?.Count ?? 0;
+        internal int CheckPredicate() { lock (_SyncPredicate) return m_IteratorPredicate?.Count ?? 0; }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
@@ -52,7 +56,7 @@ internal sealed class StatePredicate : IDisposable
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void CustomizePredicate() => _AdvisorPredicate?.Set();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal void ValidatePredicate() => m_IteratorPredicate?.Clear();
+        internal void ValidatePredicate() { lock (_SyncPredicate) m_IteratorPredicate?.Clear(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void LogoutPredicate() => DisablePredicate(true);
 
@@ -66,19 +70,22 @@ internal sealed class StatePredicate : IDisposable
             if (m_IteratorPredicate == null)
                 return null;
 
-            if (m_IteratorPredicate.Count == 0)
+            if (CheckPredicate() == 0)
             {
             _PagePredicate.WriteLine(ExceptionPoolDef.VisitTag(9682));
             _AdvisorPredicate?.WaitOne();
             }
 
+            lock (_SyncPredicate)
+            {
+            // The queue may have been released while this thread was blocked; disposal signals
+            // the event before it closes it, so a blocked wait ends here.
+            if (m_IteratorPredicate == null)
+                return null;
+
             // Reset after waking so the next empty wait blocks again; a Set that lands between the
             // Count check and this Reset is lost.
             _AdvisorPredicate?.Reset();
-
-            // The queue may have been released while this thread was blocked.
-            if (m_IteratorPredicate == null)
-                return null;
 
             _PagePredicate.WriteLine(ExceptionPoolDef.VisitTag(9746));
 
@@ -88,29 +95,39 @@ internal sealed class StatePredicate : IDisposable
             }
 
             return null;
+            }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void NewPredicate(IAwnObject _Self)
+        {
+        lock (_SyncPredicate)
         {
         if (m_IteratorPredicate != null)
         {
         m_IteratorPredicate.Enqueue(_Self);
         _PagePredicate.WriteLine(ExceptionPoolDef.VisitTag(9814) + _Self + ExceptionPoolDef.VisitTag(7658) + m_IteratorPredicate.Count.ToString(CultureInfo.InvariantCulture) + ExceptionPoolDef.VisitTag(9856));
-        }
 
+        // Only a live queue signals: a disposed one has closed its event.
         _AdvisorPredicate?.Set();
+        }
+        }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void DisablePredicate(bool _Dispose)
         {
+            lock (_SyncPredicate)
+            {
             if (!m_PrinterPredicate && _Dispose)
             {
-                _AdvisorPredicate?.Close();
                 m_IteratorPredicate?.Clear();
                 m_IteratorPredicate = null;
+                // Wakes a consumer blocked on the empty queue, so it returns null.
+                _AdvisorPredicate?.Set();
+                _AdvisorPredicate?.Close();
             }
 
             m_PrinterPredicate = true;
+            }
         }
 
 

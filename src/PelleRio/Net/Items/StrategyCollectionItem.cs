@@ -54,17 +54,17 @@ namespace PelleRio.Net.Items
             }
         }
         /// <summary>
-        /// Returns 0 when the stored length cannot be parsed, so callers cannot tell that apart
-        /// from an empty chunk.
+        /// Returns -1 when the stored length cannot be parsed, so LoadFromStream rejects the item
+        /// instead of taking it for an empty chunk.
         /// </summary>
         public int MapMapping()
         {
             try { return DescriptorTemplateVisitor.NewMapping(_Page); }
-            catch (AwnIllegalNumberException ex)
+            catch (Exception ex) when (ex is AwnIllegalNumberException || ex is FormatException || ex is OverflowException)
             {
                 Trace.WriteLine(ItemCollectionItem.ComputeCustomer(70) + ex.Message);
                 Trace.Write(ex.StackTrace);
-                return 0;
+                return -1;
             }
         }
 
@@ -79,7 +79,7 @@ namespace PelleRio.Net.Items
         /// <summary>
         /// Takes at most 4006 bytes from the current position. With 10000 bytes left it reads 4006
         /// and flags Yes; with 100 left it reads 100 and flags No. At end of stream it stores an
-        /// empty chunk flagged No. The flag and length are set only after the read succeeds.
+        /// empty chunk flagged No. The payload, flag and length are set only after the read succeeds.
         /// </summary>
         public bool DefineMapping(Stream stream)
         {
@@ -88,12 +88,13 @@ namespace PelleRio.Net.Items
 
             read = (int)(remaining >= m_Mapping ? m_Mapping : remaining);
 
-            m_Heap = new byte[read];
+            byte[] heap = new byte[read];
 
-            if (read > 0 && stream.Read(m_Heap, 0, read) != read)
+            if (read > 0 && stream.Read(heap, 0, read) != read)
             {
                 return false;
             }
+            m_Heap = heap;
             CustomizeMapping(read == m_Mapping ? DtcIsolationLevel.Yes : DtcIsolationLevel.No);
             PushMapping(read);
             return true;

@@ -53,11 +53,12 @@ internal sealed partial class InfoTaskPool : AwnObject
         {
             return ListCallbackPolicy.RateError(consumer);
         }
-        catch (AwnIllegalNumberException exception)
+        catch (Exception exception) when (exception is AwnIllegalNumberException || exception is FormatException || exception is OverflowException)
         {
             Trace.WriteLine(RegExceptionCollection.CustomizeModel(994) + exception.Message);
             Trace.Write(exception.StackTrace);
-            return 0;
+            // Negative, so LoadFromStream rejects a length it cannot read.
+            return -1;
         }
     }
 
@@ -86,11 +87,12 @@ internal sealed partial class InfoTaskPool : AwnObject
     {
         long num = e.Length - e.Position;
         int num2 = num >= 4006 ? _Info : (int)num;
-        _Field = new byte[num2];
-        if (num2 > 0 && e.Read(_Field, 0, num2) != num2)
+        byte[] field = new byte[num2];
+        if (num2 > 0 && e.Read(field, 0, num2) != num2)
         {
             return false;
         }
+        _Field = field;
         ResetDefinition((num2 == _Info) ? ExtraInfo.Normal : ExtraInfo.Low);
         ManageDefinition(num2);
         return true;
@@ -101,11 +103,12 @@ internal sealed partial class InfoTaskPool : AwnObject
     {
         long num = inputStream.Length - inputStream.Position;
         int count = num >= 4006 ? _Info : (int)num;
-        _Field = new byte[count];
-        if (count > 0 && await inputStream.ReadAsync(_Field, 0, count, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) != count)
+        byte[] field = new byte[count];
+        if (count > 0 && await inputStream.ReadAsync(field, 0, count, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) != count)
         {
             return false;
         }
+        _Field = field;
         ResetDefinition((count == _Info) ? ExtraInfo.Normal : ExtraInfo.Low);
         ManageDefinition(count);
         return true;
@@ -155,7 +158,7 @@ internal sealed partial class InfoTaskPool : AwnObject
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override async Task<bool> LoadFromStreamAsync(Stream inputStream, bool loadHeader)
     {
-        CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(20.0));
+        using CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(20.0));
         return await LoadFromStreamAsync(inputStream, loadHeader, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
     }
 
@@ -227,7 +230,7 @@ internal sealed partial class InfoTaskPool : AwnObject
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override async Task SaveToStreamAsync(Stream outputStream, bool saveHeader)
     {
-        CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(20.0));
+        using CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(20.0));
         await SaveToStreamAsync(outputStream, saveHeader, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
     }
 

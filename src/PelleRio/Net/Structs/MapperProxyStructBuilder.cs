@@ -58,15 +58,14 @@ namespace PelleRio.Net.Structs
         {
             try
             {
-                // Returns 0 when decoding fails, which makes LoadFromStream treat the payload as
-                // empty.
+                // Returns -1 when decoding fails, which makes LoadFromStream reject the record.
                 return WrapperTokenAuth.CountMerchant(_Code);
             }
-            catch (AwnIllegalNumberException exception)
+            catch (Exception exception) when (exception is AwnIllegalNumberException || exception is FormatException || exception is OverflowException)
             {
                 Trace.WriteLine(FilterToken.ExcludeToken(70) + exception.Message);
                 Trace.Write(exception.StackTrace);
-                return 0;
+                return -1;
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -92,13 +91,14 @@ namespace PelleRio.Net.Structs
             // Length and Position.
             long remaining = dataStream.Length - dataStream.Position;
             int numberBytes = (remaining >= _Merchant) ? _Merchant : (int)remaining;
-            m_Status = new byte[numberBytes];
+            byte[] status = new byte[numberBytes];
             // Zero remaining bytes still succeeds and yields an empty payload marked E with length
             // code 0.
-            if (numberBytes > 0 && dataStream.Read(m_Status, 0, numberBytes) != numberBytes)
+            if (numberBytes > 0 && dataStream.Read(status, 0, numberBytes) != numberBytes)
             {
                 return false;
             }
+            m_Status = status;
             // A full chunk means more data may follow; for example, 10000 bytes split as 4006,
             // 4006, 1988, and only the last gets E.
             SetupMerchant((numberBytes == _Merchant) ? AccessibleObjectType.N : AccessibleObjectType.E);
@@ -119,6 +119,10 @@ namespace PelleRio.Net.Structs
                 return false;
             }
             if (dataStream.Read(_Code, 0, _Code.Length) != _Code.Length)
+            {
+                return false;
+            }
+            if (AwakeMerchant() < 0)
             {
                 return false;
             }

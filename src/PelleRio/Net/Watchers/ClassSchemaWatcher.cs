@@ -19,6 +19,10 @@ namespace PelleRio.Net.Watchers
     /// </summary>
     internal sealed class ClassSchemaWatcher
     {
+        /// <summary>
+        /// Pause in milliseconds before a failed write is tried again.
+        /// </summary>
+        private const int m_PausePredicate = 100;
         private readonly AwnDebug _SystemPredicate;
         private readonly Stream _CollectionPredicate;
         private readonly StatePredicate _WorkerPredicate;
@@ -121,21 +125,28 @@ namespace PelleRio.Net.Watchers
                         }
                         catch (SocketException exc)
                         {
-                            // The item stays set, so the next pass retries the same write.
+                            // While the watcher runs the item stays set, so the next pass retries
+                            // the same write after a pause; a stopped watcher drops it.
                             _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(9964) + exc.Message);
+                            if (!RegisterPredicate())
+                                _Self = null;
+                            else
+                                Thread.Sleep(m_PausePredicate);
                         }
                         catch (IOException exc)
                         {
                             _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(7812) + exc.Message);
-                            // When RunPredicate is false the item is kept and retried on the next
-                            // pass.
-                            if (m_ClientPredicate.RunPredicate())
+                            // While RunPredicate is false and the watcher runs, the item is kept and
+                            // retried on the next pass, after a pause.
+                            if (m_ClientPredicate.RunPredicate() || !RegisterPredicate())
                             {
                                 // Make current Consumer (ConsumerThread) redundant
                                 m_RolePredicate = false;
                                 m_ClientPredicate.Active = false;
                                 _Self = null;
                             }
+                            else
+                                Thread.Sleep(m_PausePredicate);
 
                         }
                         catch (NotSupportedException exc)
@@ -149,13 +160,15 @@ namespace PelleRio.Net.Watchers
                         catch (Exception exc)
                         {
                             _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(10048) + exc.Message);
-                            if (m_ClientPredicate.RunPredicate())
+                            if (m_ClientPredicate.RunPredicate() || !RegisterPredicate())
                             {
                                 // Make current Consumer (ConsumerThread) redundant
                                 m_RolePredicate = false;
                                 m_ClientPredicate.Active = false;
                                 _Self = null;
                             }
+                            else
+                                Thread.Sleep(m_PausePredicate);
                         }
 
                     }
