@@ -89,6 +89,16 @@ namespace CyneRa.Tests
 
             Assert.True(lost.Wait(5000));
             Assert.False(reader.TestPage());
+
+            // A header of an unknown kind: its body cannot be skipped, so the link counts as lost.
+            using var unknown = new Loopback();
+            var other = new AwnService();
+            var otherLost = new ManualResetEventSlim();
+            other.LinkLost += (sender, e) => otherLost.Set();
+            new PublisherPage(other, unknown.Library, new AwnDebug());
+
+            new AwnHeader((AwnHeaderId)'X').SaveToStream(unknown.Peer);
+            Assert.True(otherLost.Wait(5000));
         }
 
         [Fact]
@@ -117,6 +127,15 @@ namespace CyneRa.Tests
                 Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(Path.GetTempPath(), "*.tmp").Length > before.Length, 5000));
                 foreach (var file in Directory.GetFiles(Path.GetTempPath(), "*.tmp").Except(before))
                     File.Delete(file);
+
+                // A folder that refuses access (sysfs refuses even root): no target, and the
+                // reader goes on.
+                var refused = new AwnService { TempDir = "/sys" };
+                var messages = new BlockingCollection<AwnMessage>();
+                refused.MessageReceived += (sender, message) => messages.Add(message);
+                pairs.Add(OpenFileTransfer(refused));
+                pairs[^1].Write(new AwnMessage { Text = "still reading" });
+                Assert.True(messages.TryTake(out _, 5000));
             }
             finally
             {

@@ -76,8 +76,8 @@ namespace CyneRa.Shared
 
         /// <summary>
         /// Ends a file transfer. In memory mode the stream must be the MemoryStream made in
-        /// FlushError, or the cast throws. Its content is wrapped before the stream is closed. The
-        /// message is passed on even if closing fails.
+        /// FlushError, or the cast throws. Its content is wrapped before the stream is closed.
+        /// SelectError then passes the message on, even if closing fails.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ComputeError(IAwnSend message, Stream stream)
@@ -85,20 +85,19 @@ namespace CyneRa.Shared
             AwnMemory memory = default;
             try
             {
-                if (regInterceptor.UseMemory)
+                if (regInterceptor.UseMemory && stream != null)
                 {
                     memory = new AwnMemory((MemoryStream)stream);
                     message.Data = memory;
                 }
 
-                stream.Close();
-                stream.Dispose();
+                stream?.Close();
+                stream?.Dispose();
             }
             catch (IOException ex)
             {
                 dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7666) + ex.Message);
             }
-            regInterceptor.ReflectInterceptor(message);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -237,8 +236,9 @@ namespace CyneRa.Shared
         /// <summary>
         /// A file message is followed by a run of sequence headers, each with one chunk of the
         /// file. A ready acknowledgement goes out before the first chunk, in FlushError, and after
-        /// each accepted chunk. The message is passed on even when no chunk arrived, the target
-        /// stream could not be opened or the transfer broke off.
+        /// each accepted chunk. The message is passed on once, even when no chunk arrived, the
+        /// target stream could not be opened (its chunks are then read and dropped) or the
+        /// transfer broke off. A header of another kind ends the run and is handled after it.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SelectError(AwnSend message)
@@ -246,15 +246,24 @@ namespace CyneRa.Shared
             Stream stream = FlushError(message.CallError() == AwnDataType.EncryptedFile, message);
             IAwnHeader header = SetupError();
 
-            if (header != null && header.Id == AwnHeaderId.SeqId && stream != null)
+            while (header != null && header.Id == AwnHeaderId.SeqId && ExcludeError(header, message, stream))
             {
-                while (header != null && ExcludeError(header, message, stream))
-                {
-                    header = SetupError();
-                }
+                header = SetupError();
+            }
+
+            // A file target left open by a transfer that broke off is released; a memory target
+            // stays readable as the message's data.
+            if (!regInterceptor.UseMemory)
+            {
+                stream?.Dispose();
             }
 
             AwakeError(message);
+
+            if (header != null && header.Id != AwnHeaderId.SeqId)
+            {
+                ForgotError(header);
+            }
         }
 
         /// <summary>
@@ -275,12 +284,19 @@ namespace CyneRa.Shared
                 }
                 else
                 {
-                    // The chunk is still written below even when loading it reported false.
+                    // A chunk that could not be read in full leaves the stream out of step: it is
+                    // not written, reading stops and the service resets the connection.
                     dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8082) + patch, true);
+                    m_AccountInterceptor = false;
+                    regInterceptor.InsertInterceptor();
+                    return false;
                 }
 
-                patch.DisableDefinition(stream);
-                stream.Flush();
+                if (stream != null)
+                {
+                    patch.DisableDefinition(stream);
+                    stream.Flush();
+                }
 
                 if (patch.CollectDefinition() == InfoTaskPool.ExtraInfo.InvalidSequence)
                 {
@@ -571,7 +587,7 @@ namespace CyneRa.Shared
                     dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8686) + fileName);
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 dicInterceptor.WriteLine(ex.Message);
                 stream = null;

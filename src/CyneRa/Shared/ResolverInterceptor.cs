@@ -57,7 +57,11 @@ namespace CyneRa.Shared
             return null;
         }
 
-        private async Task<bool> MoveInterceptor(AwnSend send, AwnHeader header, Stream blobStream, CancellationToken cancellationToken)
+        /// <summary>
+        /// True when another block is expected, false after the end block, null when the transfer
+        /// failed.
+        /// </summary>
+        private async Task<bool?> MoveInterceptor(AwnSend send, AwnHeader header, Stream blobStream, CancellationToken cancellationToken)
         {
             try
             {
@@ -71,7 +75,11 @@ namespace CyneRa.Shared
                 }
                 else
                 {
+                    // An invalid block is not kept: the stream is out of step, so the link is
+                    // closed and the transfer fails.
                     decoratorInterceptor.WriteLine("Invalid block: " + infoTaskPool?.ToString(), true);
+                    await _PublisherInterceptor.DisconnectAsync(cancellationToken).ConfigureAwait(false);
+                    return null;
                 }
 
                 await infoTaskPool.DestroyDefinition(blobStream).ConfigureAwait(false);
@@ -82,7 +90,7 @@ namespace CyneRa.Shared
                     return false;
                 }
 
-                StopModel(cancellationToken);
+                await StopModel(cancellationToken).ConfigureAwait(false);
                 return true;
             }
             catch (SocketException ex)
@@ -100,13 +108,14 @@ namespace CyneRa.Shared
             catch (AwnIllegalNumberException ex5)
             {
                 decoratorInterceptor.WriteLine("Illegal number: " + ex5.Message);
+                await PushModel(ex5).ConfigureAwait(false);
             }
             catch (NotSupportedException ex4)
             {
                 await PushModel(ex4).ConfigureAwait(false);
             }
 
-            return false;
+            return null;
         }
 
         private void CompareInterceptor(AwnSend send, Stream blobStream)
@@ -210,9 +219,10 @@ namespace CyneRa.Shared
                 case AwnReferenceId.LicensePlate:
                 case AwnReferenceId.VehicleIdentificationNumber:
                 case AwnReferenceId.Order:
-                    if (send.CallError() is AwnDataType.File or AwnDataType.EncryptedFile)
+                    // A file transfer that did not complete gives no send.
+                    if ((send.CallError() is AwnDataType.File or AwnDataType.EncryptedFile) && !await ResolveInterceptor(send, cancellationToken).ConfigureAwait(false))
                     {
-                        await ResolveInterceptor(send, cancellationToken).ConfigureAwait(false);
+                        return null;
                     }
 
                     return send;
@@ -227,31 +237,40 @@ namespace CyneRa.Shared
             }
         }
 
-        private async Task ResolveInterceptor(AwnSend send, CancellationToken cancellationToken)
+        /// <summary>
+        /// True when the end block arrived; a transfer that broke off releases its target.
+        /// </summary>
+        private async Task<bool> ResolveInterceptor(AwnSend send, CancellationToken cancellationToken)
         {
-            var blobStream = SetModel(send, send.CallError() == AwnDataType.EncryptedFile, cancellationToken);
+            var blobStream = await SetModel(send, send.CallError() == AwnDataType.EncryptedFile, cancellationToken).ConfigureAwait(false);
             var header = await FillInterceptor(cancellationToken).ConfigureAwait(false);
             while (header != null && blobStream != null)
             {
                 if (header.Id == AwnHeaderId.SeqId)
                 {
-                    if (!await MoveInterceptor(send, header, blobStream, cancellationToken).ConfigureAwait(false))
+                    var more = await MoveInterceptor(send, header, blobStream, cancellationToken).ConfigureAwait(false);
+                    if (more != true)
                     {
-                        break;
+                        if (more == null)
+                            blobStream.Dispose();
+                        return more == false;
                     }
                 }
 
                 header = await FillInterceptor(cancellationToken).ConfigureAwait(false);
             }
+
+            blobStream?.Dispose();
+            return false;
         }
 
-        private async void RevertInterceptor(IAwnObject awnObject, CancellationToken cancellationToken)
+        private async Task RevertInterceptor(IAwnObject awnObject, CancellationToken cancellationToken)
         {
             await awnObject.SaveToStreamAsync(_FacadeInterceptor, true, cancellationToken).ConfigureAwait(false);
             await _FacadeInterceptor.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        private void StopModel(CancellationToken cancellationToken)
+        private async Task StopModel(CancellationToken cancellationToken)
         {
             if (paramsInterceptor == null)
             {
@@ -263,7 +282,7 @@ namespace CyneRa.Shared
             }
 
             paramsInterceptor.Header.Time = new AwnDateTime(DateTime.Now);
-            RevertInterceptor(paramsInterceptor, cancellationToken);
+            await RevertInterceptor(paramsInterceptor, cancellationToken).ConfigureAwait(false);
         }
 
         private string DeleteModel()
@@ -271,10 +290,10 @@ namespace CyneRa.Shared
             return "blob_" + Guid.NewGuid().ToString() + ".tmp";
         }
 
-        private Stream SetModel(AwnSend send, bool encrypted, CancellationToken cancellationToken)
+        private async Task<Stream> SetModel(AwnSend send, bool encrypted, CancellationToken cancellationToken)
         {
             Stream blobStream = null;
-            StopModel(cancellationToken);
+            await StopModel(cancellationToken).ConfigureAwait(false);
             try
             {
                 if (_PublisherInterceptor.UseMemory)
@@ -299,10 +318,12 @@ namespace CyneRa.Shared
                     decoratorInterceptor.WriteLine("Receiving data into file: " + fileName);
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
+                // Without a target the blocks cannot be taken off the stream, so the link is closed.
                 decoratorInterceptor.WriteLine(ex.Message);
                 blobStream = null;
+                await _PublisherInterceptor.DisconnectAsync(cancellationToken).ConfigureAwait(false);
             }
 
             return blobStream;

@@ -169,9 +169,14 @@ namespace CyneRa.Specifications
             switch (tokenHeaderId = _RegistryPage.Id)
             {
                 // Sequence chunks are handled only while a file transfer is pending. Otherwise
-                // they fall through to the default branch and are logged as unsupported.
+                // the chunk is read and dropped, so the stream stays in step.
                 case AwnHeaderId.SeqId when _ParamsPage:
                     ConnectPage();
+                    break;
+
+                case AwnHeaderId.SeqId:
+                    serializerPage.WriteLine(Resource.ExceptionPublisherControllerHandleMessageUnsupportedHeaderIDMessage + _RegistryPage?.ToString());
+                    new StrategyCollectionItem { Header = _RegistryPage }.LoadFromStream(m_ConnectionPage, false);
                     break;
 
                 case AwnHeaderId.SendId:
@@ -182,8 +187,12 @@ namespace CyneRa.Specifications
                     SortPage();
                     break;
 
+                // The length of an unknown message is not known, so its body cannot be skipped:
+                // reading stops as after a header that could not be read.
                 default:
                     serializerPage.WriteLine(Resource.ExceptionPublisherControllerHandleMessageUnsupportedHeaderIDMessage + _RegistryPage?.ToString());
+                    _ProxyPage = false;
+                    m_InitializerPage?.EnablePage();
                     break;
             }
         }
@@ -280,7 +289,12 @@ namespace CyneRa.Specifications
                 }
                 else
                 {
+                    // A chunk that could not be read in full leaves the stream position unknown,
+                    // so it is neither kept nor answered: reading stops and the service is told.
                     serializerPage.WriteLine(Resource.PublisherControllerHandleSSJLError + tokenData, true);
+                    _ProxyPage = false;
+                    m_InitializerPage?.EnablePage();
+                    return;
                 }
 
                 // A null buffer means creating the temp file failed. Chunks are still read so the
@@ -457,6 +471,9 @@ namespace CyneRa.Specifications
                 {
                     m_ConnectionPage.Close();
                     serializerPage.WriteLine(Resource.NetTransportProtocolSocketClosed);
+                    // A transfer still pending when reading ends releases its buffer and temp file.
+                    if (_ParamsPage)
+                        _QueuePage?.Dispose();
                 }
                 catch (IOException e)
                 {
@@ -536,10 +553,10 @@ namespace CyneRa.Specifications
                     _QueuePage = new MemoryStream(8192);
                 }
             }
-            catch (IOException e)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
-                // On failure the buffer is cleared. Later chunks are then read and dropped, and
-                // completion passes no buffered data on.
+                // On failure (the folder may also refuse access) the buffer is cleared. Later
+                // chunks are then read and dropped, and completion passes no buffered data on.
                 serializerPage.WriteLine(e.Message);
                 _QueuePage?.Dispose();
                 _QueuePage = null;

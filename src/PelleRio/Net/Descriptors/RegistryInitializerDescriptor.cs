@@ -216,18 +216,23 @@ namespace PelleRio.Net.Descriptors
 
                 case AwnHeaderId.SeqId:
                     // Sequence headers are handled only while a transfer prepared by
-                    // PrepareStorage is still open; otherwise they fall through to the
-                    // unknown-message log line, and their body is not read here.
+                    // PrepareStorage is still open; otherwise the record is read and dropped, so
+                    // the stream stays in step.
                     if (_receivingData) {
                         LoadRecord();
                         return;
                     }
 
-                    break;
+                    _debug.WriteLine("Record outside a transfer, skipping: " + _header);
+                    new MapperProxyStructBuilder {Header = _header}.LoadFromStream(_stream);
+                    return;
             }
 
-            // [DEFAULT]
+            // [DEFAULT] The length of an unknown message is not known, so its body cannot be
+            // skipped: processing stops as after a header that could not be read.
             _debug.WriteLine("Message Unknown, skipping: " + _header);
+            _processing = false;
+            _service?.CompareCode();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -299,7 +304,12 @@ namespace PelleRio.Net.Descriptors
                     _debug.WriteLine("Successfully Loaded Record:" + AwnMessage);
                 }
                 else {
+                    // An incomplete record is neither stored nor acknowledged: the stream is out
+                    // of step, so processing stops as after a header that could not be read.
                     _debug.WriteLine("Loading Record has not enough data. Incomplete: " + AwnMessage, true);
+                    _processing = false;
+                    _service?.CompareCode();
+                    return;
                 }
 
                 // The storage stream is null when PrepareStorage failed to create it; the record
@@ -450,6 +460,10 @@ namespace PelleRio.Net.Descriptors
                 try {
                     _stream.Close();
                     _debug.WriteLine("Closed Stream successfully.");
+                    // A transfer still open when listening ends releases its storage.
+                    if (_receivingData) {
+                        _dataStream?.Dispose();
+                    }
                 }
                 catch (IOException E) {
                     _debug.WriteLine("broken content caused simply by IOE exception. IOE message: " + E.Message);
@@ -552,7 +566,7 @@ namespace PelleRio.Net.Descriptors
                     _debug.WriteLine("Temporary file successfully created: " + path);
                 }
             }
-            catch (IOException E) {
+            catch (Exception E) when (E is IOException || E is UnauthorizedAccessException) {
                 _debug.WriteLine(E.Message);
                 // On failure the storage is dropped so LoadRecord skips copying payloads for this
                 // transfer.

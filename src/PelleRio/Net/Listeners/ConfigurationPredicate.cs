@@ -57,22 +57,21 @@ namespace PelleRio.Net.Listeners
         {
             try
             {
-                if (_service.UseMemory)
+                if (_service.UseMemory && target is not null)
                 {
                     // In memory mode the target is always the MemoryStream taken from the memory
                     // object in OpenTargetStream. The cast relies on that, and the wrap happens
                     // before Close.
                     send.Data = new AwnMemory((MemoryStream)target);
                 }
-                target.Close();
-                target.Dispose();
+                target?.Close();
+                target?.Dispose();
             }
             catch (IOException ex)
             {
                 _debug.WriteLine(">>> IO Exception !!!\n>>> " + ex.Message);
             }
-            // The send is forwarded even when closing the target failed.
-            _service.ConnectPredicate(send);
+            // ReceiveFile forwards the send, even when closing the target failed.
         }
         private string CreateTempFileName()
         {
@@ -190,24 +189,32 @@ namespace PelleRio.Net.Listeners
         {
             Stream target = OpenTargetStream(send.DeletePool() == AwnDataType.EncryptedFile, send);
             IAwnHeader header = ReadHeader();
-            if (header is not null && header.Id == AwnHeaderId.SeqId && target is not null)
+            // Each chunk needs its own SeqId header. A missing header or a header of another id
+            // ends the loop; a null target still reads its chunks and drops them. The send is
+            // forwarded once, and a header of another id is handled after it.
+            while (header is not null && header.Id == AwnHeaderId.SeqId && ReceiveSequence(header, send, target))
             {
-                // Each chunk needs its own SeqId header. A missing header, a header of another id
-                // or a null target skips the loop, and the send is forwarded without data.
-                while (ReceiveSequence(header, send, target))
-                {
-                    header = ReadHeader();
-                }
+                header = ReadHeader();
+            }
+            // A file target left open by a transfer that broke off is released; a memory target
+            // stays readable as the send's data.
+            if (!_service.UseMemory)
+            {
+                target?.Dispose();
             }
             ForwardSend(send);
+            if (header is not null && header.Id != AwnHeaderId.SeqId)
+            {
+                DispatchHeader(header);
+            }
         }
         private bool ReceiveSequence(IAwnHeader header, IAwnSend send, Stream target)
         {
             Account account = new() { Header = header };
             try
             {
-                // A failed load is logged as a warning, but the chunk is still written to the
-                // target.
+                // A chunk that could not be read in full leaves the stream out of step: it is not
+                // written, and the link is treated as closed.
                 if (account.LoadFromStream(_inputStream, false))
                 {
                     _debug.WriteLine(">>> " + account);
@@ -215,10 +222,16 @@ namespace PelleRio.Net.Listeners
                 else
                 {
                     _debug.WriteLine(">>> Warning !!! " + account, true);
+                    _isRunning = false;
+                    _service.MapPredicate();
+                    return false;
                 }
 
-                account.MoveInstance(target);
-                target.Flush();
+                if (target is not null)
+                {
+                    account.MoveInstance(target);
+                    target.Flush();
+                }
                 // The transfer ends only when the chunk counter equals Last. Every earlier chunk
                 // is answered with a ready notice, which the sender waits for before sending the
                 // next chunk.
@@ -226,7 +239,7 @@ namespace PelleRio.Net.Listeners
                 {
                     CompleteTransfer(send, target);
                     // Returning false also ends the loop in ReceiveFile after any caught
-                    // exception, so ForwardSend still runs with whatever data was received.
+                    // exception, so ForwardSend still runs once with whatever data was received.
                     return false;
                 }
                 else
@@ -484,7 +497,7 @@ namespace PelleRio.Net.Listeners
                     _debug.WriteLine(">>> Loaded to " + fileName);
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 _debug.WriteLine(ex.Message);
                 stream = null;
