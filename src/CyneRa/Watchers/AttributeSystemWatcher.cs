@@ -49,6 +49,11 @@ namespace CyneRa.Watchers
         private bool m_Tokenizer;
         private EndPoint _Filter;
         private string _Writer;
+        /// <summary>
+        /// The latest search thread; an older one still running leaves the sockets and the flag
+        /// to it.
+        /// </summary>
+        private volatile Thread m_Search;
 
         /// <summary>
         /// Size of the buffer a reply is received into.

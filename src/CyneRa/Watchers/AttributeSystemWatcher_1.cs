@@ -78,12 +78,15 @@ namespace CyneRa.Watchers
         private void PopMapping()
         {
             // Closes every socket from the last round; the list is emptied so closed sockets are
-            // never polled.
-            foreach (var socket in _Predicate)
+            // never polled. The list is locked, since Dispose may run while a search uses it.
+            lock (_Predicate)
             {
-                socket.Close();
+                foreach (var socket in _Predicate)
+                {
+                    socket.Close();
+                }
+                _Predicate.Clear();
             }
-            _Predicate.Clear();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -155,6 +158,7 @@ namespace CyneRa.Watchers
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool PostMapping()
         {
+            lock (_Predicate)
             foreach (var socket in _Predicate)
             {
                 try
@@ -203,8 +207,8 @@ namespace CyneRa.Watchers
                 identifier.WriteLine(ItemCollectionItem.ComputeCustomer(682), true);
 
                 // Each round re-lists interfaces, resends requests, polls once, then sleeps 3000
-                // ms unless a match was found.
-                while (ChangeMapping())
+                // ms unless a match was found. A newer search thread takes over from this one.
+                while (ChangeMapping() && m_Search == Thread.CurrentThread)
                 {
                     try
                     {
@@ -231,10 +235,12 @@ namespace CyneRa.Watchers
                 if (ManageMapping())
                     GetMapping();
 
-                // Cleared here because a found reply ends the loop while _Rules is still true.
+                // Cleared here because a found reply ends the loop while _Rules is still true; a
+                // newer search thread keeps it.
                 lock (this)
                 {
-                    _Rules = false;
+                    if (m_Search == Thread.CurrentThread)
+                        _Rules = false;
                 }
 
                 identifier.WriteLine(ItemCollectionItem.ComputeCustomer(834), true);
@@ -267,9 +273,10 @@ namespace CyneRa.Watchers
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void InterruptMapping(IPAddress network)
         {
+            Socket socket = null;
             try
             {
-                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
                 IPEndPoint endPoint;
                 IPEndPoint connectedAddress;
@@ -306,12 +313,14 @@ namespace CyneRa.Watchers
                 socket.Bind(connectedAddress);
                 socket.SendTo(m_Policy, endPoint);
                 // Only sockets whose bind and send succeeded are kept for polling.
-                _Predicate.Add(socket);
+                lock (_Predicate)
+                    _Predicate.Add(socket);
             }
             catch (Exception ex)
             {
-                // A failing interface is logged and skipped; the socket created for it is not
-                // kept.
+                // A failing interface is logged and skipped; the socket created for it is closed,
+                // not kept.
+                socket?.Close();
                 identifier.WriteLine(ex.ToString(), true);
             }
         }
@@ -326,8 +335,6 @@ namespace CyneRa.Watchers
             {
                 if(endpoint == m_Tokenizer)
                     return;
-
-                m_Tokenizer = endpoint;
 
                 if (!endpoint)
                 {
@@ -353,13 +360,15 @@ namespace CyneRa.Watchers
                         var text = _Mapper.Substring(num);
 
                         // Text after the marker must be an IP address only; anything else throws
-                        // and the round is logged and retried.
+                        // before the reply counts as found, and the round is logged and retried.
                         _Val = IPAddress.Parse(text);
                         identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1196) + text, true);
                     }
 
                     identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1230), true);
                 }
+
+                m_Tokenizer = endpoint;
             }
         }
 
@@ -369,12 +378,20 @@ namespace CyneRa.Watchers
             // Cleared without the lock; RunMapping calls this while already holding it.
             m_Tokenizer = false;
 
-            // Background thread, so a search still running does not keep the process alive.
-            var vThread = new Thread(CloneMapping)
+            // Background thread, so a search still running does not keep the process alive. A
+            // search restarted while the previous thread still winds down waits for it, so only
+            // one thread at a time uses the sockets and buffers.
+            var previous = m_Search;
+            var vThread = new Thread(() =>
+            {
+                previous?.Join();
+                CloneMapping();
+            })
             {
                 Name = ItemCollectionItem.ComputeCustomer(1262),
                 IsBackground = true
             };
+            m_Search = vThread;
 
             identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1302), true);
             vThread.Start();

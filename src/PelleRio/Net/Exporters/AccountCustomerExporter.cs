@@ -40,6 +40,8 @@ namespace PelleRio.Net.Exporters
 		Boolean definition;
 		EndPoint value;
 		String @struct;
+		// The latest search thread; an older one still running leaves the sockets and the flag to it.
+		volatile Thread m_Search;
 
 		StateCustomerExporter m_Params;
 		public event StateCustomerExporter RateInstance
@@ -97,8 +99,12 @@ namespace PelleRio.Net.Exporters
 
 		void CollectInstance()
 		{
-			foreach (Socket socket in candidate) socket?.Close();
-			candidate.Clear();
+			// Locked, since Dispose may run while a search uses the list.
+			lock (candidate)
+			{
+				foreach (Socket socket in candidate) socket?.Close();
+				candidate.Clear();
+			}
 		}
 
 		void RestartInstance(Boolean disposing)
@@ -134,6 +140,7 @@ namespace PelleRio.Net.Exporters
 		void QueryInstance() { var handler = m_Params; handler?.Invoke(this, new WriterDispatcherRole(@struct, _Writer)); }
 		Boolean PostInstance()
 		{
+			lock (candidate)
 			foreach (Socket socket in candidate) 
 			if (socket!=null)
 			try
@@ -165,7 +172,7 @@ namespace PelleRio.Net.Exporters
 			{
 				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1434), true);
 
-				while (SelectInstance())
+				while (SelectInstance() && m_Search == Thread.CurrentThread)
 				{
 					try
 					{
@@ -183,7 +190,7 @@ namespace PelleRio.Net.Exporters
 				CollectInstance();
 				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1528), true);
 				if (PrintInstance()) QueryInstance();
-				lock (this) rule = false;
+				lock (this) if (m_Search == Thread.CurrentThread) rule = false;
 
 				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1586), true);
 			}
@@ -206,9 +213,10 @@ namespace PelleRio.Net.Exporters
 		}
 		void CreateInstance(IPAddress address)
 		{
+			Socket socket = null;
 			try
 			{
-				Socket socket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+				socket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 				IPEndPoint target; IPEndPoint local;
 
 				socket.EnableBroadcast = true;
@@ -235,18 +243,17 @@ namespace PelleRio.Net.Exporters
 
 				socket.Bind(local);
 				socket.SendTo(m_List, target);
-				candidate.Add(socket);
+				lock (candidate) candidate.Add(socket);
 			}
-			catch (Exception ex){m_Message.WriteLine(ex.ToString(), true);}
+			catch (Exception ex){socket?.Close(); m_Message.WriteLine(ex.ToString(), true);}
 		}
 		void RemoveInstance(Boolean found)
 		{
 			lock (this)
 			{
 				if (found == definition) return;
-				definition = found;
 
-				if (definition)
+				if (found)
 				{
 					_Writer = ((IPEndPoint)value).Address;
 					@struct = _Watcher.Substring(_Watcher.LastIndexOf(ExceptionPoolDef.VisitTag(226), StringComparison.Ordinal) + 3);
@@ -270,18 +277,23 @@ namespace PelleRio.Net.Exporters
 					_Writer = IPAddress.None;
 					@struct = String.Empty;
 				}
+				// Set last, so a reply whose address does not parse does not count as found.
+				definition = found;
 			}
 		}
 		void PrepareInstance()
 		{
 			definition = false;
 
-			Thread worker = new(StartInstance)
+			// A search restarted while the previous thread still winds down waits for it.
+			Thread previous = m_Search;
+			Thread worker = new(() => { previous?.Join(); StartInstance(); })
 				       {
 					       Name = ExceptionPoolDef.VisitTag(1960),
 					       IsBackground = true
 				       };
 
+			m_Search = worker;
 			m_Message.WriteLine(ExceptionPoolDef.VisitTag(2000), true);
 
 			worker.Start();

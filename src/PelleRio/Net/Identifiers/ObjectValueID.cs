@@ -35,6 +35,8 @@ namespace PelleRio.Net.Identifiers
         private bool found;
         private EndPoint remoteEndPoint;
         private string serverName;
+        // The latest search thread; an older one still running leaves the sockets and the flag to it.
+        private volatile Thread searchThread;
         public event InstanceSystemMock SearchDefinition;
         #endregion
 
@@ -159,9 +161,13 @@ namespace PelleRio.Net.Identifiers
         private void CloseSockets()
         {
             #region Logic
-            foreach (Socket socket in sockets)
-                socket?.Close();
-            sockets.Clear();
+            // Locked, since Dispose may run while a search uses the list.
+            lock (sockets)
+            {
+                foreach (Socket socket in sockets)
+                    socket?.Close();
+                sockets.Clear();
+            }
             #endregion
         }
 
@@ -209,6 +215,7 @@ namespace PelleRio.Net.Identifiers
         private bool ReceiveResponses()
         {
             #region Logic
+            lock (sockets)
             foreach (Socket socket in sockets)
                 if (socket != null)
                     try
@@ -241,7 +248,7 @@ namespace PelleRio.Net.Identifiers
             try
             {
                 debug.WriteLine(RegExceptionCollection.CustomizeModel(1434), true);
-                while (IsRunning)
+                while (IsRunning && searchThread == Thread.CurrentThread)
                 {
                     try
                     {
@@ -257,7 +264,7 @@ namespace PelleRio.Net.Identifiers
                 debug.WriteLine(RegExceptionCollection.CustomizeModel(1528), true);
                 if (StartDefinition)
                     OnServerFound();
-                lock (this) { running = false; }
+                lock (this) { if (searchThread == Thread.CurrentThread) running = false; }
                 debug.WriteLine(RegExceptionCollection.CustomizeModel(1586), true);
             }
             catch (Exception ex) { debug.WriteLine(RegExceptionCollection.CustomizeModel(1644) + ex, true); }
@@ -281,9 +288,10 @@ namespace PelleRio.Net.Identifiers
         private void SendRequest(IPAddress address)
         {
             #region Logic
+            Socket socket = null;
             try
             {
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 IPEndPoint target, local;
                 socket.EnableBroadcast = true;
                 target = new IPEndPoint(IPAddress.Broadcast, _Mock);
@@ -308,9 +316,10 @@ namespace PelleRio.Net.Identifiers
                 }
                 socket.Bind(local);
                 socket.SendTo(requestBytes, target);
-                sockets.Add(socket);
+                lock (sockets)
+                    sockets.Add(socket);
             }
-            catch (Exception ex) { debug.WriteLine(ex.ToString(), true); }
+            catch (Exception ex) { socket?.Close(); debug.WriteLine(ex.ToString(), true); }
             #endregion
         }
 
@@ -324,9 +333,9 @@ namespace PelleRio.Net.Identifiers
             {
                 if (value == found)
                     return;
-                found = value;
                 if (!value)
                 {
+                    found = value;
                     serverAddress = IPAddress.None;
                     serverName = string.Empty;
                     return;
@@ -342,6 +351,8 @@ namespace PelleRio.Net.Identifiers
                     serverAddress = IPAddress.Parse(address);
                     debug.WriteLine(RegExceptionCollection.CustomizeModel(252) + address, true);
                 }
+                // Set last, so a reply whose address does not parse does not count as found.
+                found = value;
                 debug.WriteLine(RegExceptionCollection.CustomizeModel(1928), true);
             }
             #endregion
@@ -354,7 +365,10 @@ namespace PelleRio.Net.Identifiers
             #region Logic
             found = false;
             Thread thr;
-            thr = new Thread(SearchLoop);
+            // A search restarted while the previous thread still winds down waits for it.
+            Thread previous = searchThread;
+            thr = new Thread(() => { previous?.Join(); SearchLoop(); });
+            searchThread = thr;
             thr.Name = RegExceptionCollection.CustomizeModel(1960);
             thr.IsBackground = true;
             debug.WriteLine(RegExceptionCollection.CustomizeModel(2000), true);

@@ -33,6 +33,8 @@ namespace PelleRio.Net.Schemes
         private bool getter;
         private EndPoint _Registry;
         private string m_Message;
+        // The latest search thread; an older one still running leaves the sockets and the flag to it.
+        private volatile Thread m_Search;
         public event Customer NewMerchant;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool PopMerchant()
@@ -138,11 +140,15 @@ namespace PelleRio.Net.Schemes
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void VerifyMerchant()
         {
-            foreach (Socket current in this.order)
+            // Locked, since Dispose may run while a search uses the list.
+            lock (this.order)
             {
-                current.Close();
+                foreach (Socket current in this.order)
+                {
+                    current.Close();
+                }
+                this.order.Clear();
             }
-            this.order.Clear();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -196,6 +202,7 @@ namespace PelleRio.Net.Schemes
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool AssetMerchant()
         {
+            lock (this.order)
             foreach (Socket current in this.order)
             {
                 try
@@ -232,7 +239,7 @@ namespace PelleRio.Net.Schemes
             try
             {
                 this.attribute.WriteLine(FilterToken.ExcludeToken(624), true);
-                while (this.PopMerchant())
+                while (this.PopMerchant() && this.m_Search == Thread.CurrentThread)
                 {
                     try
                     {
@@ -257,7 +264,8 @@ namespace PelleRio.Net.Schemes
                 }
                 lock (this)
                 {
-                    this.m_Callback = false;
+                    if (this.m_Search == Thread.CurrentThread)
+                        this.m_Callback = false;
                 }
                 this.attribute.WriteLine(FilterToken.ExcludeToken(776), true);
             }
@@ -282,9 +290,10 @@ namespace PelleRio.Net.Schemes
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void MoveMerchant(IPAddress e)
         {
+            Socket socket = null;
             try
             {
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                 IPEndPoint remoteEP = new IPEndPoint(IPAddress.Broadcast, _Candidate);
                 IPEndPoint localEP;
@@ -309,10 +318,12 @@ namespace PelleRio.Net.Schemes
                 }
                 socket.Bind(localEP);
                 socket.SendTo(this.m_Config, remoteEP);
-                this.order.Add(socket);
+                lock (this.order)
+                    this.order.Add(socket);
             }
             catch (Exception ex)
             {
+                socket?.Close();
                 this.attribute.WriteLine(ex.ToString());
             }
         }
@@ -329,7 +340,6 @@ namespace PelleRio.Net.Schemes
                 {
                     return;
                 }
-                this.getter = e;
                 if (e)
                 {
                     this._Descriptor = ((IPEndPoint)this._Registry).Address;
@@ -351,6 +361,8 @@ namespace PelleRio.Net.Schemes
                     this._Descriptor = IPAddress.None;
                     this.m_Message = string.Empty;
                 }
+                // Set last, so a reply whose address does not parse does not count as found.
+                this.getter = e;
             }
         }
 
@@ -358,7 +370,10 @@ namespace PelleRio.Net.Schemes
         private void QueryMerchant()
         {
             this.getter = false;
-            Thread thread = new Thread(this.CheckMerchant);
+            // A search restarted while the previous thread still winds down waits for it.
+            Thread previous = this.m_Search;
+            Thread thread = new Thread(() => { previous?.Join(); this.CheckMerchant(); });
+            this.m_Search = thread;
             thread.Name = FilterToken.ExcludeToken(1204);
             thread.IsBackground = true;
             this.attribute.WriteLine(FilterToken.ExcludeToken(1244), true);
