@@ -243,6 +243,11 @@ namespace CyneRa.Shared
         private async Task<bool> ResolveInterceptor(AwnSend send, CancellationToken cancellationToken)
         {
             var blobStream = await SetModel(send, send.CallError() == AwnDataType.EncryptedFile, cancellationToken).ConfigureAwait(false);
+            if (blobStream == null)
+            {
+                return false;
+            }
+
             var header = await FillInterceptor(cancellationToken).ConfigureAwait(false);
             while (header != null && blobStream != null)
             {
