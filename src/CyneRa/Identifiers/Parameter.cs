@@ -9,20 +9,20 @@ namespace CyneRa.Identifiers
 	{
 		#region Реализация переменных
 
-		private readonly IPAddress m_Parser;
-		private readonly string m_Container;
+		private readonly IPAddress m_Address;
+		private readonly string m_Version;
 		#endregion
 
-		internal Parameter(string name, IPAddress address)
+		internal Parameter(string version, IPAddress address)
 		{
-			m_Container = name;
-			m_Parser = address;
+			m_Version = version;
+			m_Address = address;
 		}
 
 		/// <summary>
 		/// Returns the stored address as is; nothing here checks it for null.
 		/// </summary>
-		public IPAddress EnableMapping() => m_Parser;
-		public string Version => m_Container;
+		public IPAddress GetAddress() => m_Address;
+		public string Version => m_Version;
 	}
 }

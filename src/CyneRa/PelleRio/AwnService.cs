@@ -89,10 +89,10 @@ namespace CyneRa.PelleRio
 
         public void Search()
         {
-            var watcher = AttributeSystemWatcher.FillMapping(m_Debug);
-            watcher.CalcMapping -= FoundMapping;
-            watcher.CalcMapping += FoundMapping;
-            watcher.TestMapping();
+            var watcher = AttributeSystemWatcher.GetInstance(m_Debug);
+            watcher.ServerFound -= OnServerFound;
+            watcher.ServerFound += OnServerFound;
+            watcher.Start();
         }
 
         #region Called by the parts
@@ -138,7 +138,7 @@ namespace CyneRa.PelleRio
 
         #endregion
 
-        private void FoundMapping(object sender, Parameter e)
+        private void OnServerFound(object sender, Parameter e)
         {
             ServerFound?.Invoke(this, e);
         }

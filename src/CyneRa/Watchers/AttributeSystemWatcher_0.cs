@@ -9,67 +9,67 @@ namespace CyneRa.Watchers
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
-        private bool ChangeMapping()
+        private bool IsRunning()
         {
             lock (this)
             {
-                return _Rules;
+                return m_Running;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
-        private void RunMapping(bool endpoint)
+        private void SetRunning(bool value)
         {
             // Unlocked fast path; the check is repeated under the lock because another thread may
             // change the state in between.
-            if (_Rules == endpoint)
+            if (m_Running == value)
                 return;
 
             lock (this)
             {
-                if (_Rules == endpoint)
+                if (m_Running == value)
                     return;
 
                 // Logged only on an actual state change, after both checks.
-                identifier.WriteLine(ItemCollectionItem.ComputeCustomer(296) + endpoint, true);
+                m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(296) + value, true);
 
-                _Rules = endpoint;
+                m_Running = value;
 
                 // Only a transition to true starts a search thread; setting false just makes
-                // CloneMapping's loop exit.
-                if(endpoint)
-                    SearchMapping();
+                // SearchLoop's loop exit.
+                if(value)
+                    StartSearch();
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
-        public System.Net.IPAddress ComputeMapping()
+        public System.Net.IPAddress GetServerAddress()
         {
             lock (this)
             {
-                return _Val;
+                return m_ServerAddress;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
-        public bool ManageMapping()
+        public bool IsFound()
         {
             lock (this)
             {
-                return m_Tokenizer;
+                return m_Found;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
-        public string IncludeMapping()
+        public string GetServerName()
         {
             lock (this)
             {
-                return _Writer;
+                return m_ServerName;
             }
         }
     }

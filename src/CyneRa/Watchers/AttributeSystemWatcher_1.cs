@@ -17,103 +17,103 @@ namespace CyneRa.Watchers
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
-            // Same teardown as AwakeMapping; ConcatMapping's flag makes repeated calls do nothing.
-            ConcatMapping(true);
+            // Same teardown as Close; Dispose(bool)'s flag makes repeated calls do nothing.
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AwakeMapping()
+        public void Close()
         {
-            ConcatMapping(true);
+            Dispose(true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static AttributeSystemWatcher FillMapping(AwnDebug network)
+        public static AttributeSystemWatcher GetInstance(AwnDebug debug)
         {
             // Double-checked creation: later calls return the existing instance and ignore their
             // argument.
-            if (collection != null)
-                return collection;
+            if (m_Instance != null)
+                return m_Instance;
 
             
-            lock (_Specification)
+            lock (m_SyncRoot)
             {
-                if (collection != null)
-                    return collection;
+                if (m_Instance != null)
+                    return m_Instance;
 
-                collection = new AttributeSystemWatcher(network);
+                m_Instance = new AttributeSystemWatcher(debug);
             }
 
-            return collection;
+            return m_Instance;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InstantiateMapping()
+        public void Reset()
         {
             // Stop first so a running search cannot publish a result after the fields are reset.
-            MoveMapping();
+            Stop();
 
             lock (this)
             {
-                m_Tokenizer = false;
-                _Val = System.Net.IPAddress.None;
-                _Writer = string.Empty;
+                m_Found = false;
+                m_ServerAddress = System.Net.IPAddress.None;
+                m_ServerName = string.Empty;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void TestMapping()
+        public void Start()
         {
-            RunMapping(true);
+            SetRunning(true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void MoveMapping()
+        public void Stop()
         {
-            RunMapping(false);
+            SetRunning(false);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void PopMapping()
+        private void CloseSockets()
         {
             // Closes every socket from the last round; the list is emptied so closed sockets are
             // never polled. The list is locked, since Dispose may run while a search uses it.
-            lock (_Predicate)
+            lock (m_Sockets)
             {
-                foreach (var socket in _Predicate)
+                foreach (var socket in m_Sockets)
                 {
                     socket.Close();
                 }
-                _Predicate.Clear();
+                m_Sockets.Clear();
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ConcatMapping(bool protocol)
+        private void Dispose(bool disposing)
         {
-            // Runs teardown at most once, whether reached from Dispose, AwakeMapping or the
+            // Runs teardown at most once, whether reached from Dispose, Close or the
             // finalizer.
-            if (m_Producer)
+            if (m_Disposed)
                 return;
 
-            m_Producer = true;
+            m_Disposed = true;
 
             // The finalizer passes false: it only marks the object done and does not touch sockets
             // or other objects.
-            if (!protocol)
+            if (!disposing)
                 return;
 
-            RunMapping(false);
-            PopMapping();
+            SetRunning(false);
+            CloseSockets();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void FindMapping()
+        private void CollectAddresses()
         {
             // Rebuilt every round so interfaces that come up or go down between rounds are picked
             // up.
-            m_Template.Clear();
+            m_LocalAddresses.Clear();
 
             try
             {
@@ -124,75 +124,75 @@ namespace CyneRa.Watchers
                     
                     foreach (var address in current.GetIPProperties().UnicastAddresses)
                     {
-                        // Only IPv4 is kept, since sockets in InterruptMapping are created for
+                        // Only IPv4 is kept, since sockets in SendRequest are created for
                         // InterNetwork.
                         if(address.Address.AddressFamily != AddressFamily.InterNetwork)
                             continue;
 
-                        identifier.WriteLine(string.Format(ItemCollectionItem.ComputeCustomer(344), address.Address));
+                        m_Debug.WriteLine(string.Format(ItemCollectionItem.ComputeCustomer(344), address.Address));
 
-                        m_Template.Add(address.Address);
+                        m_LocalAddresses.Add(address.Address);
                     }
                 }
             }
             catch(Exception ex)
             {
-                identifier.WriteLine(ItemCollectionItem.ComputeCustomer(402) + ex.Message, true);
+                m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(402) + ex.Message, true);
             }
 
-            identifier.WriteLine(ItemCollectionItem.ComputeCustomer(454) + m_Template.Count);
+            m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(454) + m_LocalAddresses.Count);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void GetMapping()
+        private void OnServerFound()
         {
             // Copied to a local so a concurrent unsubscribe cannot null the field between check
             // and call.
-            var vStubValDic = m_Printer;
-            if(vStubValDic == null)
+            var handler = m_ServerFound;
+            if(handler == null)
                 return;
 
-            vStubValDic(this, new Parameter(_Writer, _Val));
+            handler(this, new Parameter(m_ServerName, m_ServerAddress));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool PostMapping()
+        private bool ReceiveResponses()
         {
-            lock (_Predicate)
-            foreach (var socket in _Predicate)
+            lock (m_Sockets)
+            foreach (var socket in m_Sockets)
             {
                 try
                 {
                     // Waits up to 100 ms per socket, so one pass takes up to 100 ms times the
                     // socket count.
-                    if (!socket.Poll(m_Utils*1000, SelectMode.SelectRead))
+                    if (!socket.Poll(PollTimeout*1000, SelectMode.SelectRead))
                         continue;
 
-                    // _Filter is overwritten with the sender, which CompareMapping later reads as
+                    // m_RemoteEndPoint is overwritten with the sender, which SetFound later reads as
                     // the service address.
-                    var num = socket.ReceiveFrom(m_Base, ref _Filter);
+                    var num = socket.ReceiveFrom(m_ReceiveBuffer, ref m_RemoteEndPoint);
                     if (num <= 0)
                         continue;
 
-                    _Mapper = Encoding.ASCII.GetString(m_Base, 0, num);
+                    m_Response = Encoding.ASCII.GetString(m_ReceiveBuffer, 0, num);
 
-                    identifier.WriteLine(_Filter + ItemCollectionItem.ComputeCustomer(494) + _Mapper, true);
+                    m_Debug.WriteLine(m_RemoteEndPoint + ItemCollectionItem.ComputeCustomer(494) + m_Response, true);
 
                     // A reply is ignored if searching was stopped meanwhile, so a late reply is
                     // not recorded.
-                    if (!_Mapper.StartsWith(ItemCollectionItem.ComputeCustomer(500)) || !_Rules)
+                    if (!m_Response.StartsWith(ItemCollectionItem.ComputeCustomer(500)) || !m_Running)
                         continue;
 
-                    CompareMapping(true);
+                    SetFound(true);
                     return true;
                 }
                 catch (SocketException ex)
                 {
-                    identifier.WriteLine(string.Format(ItemCollectionItem.ComputeCustomer(524), socket.LocalEndPoint, ex.ErrorCode, ex.Message), true);
+                    m_Debug.WriteLine(string.Format(ItemCollectionItem.ComputeCustomer(524), socket.LocalEndPoint, ex.ErrorCode, ex.Message), true);
                 }
                 catch (Exception ex)
                 {
-                    identifier.WriteLine(ItemCollectionItem.ComputeCustomer(622) + ex, true);
+                    m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(622) + ex, true);
                 }
             }
 
@@ -200,209 +200,209 @@ namespace CyneRa.Watchers
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CloneMapping()
+        private void SearchLoop()
         {
             try
             {
-                identifier.WriteLine(ItemCollectionItem.ComputeCustomer(682), true);
+                m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(682), true);
 
                 // Each round re-lists interfaces, resends requests, polls once, then sleeps 3000
                 // ms unless a match was found. A newer search thread takes over from this one.
-                while (ChangeMapping() && m_Search == Thread.CurrentThread)
+                while (IsRunning() && m_SearchThread == Thread.CurrentThread)
                 {
                     try
                     {
-                        FindMapping();
-                        WriteMapping();
+                        CollectAddresses();
+                        SendRequests();
 
-                        if (PostMapping())
+                        if (ReceiveResponses())
                             break;
 
-                        Thread.Sleep(m_Method);
+                        Thread.Sleep(RetryDelay);
                     }
                     catch (Exception ex)
                     {
-                        identifier.WriteLine(ItemCollectionItem.ComputeCustomer(722) + ex, true);
+                        m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(722) + ex, true);
                     }
                 }
                 
                 // Sockets are closed before listeners run, and listeners are told only when a
                 // match was stored.
-                PopMapping();
+                CloseSockets();
 
-                identifier.WriteLine(ItemCollectionItem.ComputeCustomer(776), true);
+                m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(776), true);
 
-                if (ManageMapping())
-                    GetMapping();
+                if (IsFound())
+                    OnServerFound();
 
-                // Cleared here because a found reply ends the loop while _Rules is still true; a
+                // Cleared here because a found reply ends the loop while m_Running is still true; a
                 // newer search thread keeps it.
                 lock (this)
                 {
-                    if (m_Search == Thread.CurrentThread)
-                        _Rules = false;
+                    if (m_SearchThread == Thread.CurrentThread)
+                        m_Running = false;
                 }
 
-                identifier.WriteLine(ItemCollectionItem.ComputeCustomer(834), true);
+                m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(834), true);
             }
             catch(Exception ex)
             {
-                identifier.WriteLine(ItemCollectionItem.ComputeCustomer(892) + ex, true);
+                m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(892) + ex, true);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void WriteMapping()
+        private void SendRequests()
         {
             // Previous round's sockets are closed before new ones are opened, so each round holds
             // a fresh set.
-            PopMapping();
+            CloseSockets();
 
             // A loopback request is always sent first, even when no interface address was found.
-            InterruptMapping(null);
+            SendRequest(null);
 
-            if(m_Template.Count <= 0)
+            if(m_LocalAddresses.Count <= 0)
                 return;
 
-            foreach (var address in m_Template)
+            foreach (var address in m_LocalAddresses)
             {
-                InterruptMapping(address);
+                SendRequest(address);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void InterruptMapping(IPAddress network)
+        private void SendRequest(IPAddress address)
         {
             Socket socket = null;
             try
             {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-                IPEndPoint endPoint;
-                IPEndPoint connectedAddress;
+                IPEndPoint target;
+                IPEndPoint local;
 
                 // Broadcast must be enabled or sending to the broadcast address fails.
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 
-                if (network == null)
+                if (address == null)
                 {
-                    identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1090), true);
+                    m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(1090), true);
 
-                    endPoint = new IPEndPoint(IPAddress.Loopback, _Exception);
-                    connectedAddress = new IPEndPoint(IPAddress.Any, 0);
+                    target = new IPEndPoint(IPAddress.Loopback, Port);
+                    local = new IPEndPoint(IPAddress.Any, 0);
                 }
-                else if (IPAddress.IsLoopback(network))
+                else if (IPAddress.IsLoopback(address))
                 {
-                    connectedAddress = new IPEndPoint(network, 0);
+                    local = new IPEndPoint(address, 0);
 
-                    endPoint = new IPEndPoint(IPAddress.Loopback, _Exception);
+                    target = new IPEndPoint(IPAddress.Loopback, Port);
 
-                    identifier.WriteLine(ItemCollectionItem.ComputeCustomer(962) + network, true);
+                    m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(962) + address, true);
                 }
                 else
                 {
-                    connectedAddress = new IPEndPoint(network, 0);
+                    local = new IPEndPoint(address, 0);
 
-                    identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1024) + network, true);
+                    m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(1024) + address, true);
 
-                    endPoint = new IPEndPoint(IPAddress.Broadcast, _Exception);
+                    target = new IPEndPoint(IPAddress.Broadcast, Port);
                 }
 
                 // Binding to the interface address, port 0, picks a free port and makes the
                 // broadcast leave through that interface.
-                socket.Bind(connectedAddress);
-                socket.SendTo(m_Policy, endPoint);
+                socket.Bind(local);
+                socket.SendTo(m_RequestBytes, target);
                 // Only sockets whose bind and send succeeded are kept for polling.
-                lock (_Predicate)
-                    _Predicate.Add(socket);
+                lock (m_Sockets)
+                    m_Sockets.Add(socket);
             }
             catch (Exception ex)
             {
                 // A failing interface is logged and skipped; the socket created for it is closed,
                 // not kept.
                 socket?.Close();
-                identifier.WriteLine(ex.ToString(), true);
+                m_Debug.WriteLine(ex.ToString(), true);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CompareMapping(bool endpoint)
+        private void SetFound(bool value)
         {
-            if (endpoint == m_Tokenizer)
+            if (value == m_Found)
                 return;
 
             lock (this)
             {
-                if(endpoint == m_Tokenizer)
+                if(value == m_Found)
                     return;
 
-                if (!endpoint)
+                if (!value)
                 {
-                    _Val = System.Net.IPAddress.None;
-                    _Writer = string.Empty;
+                    m_ServerAddress = System.Net.IPAddress.None;
+                    m_ServerName = string.Empty;
                 }
                 else
                 {
                     // Default address is the sender of the reply; an address embedded in the reply
                     // text overrides it below.
-                    _Val = ((IPEndPoint)_Filter).Address;
+                    m_ServerAddress = ((IPEndPoint)m_RemoteEndPoint).Address;
                     // The name begins 3 characters after the last marker; if the marker is absent,
                     // LastIndexOf returns -1 and the name starts at index 2.
-                    _Writer = _Mapper.Substring(_Mapper.LastIndexOf(ItemCollectionItem.ComputeCustomer(1176), StringComparison.Ordinal) + 3);
+                    m_ServerName = m_Response.Substring(m_Response.LastIndexOf(ItemCollectionItem.ComputeCustomer(1176), StringComparison.Ordinal) + 3);
 
                     // The name is cut at the first separator, if there is one.
-                    if (_Writer.IndexOf(ItemCollectionItem.ComputeCustomer(494), StringComparison.Ordinal) > -1)
-                        _Writer = _Writer.Substring(0, _Writer.IndexOf(ItemCollectionItem.ComputeCustomer(494), StringComparison.Ordinal));
+                    if (m_ServerName.IndexOf(ItemCollectionItem.ComputeCustomer(494), StringComparison.Ordinal) > -1)
+                        m_ServerName = m_ServerName.Substring(0, m_ServerName.IndexOf(ItemCollectionItem.ComputeCustomer(494), StringComparison.Ordinal));
 
-                    if (_Mapper.IndexOf(ItemCollectionItem.ComputeCustomer(1186), StringComparison.Ordinal) > -1)
+                    if (m_Response.IndexOf(ItemCollectionItem.ComputeCustomer(1186), StringComparison.Ordinal) > -1)
                     {
-                        var num = _Mapper.IndexOf(ItemCollectionItem.ComputeCustomer(1186), StringComparison.Ordinal) + 3;
-                        var text = _Mapper.Substring(num);
+                        var num = m_Response.IndexOf(ItemCollectionItem.ComputeCustomer(1186), StringComparison.Ordinal) + 3;
+                        var text = m_Response.Substring(num);
 
                         // Text after the marker must be an IP address only; anything else throws
                         // before the reply counts as found, and the round is logged and retried.
-                        _Val = IPAddress.Parse(text);
-                        identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1196) + text, true);
+                        m_ServerAddress = IPAddress.Parse(text);
+                        m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(1196) + text, true);
                     }
 
-                    identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1230), true);
+                    m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(1230), true);
                 }
 
-                m_Tokenizer = endpoint;
+                m_Found = value;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void SearchMapping()
+        private void StartSearch()
         {
-            // Cleared without the lock; RunMapping calls this while already holding it.
-            m_Tokenizer = false;
+            // Cleared without the lock; SetRunning calls this while already holding it.
+            m_Found = false;
 
             // Background thread, so a search still running does not keep the process alive. A
             // search restarted while the previous thread still winds down waits for it, so only
             // one thread at a time uses the sockets and buffers.
-            var previous = m_Search;
-            var vThread = new Thread(() =>
+            var previous = m_SearchThread;
+            var thread = new Thread(() =>
             {
                 previous?.Join();
-                CloneMapping();
+                SearchLoop();
             })
             {
                 Name = ItemCollectionItem.ComputeCustomer(1262),
                 IsBackground = true
             };
-            m_Search = vThread;
+            m_SearchThread = thread;
 
-            identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1302), true);
-            vThread.Start();
+            m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(1302), true);
+            thread.Start();
 
-            identifier.WriteLine(ItemCollectionItem.ComputeCustomer(1360), true);
+            m_Debug.WriteLine(ItemCollectionItem.ComputeCustomer(1360), true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         ~AttributeSystemWatcher()
         {
-            ConcatMapping(false);
+            Dispose(false);
         }
     }
 }

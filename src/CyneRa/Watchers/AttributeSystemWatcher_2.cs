@@ -20,9 +20,9 @@ namespace CyneRa.Watchers
 
             RoleCustomer.Initialize();
 
-            // Created last; FillMapping locks on it, so the type cannot be used until this line
+            // Created last; GetInstance locks on it, so the type cannot be used until this line
             // runs.
-            _Specification = new object();
+            m_SyncRoot = new object();
         }
     }
 }

@@ -8,14 +8,14 @@ namespace PelleRio.Net.Roles
     /// </summary>
     sealed class WriterDispatcherRole : System.EventArgs
     {
-        readonly System.Net.IPAddress _Interceptor;
-        readonly System.String _Ref;
-        internal System.Net.IPAddress ViewInstance()
+        readonly System.Net.IPAddress m_Address;
+        readonly System.String m_Version;
+        internal System.Net.IPAddress GetAddress()
         {
-            return _Interceptor;
+            return m_Address;
         }
 
-        internal System.String Version => _Ref;
+        internal System.String Version => m_Version;
         /// <summary>
         /// Runs before first use of the type. If the signing-token check does not match, it never
         /// returns, so the type never becomes usable.
