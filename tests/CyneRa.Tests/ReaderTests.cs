@@ -88,7 +88,7 @@ namespace CyneRa.Tests
             pair.Peer.Socket.Shutdown(System.Net.Sockets.SocketShutdown.Send);
 
             Assert.True(lost.Wait(5000));
-            Assert.False(reader.TestPage());
+            Assert.False(reader.IsProcessing());
 
             // A header of an unknown kind: its body cannot be skipped, so the link counts as lost.
             using var unknown = new Loopback();

@@ -63,7 +63,7 @@ namespace CyneRa.Tests
             Assert.True(writer.RegisterPredicate());
             Assert.True(service.Active);
 
-            service.EnablePage();
+            service.OnLinkLost();
             Assert.True(SpinWait.SpinUntil(() => !writer.RegisterPredicate(), 5000));
             Assert.False(service.Active);
         }

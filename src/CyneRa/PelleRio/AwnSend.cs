@@ -52,7 +52,7 @@ namespace CyneRa.PelleRio
         /// <summary>
         /// The data type, as the data is held.
         /// </summary>
-        public AwnDataType PostPage()
+        public AwnDataType GetDataType()
         {
             return Data is AwnFile ? AwnDataType.File : AwnDataType.Memory;
         }
@@ -86,7 +86,7 @@ namespace CyneRa.PelleRio
         {
             var data = (Data as AwnMemory)?.GetData() ?? Array.Empty<byte>();
             DescriptorTemplateVisitor.DeleteMapping((char)Reference.Id, m_Reference);
-            DescriptorTemplateVisitor.DeleteMapping((char)PostPage(), m_DataType);
+            DescriptorTemplateVisitor.DeleteMapping((char)GetDataType(), m_DataType);
             DescriptorTemplateVisitor.RestartMapping(data.Length, m_Length);
 
             if (saveHeader)
@@ -100,7 +100,7 @@ namespace CyneRa.PelleRio
 
         public override string ToString()
         {
-            return Header + " " + Reference.Id + " " + Operation + " " + PostPage();
+            return Header + " " + Reference.Id + " " + Operation + " " + GetDataType();
         }
     }
 }

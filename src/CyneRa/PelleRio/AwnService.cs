@@ -84,7 +84,7 @@ namespace CyneRa.PelleRio
             m_Closed = true;
             Active = false;
             m_Writer?.ForgotPredicate(false);
-            m_Reader?.MovePage(false);
+            m_Reader?.SetProcessing(false);
         }
 
         public void Search()
@@ -97,12 +97,12 @@ namespace CyneRa.PelleRio
 
         #region Called by the parts
 
-        internal void InitPage(AwnSend send)
+        internal void OnSendReceived(AwnSend send)
         {
             SendReceived?.Invoke(this, send);
         }
 
-        internal void ResolvePage(AwnMessage message)
+        internal void OnMessageReceived(AwnMessage message)
         {
             MessageReceived?.Invoke(this, message);
         }
@@ -110,7 +110,7 @@ namespace CyneRa.PelleRio
         /// <summary>
         /// The link is lost: closes, and tells the listeners unless Close came first.
         /// </summary>
-        internal void EnablePage()
+        internal void OnLinkLost()
         {
             m_Lost = true;
             if (m_Closed)
@@ -123,7 +123,7 @@ namespace CyneRa.PelleRio
         /// <summary>
         /// The token of the ready notice.
         /// </summary>
-        internal string InstantiateCustomer()
+        internal string ReadToken()
         {
             return DId;
         }
@@ -131,7 +131,7 @@ namespace CyneRa.PelleRio
         /// <summary>
         /// True once the link was reported lost or Close was called.
         /// </summary>
-        internal bool RunPredicate()
+        internal bool IsDisconnected()
         {
             return m_Lost || m_Closed;
         }

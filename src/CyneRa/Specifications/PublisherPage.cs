@@ -17,37 +17,37 @@ namespace CyneRa.Specifications
     /// </summary>
     sealed class PublisherPage
     {
-        readonly AwnDebug serializerPage;
+        readonly AwnDebug m_Debug;
 
-        readonly Stream m_ConnectionPage;
-        readonly AwnService m_InitializerPage;
+        readonly Stream m_Stream;
+        readonly AwnService m_Service;
 
-        volatile bool _ProxyPage;
+        volatile bool m_Processing;
 
-        AwnHeader _RegistryPage;
-        AwnMessage clientPage;
-        AwnReady m_ProccesorPage;
-        bool _ParamsPage;
+        AwnHeader m_Header;
+        AwnMessage m_Message;
+        AwnReady m_Ready;
+        bool m_ReceivingData;
 
-        Stream _QueuePage;
-        AwnSend m_FieldPage;
-        Thread _InvocationPage;
+        Stream m_DataStream;
+        AwnSend m_Send;
+        Thread m_Thread;
 
         /// <summary>
         /// Starts reading the stream on its own thread at once.
         /// </summary>
-        internal PublisherPage(AwnService initializer, Stream connection, AwnDebug serializer)
+        internal PublisherPage(AwnService service, Stream stream, AwnDebug debug)
         {
-            m_InitializerPage = initializer;
-            m_ConnectionPage = connection;
-            serializerPage = serializer;
-            MovePage(true);
-            AwakePage();
+            m_Service = service;
+            m_Stream = stream;
+            m_Debug = debug;
+            SetProcessing(true);
+            StartThread();
         }
 
-        internal bool TestPage()
+        internal bool IsProcessing()
         {
-            return _ProxyPage;
+            return m_Processing;
         }
 
         /// <summary>
@@ -55,30 +55,30 @@ namespace CyneRa.Specifications
         /// and the loop can end, then waits at most 500 ms for the reader thread. Repeating the
         /// current state does nothing.
         /// </summary>
-        internal void MovePage(bool e)
+        internal void SetProcessing(bool value)
         {
-            if (_ProxyPage == e)
+            if (m_Processing == value)
             {
                 return;
             }
 
-            _ProxyPage = e;
+            m_Processing = value;
 
-            if (e)
+            if (value)
             {
                 return;
             }
 
             try
             {
-                m_ConnectionPage.Close();
+                m_Stream.Close();
             } catch(Exception f)
             {
-                serializerPage.WriteLine(Resource.PublisherControllerThreadJoin + _InvocationPage.Name + Resource.Exception + f.Message);
+                m_Debug.WriteLine(Resource.PublisherControllerThreadJoin + m_Thread.Name + Resource.Exception + f.Message);
             }
             // Join is bounded so a thread that won't exit can't hang the caller. When called from
             // the reader thread itself it just waits out the timeout.
-            _InvocationPage.Join(500);
+            m_Thread.Join(500);
         }
 
         /// <summary>
@@ -86,113 +86,111 @@ namespace CyneRa.Specifications
         /// always clears the pending-file flag so later sequence headers are not treated as file
         /// chunks.
         /// </summary>
-        void LoginMapping()
+        void StoreContent()
         {
             try
             {
-                if (_QueuePage != null)
+                if (m_DataStream != null)
                 {
-                    _QueuePage.Close();
+                    m_DataStream.Close();
                     
-                    _QueuePage.Dispose();
+                    m_DataStream.Dispose();
                 }
 
                 // In memory mode the closed MemoryStream is wrapped as the data. This relies on
                 // the buffer having been created as a MemoryStream in memory mode.
-                if (m_InitializerPage.UseMemory)
+                if (m_Service.UseMemory)
                 {
-                    m_FieldPage.Data = new AwnMemory((MemoryStream)_QueuePage);
+                    m_Send.Data = new AwnMemory((MemoryStream)m_DataStream);
                 }
             }
             catch (IOException e)
             {
-                serializerPage.WriteLine(Resource.PublisherControllerLogicErrorHandlerMSGHandleMessage + e.Message);
+                m_Debug.WriteLine(Resource.PublisherControllerLogicErrorHandlerMSGHandleMessage + e.Message);
             }
             finally
             {
-                _ParamsPage = false;
+                m_ReceivingData = false;
             }
 
             // Runs even after an IOException, so the send is still delivered with whatever data
             // was set.
-            m_InitializerPage.InitPage(m_FieldPage);
+            m_Service.OnSendReceived(m_Send);
         }
 
-        string ForgotMapping()
+        string CreateTempFileName()
         {
             return Resource.PublisherControllerHandleMSGCreateTempFileName + Guid.NewGuid().ToString() + Resource.NewResponseTextFileExt;
         }
 
-        void StopMapping(EndOfStreamException e)
+        void HandleEndOfStream(EndOfStreamException e)
         {
-            serializerPage.WriteLine(Resource.PublisherControllerLogicEndOfStreamErrorHandlerMSG + e.Message);
-            MovePage(false);
+            m_Debug.WriteLine(Resource.PublisherControllerLogicEndOfStreamErrorHandlerMSG + e.Message);
+            SetProcessing(false);
 
-            m_InitializerPage?.EnablePage();
+            m_Service?.OnLinkLost();
         }
 
         /// <summary>
         /// Recovery is requested only if the loop was running before this error. That keeps a close
         /// made during a deliberate stop from starting a second recovery.
         /// </summary>
-        void CreateMapping(IOException e)
+        void HandleIOException(IOException e)
         {
-            serializerPage.WriteLine(Resource.PublisherControllerHandleMSGIOExceptionHandler + e.Message + Resource.PublisherControllerHandleMSGInnerException + (e.InnerException != null ? e.InnerException.Message : string.Empty));
-            bool running = TestPage();
-            MovePage(false);
-            if (m_InitializerPage != null && running)
+            m_Debug.WriteLine(Resource.PublisherControllerHandleMSGIOExceptionHandler + e.Message + Resource.PublisherControllerHandleMSGInnerException + (e.InnerException != null ? e.InnerException.Message : string.Empty));
+            bool running = IsProcessing();
+            SetProcessing(false);
+            if (m_Service != null && running)
             {
-                m_InitializerPage.EnablePage();
+                m_Service.OnLinkLost();
             }
         }
 
-        void PatchMapping(NotSupportedException e)
+        void HandleNotSupportedException(NotSupportedException e)
         {
-            serializerPage.WriteLine(Resource.PublisherControllerHandleSNDIODeviceExceptionHandlerMSG + e.Message);
-            MovePage(false);
+            m_Debug.WriteLine(Resource.PublisherControllerHandleSNDIODeviceExceptionHandlerMSG + e.Message);
+            SetProcessing(false);
 
-            m_InitializerPage?.EnablePage();
+            m_Service?.OnLinkLost();
         }
 
-        void SetMapping(SocketException e)
+        void HandleSocketException(SocketException e)
         {
-            serializerPage.WriteLine(Resource.PublisherControllerLogicSocketErrorHandlerMSG + e.Message);
-            MovePage(false);
+            m_Debug.WriteLine(Resource.PublisherControllerLogicSocketErrorHandlerMSG + e.Message);
+            SetProcessing(false);
 
-            m_InitializerPage?.EnablePage();
+            m_Service?.OnLinkLost();
         }
 
-        void RevertMapping()
+        void ProcessHeader()
         {
-            AwnHeaderId tokenHeaderId;
-
-            switch (tokenHeaderId = _RegistryPage.Id)
+            switch (m_Header.Id)
             {
                 // Sequence chunks are handled only while a file transfer is pending. Otherwise
                 // the chunk is read and dropped, so the stream stays in step.
-                case AwnHeaderId.SeqId when _ParamsPage:
-                    ConnectPage();
+                case AwnHeaderId.SeqId when m_ReceivingData:
+                    LoadRecord();
                     break;
 
                 case AwnHeaderId.SeqId:
-                    serializerPage.WriteLine(Resource.ExceptionPublisherControllerHandleMessageUnsupportedHeaderIDMessage + _RegistryPage?.ToString());
-                    new StrategyCollectionItem { Header = _RegistryPage }.LoadFromStream(m_ConnectionPage, false);
+                    m_Debug.WriteLine(Resource.ExceptionPublisherControllerHandleMessageUnsupportedHeaderIDMessage + m_Header?.ToString());
+                    new StrategyCollectionItem { Header = m_Header }.LoadFromStream(m_Stream, false);
                     break;
 
                 case AwnHeaderId.SendId:
-                    PublishPage();
+                    LoadSend();
                     break;
 
                 case AwnHeaderId.MessageId:
-                    SortPage();
+                    LoadMessage();
                     break;
 
                 // The length of an unknown message is not known, so its body cannot be skipped:
                 // reading stops as after a header that could not be read.
                 default:
-                    serializerPage.WriteLine(Resource.ExceptionPublisherControllerHandleMessageUnsupportedHeaderIDMessage + _RegistryPage?.ToString());
-                    _ProxyPage = false;
-                    m_InitializerPage?.EnablePage();
+                    m_Debug.WriteLine(Resource.ExceptionPublisherControllerHandleMessageUnsupportedHeaderIDMessage + m_Header?.ToString());
+                    m_Processing = false;
+                    m_Service?.OnLinkLost();
                     break;
             }
         }
@@ -202,11 +200,9 @@ namespace CyneRa.Specifications
         /// here. The listed data references go on to the data-type check. Any other reference is
         /// dropped silently.
         /// </summary>
-        void DefinePage()
+        void ProcessSend()
         {
-            AwnReferenceId tokenReferenceId;
-
-            switch (tokenReferenceId = m_FieldPage.Reference.Id)
+            switch (m_Send.Reference.Id)
             {
                 case AwnReferenceId.Install:
                 case AwnReferenceId.Config:
@@ -224,31 +220,31 @@ namespace CyneRa.Specifications
                     // An echo request is returned to the sender with its operation changed to
                     // Delete. An incoming echo already marked Delete counts as the reply and is
                     // passed to the service.
-                    if (m_FieldPage.Operation != AwnOperation.Delete)
+                    if (m_Send.Operation != AwnOperation.Delete)
                     {
                         try
                         {
-                            m_FieldPage.Operation = AwnOperation.Delete;
-                            AssetPage(m_FieldPage);
+                            m_Send.Operation = AwnOperation.Delete;
+                            Write(m_Send);
                         }
                         catch (AwnIllegalOperationException e)
                         {
-                            serializerPage.WriteLine(Resource.PublisherControllerHandleEchoErrorHandlerMSG + e.Message);
+                            m_Debug.WriteLine(Resource.PublisherControllerHandleEchoErrorHandlerMSG + e.Message);
                         }
                         catch (AwnIllegalNumberException e)
                         {
-                            serializerPage.WriteLine(Resource.PublisherControllerHandleEchoErrorHandlerMSG + e.Message);
+                            m_Debug.WriteLine(Resource.PublisherControllerHandleEchoErrorHandlerMSG + e.Message);
                         }
                     }
                     else
                     {
-                        FillPage();
+                        HandOverSend();
                     }
                     return;
 
                 case AwnReferenceId.TimeSync:
-                    CustomizePage();
-                    FillPage();
+                    LogResponseTime();
+                    HandOverSend();
                     return;
 
                 default:
@@ -257,14 +253,14 @@ namespace CyneRa.Specifications
 
             // File data starts a chunked transfer. Any other data type is complete and is
             // delivered at once.
-            switch (m_FieldPage.PostPage())
+            switch (m_Send.GetDataType())
             {
                 case AwnDataType.File:
-                    PreparePage();
+                    PrepareStorage();
                     return;
 
                 default:
-                    FillPage();
+                    HandOverSend();
                     return;
             }
         }
@@ -274,131 +270,131 @@ namespace CyneRa.Specifications
         /// the transfer. Any other chunk is acknowledged with a ready notice so the sender sends
         /// the next one.
         /// </summary>
-        void ConnectPage()
+        void LoadRecord()
         {
-            StrategyCollectionItem tokenData = new StrategyCollectionItem
+            StrategyCollectionItem record = new StrategyCollectionItem
             {
-                Header = _RegistryPage
+                Header = m_Header
             };
 
             try
             {
-                if (tokenData.LoadFromStream(m_ConnectionPage, false))
+                if (record.LoadFromStream(m_Stream, false))
                 {
-                    serializerPage.WriteLine(Resource.PublisherControllerHandleSSJLDataThrowUnsupportedDataException + tokenData);
+                    m_Debug.WriteLine(Resource.PublisherControllerHandleSSJLDataThrowUnsupportedDataException + record);
                 }
                 else
                 {
                     // A chunk that could not be read in full leaves the stream position unknown,
                     // so it is neither kept nor answered: reading stops and the service is told.
-                    serializerPage.WriteLine(Resource.PublisherControllerHandleSSJLError + tokenData, true);
-                    _ProxyPage = false;
-                    m_InitializerPage?.EnablePage();
+                    m_Debug.WriteLine(Resource.PublisherControllerHandleSSJLError + record, true);
+                    m_Processing = false;
+                    m_Service?.OnLinkLost();
                     return;
                 }
 
                 // A null buffer means creating the temp file failed. Chunks are still read so the
                 // stream stays in step, but they are discarded.
-                if (_QueuePage != null)
+                if (m_DataStream != null)
                 {
-                    tokenData.ConnectMapping(_QueuePage);
-                    _QueuePage.Flush();
+                    record.ConnectMapping(m_DataStream);
+                    m_DataStream.Flush();
                 }
 
-                if (tokenData.AssetMapping() == StrategyCollectionItem.DtcIsolationLevel.No)
+                if (record.AssetMapping() == StrategyCollectionItem.DtcIsolationLevel.No)
                 {
-                    LoginMapping();
+                    StoreContent();
                 }
                 else
                 {
-                    CalculatePage();
+                    SendReady();
                 }
             }
             catch (SocketException e)
             {
-                SetMapping(e);
+                HandleSocketException(e);
             }
             catch (EndOfStreamException e)
             {
-                StopMapping(e);
+                HandleEndOfStream(e);
             }
             catch (IOException e)
             {
-                CreateMapping(e);
+                HandleIOException(e);
             }
             catch (AwnIllegalNumberException e)
             {
-                serializerPage.WriteLine(Resource.PublisherControllerLogicAwnIllegalNumberErrorHandlerMSGSTA + e.Message);
+                m_Debug.WriteLine(Resource.PublisherControllerLogicAwnIllegalNumberErrorHandlerMSGSTA + e.Message);
             }
             catch (NotSupportedException e)
             {
-                PatchMapping(e);
+                HandleNotSupportedException(e);
             }
         }
 
-        void SortPage()
+        void LoadMessage()
         {
-            clientPage = new AwnMessage
+            m_Message = new AwnMessage
             {
-                Header = _RegistryPage
+                Header = m_Header
             };
 
             try
             {
-                clientPage.LoadFromStream(m_ConnectionPage, false);
+                m_Message.LoadFromStream(m_Stream, false);
 
-                InstantiatePage();
+                HandOverMessage();
             }
             catch (SocketException e)
             {
-                SetMapping(e);
+                HandleSocketException(e);
             }
             catch (EndOfStreamException e)
             {
-                StopMapping(e);
+                HandleEndOfStream(e);
             }
             catch (IOException e)
             {
-                CreateMapping(e);
+                HandleIOException(e);
             }
             catch (NotSupportedException e)
             {
-                PatchMapping(e);
+                HandleNotSupportedException(e);
             }
         }
 
-        void PublishPage()
+        void LoadSend()
         {
-            m_FieldPage = new AwnSend
+            m_Send = new AwnSend
             {
-                Header = _RegistryPage
+                Header = m_Header
             };
 
             try
             {
-                m_FieldPage.LoadFromStream(m_ConnectionPage, false);
+                m_Send.LoadFromStream(m_Stream, false);
 
-                DefinePage();
+                ProcessSend();
             }
             catch (SocketException e)
             {
-                SetMapping(e);
+                HandleSocketException(e);
             }
             catch (EndOfStreamException e)
             {
-                StopMapping(e);
+                HandleEndOfStream(e);
             }
             catch (IOException e)
             {
-                CreateMapping(e);
+                HandleIOException(e);
             }
             catch (AwnIllegalNumberException e)
             {
-                serializerPage.WriteLine(Resource.PublisherControllerLogicAwnIllegalNumberErrorHandlerMSGErrorReferenceId + e.Message);
+                m_Debug.WriteLine(Resource.PublisherControllerLogicAwnIllegalNumberErrorHandlerMSGErrorReferenceId + e.Message);
             }
             catch (NotSupportedException e)
             {
-                PatchMapping(e);
+                HandleNotSupportedException(e);
             }
         }
 
@@ -407,85 +403,85 @@ namespace CyneRa.Specifications
         /// handled there and the loop keeps going until the flag is cleared. Exiting always closes
         /// the stream and clears the flag.
         /// </summary>
-        void PushPage()
+        void Listen()
         {
-            serializerPage.WriteLine(Resource.PublisherControllerEndPointMessageLoop + _InvocationPage.Name);
+            m_Debug.WriteLine(Resource.PublisherControllerEndPointMessageLoop + m_Thread.Name);
 
             try
             {
-                while (TestPage())
+                while (IsProcessing())
                 {
-                    _RegistryPage = new AwnHeader();
+                    m_Header = new AwnHeader();
 
                     try
                     {
-                        serializerPage.WriteLine(Resource.PublisherControllerRefreshHeader);
+                        m_Debug.WriteLine(Resource.PublisherControllerRefreshHeader);
 
                         // A header that fails to parse leaves the stream position unknown, so
                         // reading stops and the service is told to recover.
-                        if (!_RegistryPage.LoadFromStream(m_ConnectionPage))
+                        if (!m_Header.LoadFromStream(m_Stream))
                         {
-                            _ProxyPage = false;
-                            serializerPage.WriteLine(Resource.PublisherControllerLiveStreamRefreshHeaderErrorParsingHeader);
-                            m_InitializerPage?.EnablePage();
+                            m_Processing = false;
+                            m_Debug.WriteLine(Resource.PublisherControllerLiveStreamRefreshHeaderErrorParsingHeader);
+                            m_Service?.OnLinkLost();
                         }
                         else
                         {
-                            serializerPage.WriteLine(Resource.PublisherControllerCaseMessageContent + _RegistryPage?.ToString() + Resource.PublisherControllerCaseMessageMessage);
-                            RevertMapping();
+                            m_Debug.WriteLine(Resource.PublisherControllerCaseMessageContent + m_Header?.ToString() + Resource.PublisherControllerCaseMessageMessage);
+                            ProcessHeader();
                         }
                     }
                     catch (SocketException e)
                     {
-                        SetMapping(e);
+                        HandleSocketException(e);
                     }
                     catch (EndOfStreamException e)
                     {
-                        StopMapping(e);
+                        HandleEndOfStream(e);
                     }
                     catch (IOException e)
                     {
-                        CreateMapping(e);
+                        HandleIOException(e);
                     }
                     catch (NotSupportedException e)
                     {
-                        PatchMapping(e);
+                        HandleNotSupportedException(e);
                     }
                 }
             }
             catch (ThreadAbortException e)
             {
-                serializerPage.WriteLine(e.Message + Resource.BaseDescriptionStreamExceptionMessage + (string)e.ExceptionState);
+                m_Debug.WriteLine(e.Message + Resource.BaseDescriptionStreamExceptionMessage + (string)e.ExceptionState);
                 // Cancels the abort so the finally block can run its cleanup and the thread can
                 // end normally.
                 Thread.ResetAbort();
-                _ProxyPage = false;
+                m_Processing = false;
             }
             catch (ObjectDisposedException e)
             {
-                serializerPage.WriteLine(e.Message);
+                m_Debug.WriteLine(e.Message);
             }
             finally
             {
                 try
                 {
-                    m_ConnectionPage.Close();
-                    serializerPage.WriteLine(Resource.NetTransportProtocolSocketClosed);
+                    m_Stream.Close();
+                    m_Debug.WriteLine(Resource.NetTransportProtocolSocketClosed);
                     // A transfer still pending when reading ends releases its buffer and temp file.
-                    if (_ParamsPage)
-                        _QueuePage?.Dispose();
+                    if (m_ReceivingData)
+                        m_DataStream?.Dispose();
                 }
                 catch (IOException e)
                 {
-                    serializerPage.WriteLine(Resource.PublisherControllerHandleMSGIOExceptionHandler + e.Message);
+                    m_Debug.WriteLine(Resource.PublisherControllerHandleMSGIOExceptionHandler + e.Message);
                 }
                 catch (ObjectDisposedException e)
                 {
-                    serializerPage.WriteLine(Resource.PublisherControllerCloseStreamErrorHandlerMSG + e.Message);
+                    m_Debug.WriteLine(Resource.PublisherControllerCloseStreamErrorHandlerMSG + e.Message);
                 }
-                serializerPage.WriteLine(Resource.PublisherControllerEndPointMessageLoopExited);
+                m_Debug.WriteLine(Resource.PublisherControllerEndPointMessageLoopExited);
 
-                MovePage(false);
+                SetProcessing(false);
             }
         }
 
@@ -493,96 +489,96 @@ namespace CyneRa.Specifications
         /// The ready notice is built once and reused. Only its header time is refreshed before each
         /// send.
         /// </summary>
-        void CalculatePage()
+        void SendReady()
         {
-            if (m_ProccesorPage == null)
+            if (m_Ready == null)
             {
-                m_ProccesorPage = new AwnReady(m_InitializerPage.InstantiateCustomer())
+                m_Ready = new AwnReady(m_Service.ReadToken())
                 {
                     Repeat = AwnRepeat.Last,
                     RepeatSince = new AwnDateTime(AwnDateTimeType.NotUsed)
                 };
             }
 
-            m_ProccesorPage.Header.Time = new AwnDateTime(DateTime.Now);
-            AssetPage(m_ProccesorPage);
+            m_Ready.Header.Time = new AwnDateTime(DateTime.Now);
+            Write(m_Ready);
         }
 
-        void AssetPage(IAwnObject e)
+        void Write(IAwnObject record)
         {
-            e.SaveToStream(m_ConnectionPage, true);
-            m_ConnectionPage.Flush();
+            record.SaveToStream(m_Stream, true);
+            m_Stream.Flush();
         }
 
-        void CustomizePage()
+        void LogResponseTime()
         {
-            serializerPage.WriteLine(Resource.PublisherControllerHandleDTDataChangeDateTime);
+            m_Debug.WriteLine(Resource.PublisherControllerHandleDTDataChangeDateTime);
         }
 
         /// <summary>
         /// Marks a file transfer as pending and acknowledges it before opening the buffer, so the
         /// sender may begin sending chunks right away.
         /// </summary>
-        void PreparePage()
+        void PrepareStorage()
         {
-            _ParamsPage = true;
-            CalculatePage();
+            m_ReceivingData = true;
+            SendReady();
 
             try
             {
-                if (!m_InitializerPage.UseMemory)
+                if (!m_Service.UseMemory)
                 {
                     // Falls back to the system temp path when the configured directory is empty or
                     // missing. The fallback is written back into the service setting.
-                    if (string.IsNullOrEmpty(m_InitializerPage.TempDir) || !Directory.Exists(m_InitializerPage.TempDir))
+                    if (string.IsNullOrEmpty(m_Service.TempDir) || !Directory.Exists(m_Service.TempDir))
                     {
-                        m_InitializerPage.TempDir = Path.GetTempPath();
+                        m_Service.TempDir = Path.GetTempPath();
                     }
                     // File names come from a new Guid, so concurrent transfers never share a temp
                     // file.
-                    string tempfullpath = m_InitializerPage.TempDir + Path.DirectorySeparatorChar + ForgotMapping();
-                    FileStream fs = new FileStream(tempfullpath, FileMode.Create);
-                    _QueuePage = new BufferedStream(fs);
-                    (m_FieldPage.Data as AwnFile).FileName = tempfullpath;
+                    string path = m_Service.TempDir + Path.DirectorySeparatorChar + CreateTempFileName();
+                    FileStream fs = new FileStream(path, FileMode.Create);
+                    m_DataStream = new BufferedStream(fs);
+                    (m_Send.Data as AwnFile).FileName = path;
 
-                    serializerPage.WriteLine(Resource.PublisherControllerHandleLiveStreamDateFilePath + tempfullpath);
+                    m_Debug.WriteLine(Resource.PublisherControllerHandleLiveStreamDateFilePath + path);
                 }
                 else
                 {
                     // Starts at 8 KB capacity. The stream grows as chunks arrive.
-                    _QueuePage = new MemoryStream(8192);
+                    m_DataStream = new MemoryStream(8192);
                 }
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 // On failure (the folder may also refuse access) the buffer is cleared. Later
                 // chunks are then read and dropped, and completion passes no buffered data on.
-                serializerPage.WriteLine(e.Message);
-                _QueuePage?.Dispose();
-                _QueuePage = null;
+                m_Debug.WriteLine(e.Message);
+                m_DataStream?.Dispose();
+                m_DataStream = null;
             }
         }
 
-        void AwakePage()
+        void StartThread()
         {
             // A background thread, so an open connection does not keep the process alive. The name
             // carries the DId and DLoc values for log lines.
-            _InvocationPage = new Thread(PushPage)
+            m_Thread = new Thread(Listen)
             {
-                Name = Resource.PublisherControllerThreadName + m_InitializerPage.DId + Resource.AtSign + m_InitializerPage.DLoc,
+                Name = Resource.PublisherControllerThreadName + m_Service.DId + Resource.AtSign + m_Service.DLoc,
                 IsBackground = true
             };
-            _InvocationPage.Start();
+            m_Thread.Start();
         }
 
-        void FillPage()
+        void HandOverSend()
         {
-            m_InitializerPage.InitPage(m_FieldPage);
+            m_Service.OnSendReceived(m_Send);
         }
 
-        void InstantiatePage()
+        void HandOverMessage()
         {
-            m_InitializerPage.ResolvePage(clientPage);
+            m_Service.OnMessageReceived(m_Message);
         }
     }
 }

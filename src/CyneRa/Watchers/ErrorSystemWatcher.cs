@@ -90,9 +90,9 @@ namespace CyneRa.Watchers
               this.m_ParamPage.WriteLine("Write " + awnObject.ToString());
               awnObject.SaveToStream(this._RolePage, true);
               this._RolePage.Flush();
-              // A Logoff sent while DisableOnLogout is set, or an Announce when RunPredicate
+              // A Logoff sent while DisableOnLogout is set, or an Announce when IsDisconnected
               // returns true, stops exporting once the loop drains.
-              if (awnObject is ExporterSpecificationList exporterSpecificationList && (exporterSpecificationList.RevertCustomer() == AwnAction.Logoff && this._StrategyPage.DisableOnLogout || exporterSpecificationList.RevertCustomer() == AwnAction.Announce && this._StrategyPage.RunPredicate()))
+              if (awnObject is ExporterSpecificationList exporterSpecificationList && (exporterSpecificationList.RevertCustomer() == AwnAction.Logoff && this._StrategyPage.DisableOnLogout || exporterSpecificationList.RevertCustomer() == AwnAction.Announce && this._StrategyPage.IsDisconnected()))
               {
                 this.m_ParamPage.WriteLine("Disable asynchronous exports, because server you logout from server...");
                 this.m_ItemPage = false;
@@ -115,9 +115,9 @@ namespace CyneRa.Watchers
             catch (IOException ex)
             {
               this.m_ParamPage.WriteLine("> [ERROR][IOException] on writing the data to stream" + ex.Message);
-              // Other IO errors also retry after a pause unless RunPredicate says to stop or the
+              // Other IO errors also retry after a pause unless IsDisconnected says to stop or the
               // watcher was stopped. In that case the packet is dropped and exporting is turned off.
-              if (this._StrategyPage.RunPredicate() || !this.AddPage())
+              if (this._StrategyPage.IsDisconnected() || !this.AddPage())
               {
                 this.m_ItemPage = false;
                 this._StrategyPage.Active = false;
@@ -138,7 +138,7 @@ namespace CyneRa.Watchers
             catch (Exception ex)
             {
               this.m_ParamPage.WriteLine("> [ERROR][Exception] on writing packet" + ex.Message);
-              if (this._StrategyPage.RunPredicate() || !this.AddPage())
+              if (this._StrategyPage.IsDisconnected() || !this.AddPage())
               {
                 this.m_ItemPage = false;
                 this._StrategyPage.Active = false;

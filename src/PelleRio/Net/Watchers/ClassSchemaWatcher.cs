@@ -110,7 +110,7 @@ namespace PelleRio.Net.Watchers
                             // [ENQ-2816/BreakIntf] Remote company sign-out
                             if (_Self is RulesItemListener Brief)
                                 if ((Brief.ChangeTag() == AwnAction.Logoff && m_ClientPredicate.DisableOnLogout)
-                                    || (Brief.ChangeTag() == AwnAction.Announce && m_ClientPredicate.RunPredicate()))
+                                    || (Brief.ChangeTag() == AwnAction.Announce && m_ClientPredicate.IsDisconnected()))
                                 {
                                     _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(9898));
 
@@ -136,9 +136,9 @@ namespace PelleRio.Net.Watchers
                         catch (IOException exc)
                         {
                             _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(7812) + exc.Message);
-                            // While RunPredicate is false and the watcher runs, the item is kept and
+                            // While IsDisconnected is false and the watcher runs, the item is kept and
                             // retried on the next pass, after a pause.
-                            if (m_ClientPredicate.RunPredicate() || !RegisterPredicate())
+                            if (m_ClientPredicate.IsDisconnected() || !RegisterPredicate())
                             {
                                 // Make current Consumer (ConsumerThread) redundant
                                 m_RolePredicate = false;
@@ -160,7 +160,7 @@ namespace PelleRio.Net.Watchers
                         catch (Exception exc)
                         {
                             _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(10048) + exc.Message);
-                            if (m_ClientPredicate.RunPredicate() || !RegisterPredicate())
+                            if (m_ClientPredicate.IsDisconnected() || !RegisterPredicate())
                             {
                                 // Make current Consumer (ConsumerThread) redundant
                                 m_RolePredicate = false;
