@@ -40,7 +40,7 @@ namespace CyneRa.Tests
 
             for (var i = 0; i < 3; i++)
                 service.Send(new AwnMessage { Text = "m" + i });
-            writer.ForgotPredicate(false);
+            writer.SetRunning(false);
 
             for (var i = 0; i < 3; i++)
                 Assert.Equal("m" + i, pair.Read(new AwnMessage(), MessageHeaderLength + 4).Text);
@@ -60,11 +60,11 @@ namespace CyneRa.Tests
             service.Send(new AwnMessage { Text = "lost" });
             Thread.Sleep(300);
 
-            Assert.True(writer.RegisterPredicate());
+            Assert.True(writer.IsRunning());
             Assert.True(service.Active);
 
             service.OnLinkLost();
-            Assert.True(SpinWait.SpinUntil(() => !writer.RegisterPredicate(), 5000));
+            Assert.True(SpinWait.SpinUntil(() => !writer.IsRunning(), 5000));
             Assert.False(service.Active);
         }
 
@@ -80,7 +80,7 @@ namespace CyneRa.Tests
             Thread.Sleep(300);
             Assert.InRange(stream.Writes, 1, 10);
 
-            writer.ForgotPredicate(false);
+            writer.SetRunning(false);
             Assert.True(SpinWait.SpinUntil(() => stream.Closed, 5000));
         }
 
@@ -89,7 +89,7 @@ namespace CyneRa.Tests
         {
             var queue = new StatePredicate(new AwnDebug());
             IAwnObject taken = new AwnMessage();
-            var consumer = new Thread(() => taken = queue.LoginPredicate()) { IsBackground = true };
+            var consumer = new Thread(() => taken = queue.Take()) { IsBackground = true };
             consumer.Start();
             Thread.Sleep(200);
 

@@ -10,125 +10,116 @@ using System.Threading;
 namespace CyneRa.Exporters
 {
   /// <summary>
-  /// Single-consumer packet queue. OrderPage enqueues and signals the event, and ComputePage blocks
+  /// Single-consumer packet queue. Add enqueues and signals the event, and Take blocks
   /// on that event while the queue is empty.
   /// </summary>
   internal sealed class InterpreterPage : IDisposable
   {
-    private readonly AwnDebug messagePage;
-    private bool m_DecoratorPage;
-    private Queue m_ListPage;
-    private ManualResetEvent _ReaderPage;
-    private readonly object m_SyncPage = new object();
+    private readonly AwnDebug m_Debug;
+    private bool m_Disposed;
+    private Queue m_Queue;
+    private ManualResetEvent m_Signal;
+    private readonly object m_SyncRoot = new object();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal InterpreterPage(AwnDebug message)
+    internal InterpreterPage(AwnDebug debug)
     {
-      this.messagePage = message;
-      this.m_ListPage = new Queue();
-      this._ReaderPage = new ManualResetEvent(false);
+      this.m_Debug = debug;
+      this.m_Queue = new Queue();
+      this.m_Signal = new ManualResetEvent(false);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
-    internal int ValidatePage()
+    internal int Count()
     {
-      lock (this.m_SyncPage)
-        return this.m_ListPage.Count;
+      lock (this.m_SyncRoot)
+        return this.m_Queue.Count;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Dispose()
     {
-      this.ManagePage(true);
-      GC.SuppressFinalize((object) this);
+      this.Dispose(true);
+      GC.SuppressFinalize(this);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void ChangePage() => this._ReaderPage.Set();
+    internal void Wake() => this.m_Signal.Set();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void RunPage()
+    internal void Clear()
     {
-      lock (this.m_SyncPage)
-        this.m_ListPage.Clear();
+      lock (this.m_SyncRoot)
+        this.m_Queue.Clear();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void ExcludePage() => this.ManagePage(true);
+    internal void Release() => this.Dispose(true);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal IAwnObject ComputePage()
+    internal IAwnObject Take()
     {
-      // ManagePage sets the queue to null on dispose, so a disposed page yields null instead of
+      // Dispose(bool) sets the queue to null on dispose, so a disposed page yields null instead of
       // throwing.
-      if (this.m_ListPage == null)
+      if (this.m_Queue == null)
         return null;
-      if (this.ValidatePage() == 0)
+      if (this.Count() == 0)
       {
-        this.messagePage.WriteLine("> [Waiting] for packet...");
-        // This wakes either from OrderPage with a packet or from ChangePage with nothing queued.
+        this.m_Debug.WriteLine("> [Waiting] for packet...");
+        // This wakes either from Add with a packet or from Wake with nothing queued.
         // The second case falls through to the empty check below and returns null.
-        this._ReaderPage.WaitOne();
+        this.m_Signal.WaitOne();
       }
-      lock (this.m_SyncPage)
+      lock (this.m_SyncRoot)
       {
-      ManualResetEvent readerPage = this._ReaderPage;
       // Reset after waking so the next call on an empty queue blocks again. The null check covers
       // disposal while this thread was waiting.
-      if (readerPage != null)
-        readerPage.Reset();
+      this.m_Signal?.Reset();
       // Rechecked because Dispose may have run during the wait.
-      if (this.m_ListPage == null)
+      if (this.m_Queue == null)
         return null;
-      this.messagePage.WriteLine("> [Restart]...");
-      if (this.m_ListPage.Count == 0)
+      this.m_Debug.WriteLine("> [Restart]...");
+      if (this.m_Queue.Count == 0)
         return null;
-      return (IAwnObject) this.m_ListPage.Dequeue();
+      return (IAwnObject) this.m_Queue.Dequeue();
       }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void OrderPage(IAwnObject dictPage)
+    internal void Add(IAwnObject item)
     {
-      // The non-generic Queue has no locking of its own, so every use of it takes m_SyncPage.
+      // The non-generic Queue has no locking of its own, so every use of it takes m_SyncRoot.
       // The count logged below includes this packet, so the first push logs "Buffer size: 1".
-      lock (this.m_SyncPage)
+      lock (this.m_SyncRoot)
       {
-      this.m_ListPage.Enqueue((object) dictPage);
-      AwnDebug messagePage = this.messagePage;
-      string[] strArray = new string[5];
-      strArray[0] = "> [BufferedOutputStream] Input (";
-      strArray[1] = dictPage?.ToString();
-      strArray[2] = " pushed). Buffer size: ";
-      strArray[3] = this.m_ListPage.Count.ToString((IFormatProvider) CultureInfo.InvariantCulture);
-      strArray[4] = "...";
-      messagePage.WriteLine(string.Concat(strArray));
+      this.m_Queue.Enqueue(item);
+      this.m_Debug.WriteLine("> [BufferedOutputStream] Input (" + item?.ToString() + " pushed). Buffer size: " + this.m_Queue.Count.ToString(CultureInfo.InvariantCulture) + "...");
       // Set after the enqueue so a woken reader always finds the packet.
-      this._ReaderPage.Set();
+      this.m_Signal.Set();
       }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void ManagePage(bool isNewObj)
+    private void Dispose(bool disposing)
     {
       // Only the first explicit Dispose releases the event and queue. The finalizer passes false
       // and just marks the page disposed.
-      lock (this.m_SyncPage)
+      lock (this.m_SyncRoot)
       {
-      if (!this.m_DecoratorPage && isNewObj)
+      if (!this.m_Disposed && disposing)
       {
         // Wakes a reader blocked on the empty queue, so it returns null.
-        this._ReaderPage.Set();
-        this._ReaderPage.Close();
-        this._ReaderPage = null;
-        this.m_ListPage = null;
+        this.m_Signal.Set();
+        this.m_Signal.Close();
+        this.m_Signal = null;
+        this.m_Queue = null;
       }
-      this.m_DecoratorPage = true;
+      this.m_Disposed = true;
       }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    ~InterpreterPage() => this.ManagePage(false);
+    ~InterpreterPage() => this.Dispose(false);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     static InterpreterPage()

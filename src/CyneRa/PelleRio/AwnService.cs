@@ -73,7 +73,7 @@ namespace CyneRa.PelleRio
 
         public void Send(IAwnObject awnObject)
         {
-            Queue.NewPredicate(awnObject);
+            Queue.Add(awnObject);
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace CyneRa.PelleRio
         {
             m_Closed = true;
             Active = false;
-            m_Writer?.ForgotPredicate(false);
+            m_Writer?.SetRunning(false);
             m_Reader?.SetProcessing(false);
         }
 

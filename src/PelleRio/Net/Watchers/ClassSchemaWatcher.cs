@@ -22,104 +22,104 @@ namespace PelleRio.Net.Watchers
         /// <summary>
         /// Pause in milliseconds before a failed write is tried again.
         /// </summary>
-        private const int m_PausePredicate = 100;
-        private readonly AwnDebug _SystemPredicate;
-        private readonly Stream _CollectionPredicate;
-        private readonly StatePredicate _WorkerPredicate;
-        private readonly AwnService m_ClientPredicate;
-        private volatile bool m_RolePredicate;
-        private Thread wrapperPredicate;
+        private const int RetryPause = 100;
+        private readonly AwnDebug m_Debug;
+        private readonly Stream m_Stream;
+        private readonly StatePredicate m_Queue;
+        private readonly AwnService m_Service;
+        private volatile bool m_Running;
+        private Thread m_Thread;
 
         /// <summary>
         /// Starts writing the queue to the stream on its own thread at once.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal ClassSchemaWatcher(AwnService client, Stream collection, StatePredicate worker, AwnDebug system)
+        internal ClassSchemaWatcher(AwnService service, Stream stream, StatePredicate queue, AwnDebug debug)
         {
-            m_ClientPredicate = client;
-            _CollectionPredicate = collection;
-            _WorkerPredicate = worker;
-            _SystemPredicate = system;
-            ForgotPredicate(true);
-            UpdatePredicate();
+            m_Service = service;
+            m_Stream = stream;
+            m_Queue = queue;
+            m_Debug = debug;
+            SetRunning(true);
+            StartThread();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal bool RegisterPredicate() => m_RolePredicate;
+        internal bool IsRunning() => m_Running;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal void ForgotPredicate(bool _Enable)
+        internal void SetRunning(bool value)
         {
             // No-op when the state is unchanged, so a repeated stop does not signal or join twice.
-            if (m_RolePredicate == _Enable)
+            if (m_Running == value)
                 return;
 
-            m_RolePredicate = _Enable;
-            if (_Enable)
+            m_Running = value;
+            if (value)
                 return;
 
             try
             {
                 // Wakes the worker only when nothing is queued; with items left the loop keeps
                 // draining and exits on its own once the flag is off.
-                if (_WorkerPredicate.CheckPredicate() == 0)
-                    _WorkerPredicate.CustomizePredicate();
+                if (m_Queue.Count() == 0)
+                    m_Queue.Wake();
             }
             catch (Exception exc)
             {
-                _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(7646) + wrapperPredicate?.Name + ExceptionPoolDef.VisitTag(7658) + exc.Message);
+                m_Debug.WriteLine(ExceptionPoolDef.VisitTag(7646) + m_Thread?.Name + ExceptionPoolDef.VisitTag(7658) + exc.Message);
             }
 
             // Waits at most 500 ms for the worker, so a stop never hangs on a stuck write. When
             // the worker itself calls this from its finally block, it joins its own thread and
             // simply times out.
-            wrapperPredicate?.Join(500);
+            m_Thread?.Join(500);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CalcPredicate()
+        private void WriteLoop()
         {
             // Thread is Running
-            _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(8446) + wrapperPredicate?.Name);
-            IAwnObject _Self = null;
+            m_Debug.WriteLine(ExceptionPoolDef.VisitTag(8446) + m_Thread?.Name);
+            IAwnObject item = null;
 
             try
             {
                 // Stop the Watcher if everyting else is sent.
-                while (RegisterPredicate() || _WorkerPredicate.CheckPredicate() > 0)
+                while (IsRunning() || m_Queue.Count() > 0)
                 {
                     // A non-null item left over from a caught exception is retried instead of
                     // fetching a new one.
-                    if (_Self == null)
-                        _Self = _WorkerPredicate.LoginPredicate(); // Gets Item. Waits for Item
+                    if (item == null)
+                        item = m_Queue.Take(); // Gets Item. Waits for Item
 
 
-                    if (_Self != null)
+                    if (item != null)
                     {
                         try
                         {
-                            _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(9878) + _Self);
+                            m_Debug.WriteLine(ExceptionPoolDef.VisitTag(9878) + item);
                             // When the stream cannot write, the item is still cleared below and
                             // thereby dropped.
-                            if (_CollectionPredicate.CanWrite) // we can use it. otherwise we drop everything
+                            if (m_Stream.CanWrite) // we can use it. otherwise we drop everything
                             {
-                                _Self.SaveToStream(_CollectionPredicate,true);
-                                _CollectionPredicate.Flush(); // Punching it !
+                                item.SaveToStream(m_Stream,true);
+                                m_Stream.Flush(); // Punching it !
 
                             }
 
                             // [ENQ-2816/BreakIntf] Remote company sign-out
-                            if (_Self is RulesItemListener Brief)
-                                if ((Brief.ChangeTag() == AwnAction.Logoff && m_ClientPredicate.DisableOnLogout)
-                                    || (Brief.ChangeTag() == AwnAction.Announce && m_ClientPredicate.IsDisconnected()))
+                            if (item is RulesItemListener action)
+                                if ((action.ChangeTag() == AwnAction.Logoff && m_Service.DisableOnLogout)
+                                    || (action.ChangeTag() == AwnAction.Announce && m_Service.IsDisconnected()))
                                 {
-                                    _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(9898));
+                                    m_Debug.WriteLine(ExceptionPoolDef.VisitTag(9898));
 
                                     // Make current Consumer (ConsumerThread) redundant
-                                    m_RolePredicate = false;
-                                    m_ClientPredicate.Active = false;
+                                    m_Running = false;
+                                    m_Service.Active = false;
                                 }
 
-                            _Self = null;
+                            item = null;
 
 
                         }
@@ -127,48 +127,48 @@ namespace PelleRio.Net.Watchers
                         {
                             // While the watcher runs the item stays set, so the next pass retries
                             // the same write after a pause; a stopped watcher drops it.
-                            _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(9964) + exc.Message);
-                            if (!RegisterPredicate())
-                                _Self = null;
+                            m_Debug.WriteLine(ExceptionPoolDef.VisitTag(9964) + exc.Message);
+                            if (!IsRunning())
+                                item = null;
                             else
-                                Thread.Sleep(m_PausePredicate);
+                                Thread.Sleep(RetryPause);
                         }
                         catch (IOException exc)
                         {
-                            _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(7812) + exc.Message);
+                            m_Debug.WriteLine(ExceptionPoolDef.VisitTag(7812) + exc.Message);
                             // While IsDisconnected is false and the watcher runs, the item is kept and
                             // retried on the next pass, after a pause.
-                            if (m_ClientPredicate.IsDisconnected() || !RegisterPredicate())
+                            if (m_Service.IsDisconnected() || !IsRunning())
                             {
                                 // Make current Consumer (ConsumerThread) redundant
-                                m_RolePredicate = false;
-                                m_ClientPredicate.Active = false;
-                                _Self = null;
+                                m_Running = false;
+                                m_Service.Active = false;
+                                item = null;
                             }
                             else
-                                Thread.Sleep(m_PausePredicate);
+                                Thread.Sleep(RetryPause);
 
                         }
                         catch (NotSupportedException exc)
                         {
-                            _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(10000) + exc.Message);
+                            m_Debug.WriteLine(ExceptionPoolDef.VisitTag(10000) + exc.Message);
                             // The stream cannot do this operation, so the watcher stops and the
                             // item is dropped.
-                            ForgotPredicate(false);
-                            _Self = null;
+                            SetRunning(false);
+                            item = null;
                         }
                         catch (Exception exc)
                         {
-                            _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(10048) + exc.Message);
-                            if (m_ClientPredicate.IsDisconnected() || !RegisterPredicate())
+                            m_Debug.WriteLine(ExceptionPoolDef.VisitTag(10048) + exc.Message);
+                            if (m_Service.IsDisconnected() || !IsRunning())
                             {
                                 // Make current Consumer (ConsumerThread) redundant
-                                m_RolePredicate = false;
-                                m_ClientPredicate.Active = false;
-                                _Self = null;
+                                m_Running = false;
+                                m_Service.Active = false;
+                                item = null;
                             }
                             else
-                                Thread.Sleep(m_PausePredicate);
+                                Thread.Sleep(RetryPause);
                         }
 
                     }
@@ -179,57 +179,57 @@ namespace PelleRio.Net.Watchers
             }
             catch (ThreadAbortException exc)
             {
-                _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(10074) + exc);
+                m_Debug.WriteLine(ExceptionPoolDef.VisitTag(10074) + exc);
                 // Make current Consumer (ConsumerThread) redundant
-                m_RolePredicate = false;
+                m_Running = false;
 
             }
             catch (ObjectDisposedException exc)
             {
-                _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(8522) + exc);
+                m_Debug.WriteLine(ExceptionPoolDef.VisitTag(8522) + exc);
                 // The finally block still runs: it closes the stream and stops the watcher.
                 return; // exit Stream-Waiting
 
             }
             catch (Exception exc)
             {
-                _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(10048) + exc.Message);
+                m_Debug.WriteLine(ExceptionPoolDef.VisitTag(10048) + exc.Message);
             }
             finally
             {
                 try
                 {
                     // Always closes the stream when the worker ends, on any exit path.
-                    _CollectionPredicate.Close();
-                    _CollectionPredicate.Dispose();
-                    _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(10122));
+                    m_Stream.Close();
+                    m_Stream.Dispose();
+                    m_Debug.WriteLine(ExceptionPoolDef.VisitTag(10122));
 
                 }
                 catch (IOException exc)
                 {
-                    _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(10180) + exc.Message);
+                    m_Debug.WriteLine(ExceptionPoolDef.VisitTag(10180) + exc.Message);
                 }
                 catch (ObjectDisposedException exc)
                 {
-                    _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(8522) + exc.Message);
+                    m_Debug.WriteLine(ExceptionPoolDef.VisitTag(8522) + exc.Message);
                 }
 
-                _SystemPredicate.WriteLine(ExceptionPoolDef.VisitTag(8576));
+                m_Debug.WriteLine(ExceptionPoolDef.VisitTag(8576));
 
                 // Marks the watcher stopped so callers see the session as ended.
-                ForgotPredicate(false);
+                SetRunning(false);
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void UpdatePredicate()
+        private void StartThread()
         {
             // Background thread so it never keeps the process alive.
-            wrapperPredicate = new Thread(CalcPredicate)
+            m_Thread = new Thread(WriteLoop)
             {
-                Name = ExceptionPoolDef.VisitTag(10210) + m_ClientPredicate.DId + ExceptionPoolDef.VisitTag(3302) + m_ClientPredicate.DLoc,
+                Name = ExceptionPoolDef.VisitTag(10210) + m_Service.DId + ExceptionPoolDef.VisitTag(3302) + m_Service.DLoc,
                 IsBackground = true
             };
-            wrapperPredicate.Start();
+            m_Thread.Start();
         }
     }
 }
