@@ -15,48 +15,48 @@ namespace CyneRa.Tests
             var flag = new byte[2];
             var text = new byte[12];
 
-            DescriptorTemplateVisitor.RestartMapping(42, number);
-            DescriptorTemplateVisitor.DeleteMapping('E', flag);
-            DescriptorTemplateVisitor.RegisterMapping("AWN", text);
+            DescriptorTemplateVisitor.WriteInt(42, number);
+            DescriptorTemplateVisitor.WriteChar('E', flag);
+            DescriptorTemplateVisitor.WriteString("AWN", text);
 
-            Assert.Equal(42, DescriptorTemplateVisitor.NewMapping(number));
-            Assert.Equal('E', DescriptorTemplateVisitor.SetupMapping(flag));
-            Assert.Equal("AWN", DescriptorTemplateVisitor.QueryMapping(text));
-            Assert.Equal("AWN   ", DescriptorTemplateVisitor.ViewMapping(text));
+            Assert.Equal(42, DescriptorTemplateVisitor.ReadInt(number));
+            Assert.Equal('E', DescriptorTemplateVisitor.ReadChar(flag));
+            Assert.Equal("AWN", DescriptorTemplateVisitor.ReadString(text));
+            Assert.Equal("AWN   ", DescriptorTemplateVisitor.ReadRawString(text));
         }
 
         [Fact]
         public void BlankAndOutOfRangeNumbersFollowTheFieldRules()
         {
             var number = new byte[8];
-            DescriptorTemplateVisitor.ListMapping(number);
+            DescriptorTemplateVisitor.WriteBlank(number);
 
-            Assert.Equal(0, DescriptorTemplateVisitor.NewMapping(number));
-            Assert.Equal(-4, DescriptorTemplateVisitor.ReflectMapping(number, true));
-            Assert.Throws<AwnIllegalNumberException>(() => DescriptorTemplateVisitor.RestartMapping(10000, number));
+            Assert.Equal(0, DescriptorTemplateVisitor.ReadInt(number));
+            Assert.Equal(-4, DescriptorTemplateVisitor.ReadInt(number, true));
+            Assert.Throws<AwnIllegalNumberException>(() => DescriptorTemplateVisitor.WriteInt(10000, number));
 
-            DescriptorTemplateVisitor.RegisterMapping("-3", number);
-            Assert.Throws<AwnIllegalNumberException>(() => DescriptorTemplateVisitor.NewMapping(number));
+            DescriptorTemplateVisitor.WriteString("-3", number);
+            Assert.Throws<AwnIllegalNumberException>(() => DescriptorTemplateVisitor.ReadInt(number));
         }
 
         [Fact]
         public void TextIsCutToItsFieldAndFlagsAndDoublesReadAsTheCodeRules()
         {
             var text = new byte[8];
-            DescriptorTemplateVisitor.RegisterMapping("NETMAN-1", text);
-            Assert.Equal("NETM", DescriptorTemplateVisitor.QueryMapping(text));
+            DescriptorTemplateVisitor.WriteString("NETMAN-1", text);
+            Assert.Equal("NETM", DescriptorTemplateVisitor.ReadString(text));
 
             var flag = new byte[2];
-            DescriptorTemplateVisitor.StartMapping(true, flag);
-            Assert.True(DescriptorTemplateVisitor.VisitMapping(flag));
-            DescriptorTemplateVisitor.StartMapping(false, flag);
-            Assert.False(DescriptorTemplateVisitor.VisitMapping(flag));
+            DescriptorTemplateVisitor.WriteBool(true, flag);
+            Assert.True(DescriptorTemplateVisitor.ReadBool(flag));
+            DescriptorTemplateVisitor.WriteBool(false, flag);
+            Assert.False(DescriptorTemplateVisitor.ReadBool(flag));
 
             var number = new byte[16];
-            DescriptorTemplateVisitor.RegisterMapping("2.5", number);
-            Assert.Equal(2.5, DescriptorTemplateVisitor.CallMapping(number));
-            DescriptorTemplateVisitor.RegisterMapping("n/a", number);
-            Assert.Equal(0, DescriptorTemplateVisitor.CallMapping(number));
+            DescriptorTemplateVisitor.WriteString("2.5", number);
+            Assert.Equal(2.5, DescriptorTemplateVisitor.ReadDouble(number));
+            DescriptorTemplateVisitor.WriteString("n/a", number);
+            Assert.Equal(0, DescriptorTemplateVisitor.ReadDouble(number));
         }
 
         [Fact]
@@ -67,7 +67,7 @@ namespace CyneRa.Tests
 
             var notUsed = new AwnDateTime(AwnDateTimeType.NotUsed);
             Assert.Equal(DateTime.MinValue, (DateTime)notUsed);
-            Assert.Equal(new string(' ', 14), DescriptorTemplateVisitor.ViewMapping(notUsed.GetData()));
+            Assert.Equal(new string(' ', 14), DescriptorTemplateVisitor.ReadRawString(notUsed.GetData()));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace CyneRa.Mocks
 		const char TrueChar = 'T';
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool FindPool(byte[] buffer)
+		internal static bool ReadBool(byte[] buffer)
 		{
 			try
 			{
@@ -30,14 +30,14 @@ namespace CyneRa.Mocks
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AssetPool(bool value, byte[] target)
+		internal static void WriteBool(bool value, byte[] target)
 		{
 			char[] toAdd = { value ? TrueChar : FalseChar };
 			Encoding.Unicode.GetBytes(toAdd).CopyTo(target, 0);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static char WritePool(byte[] buffer)
+		internal static char ReadChar(byte[] buffer)
 		{
 			try
 			{
@@ -51,7 +51,7 @@ namespace CyneRa.Mocks
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static char VisitPool(byte[] buffer, string allowed)
+		internal static char ReadChar(byte[] buffer, string allowed)
 		{
 			char result;
 
@@ -77,7 +77,7 @@ namespace CyneRa.Mocks
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void CallPool(char value, byte[] target)
+		internal static void WriteChar(char value, byte[] target)
 		{
 			char[] toAdd = { value };
 			Encoding.Unicode.GetBytes(toAdd).CopyTo(target, 0);
@@ -85,19 +85,19 @@ namespace CyneRa.Mocks
 
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ResetPool(byte[] buffer)
+		internal static void WriteBlank(byte[] buffer)
 		{
 			// Each space takes two bytes; an odd last byte keeps its old value.
-			string emptyVal = new string((char)0x0020, buffer.Length / 2);
+			string emptyVal = new string(' ', buffer.Length / 2);
 			Encoding.Unicode.GetBytes(emptyVal).CopyTo(buffer, 0);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static double PublishPool(byte[] buffer)
+		internal static double ReadDouble(byte[] buffer)
 		{
 			try
 			{
-				string valueAsString = ReflectPool(buffer);
+				string valueAsString = ReadString(buffer);
 				return double.Parse(valueAsString, CultureInfo.InvariantCulture);
 			}
 			catch (FormatException fEx)
@@ -109,7 +109,7 @@ namespace CyneRa.Mocks
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AwakePool(double value, byte[] target)
+		internal static void WriteDouble(double value, byte[] target)
 		{
 			StringBuilder text = new StringBuilder(value.ToString(CultureInfo.InvariantCulture));
 			// Padding goes in front, so a short number keeps its digits at the right end of the
@@ -134,19 +134,19 @@ namespace CyneRa.Mocks
 					text.Remove(text.Length - 1, 1);
 				}
 			}
-			FillPool(text.ToString(), target);
+			WriteString(text.ToString(), target);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ExcludePool(byte[] buffer)
+		internal static int ReadInt(byte[] buffer)
 		{
-			return MovePool(buffer, false);
+			return ReadInt(buffer, false);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int MovePool(byte[] buffer, bool emptyAsBlank)
+		internal static int ReadInt(byte[] buffer, bool emptyAsBlank)
 		{
-			string text = ReflectPool(buffer).Trim();
+			string text = ReadString(buffer).Trim();
 			if (text.Length == 0)
 			{
 				// An empty field reads as 0, or as -4 when emptyAsBlank is set.
@@ -167,17 +167,17 @@ namespace CyneRa.Mocks
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void TestPool(int value, byte[] target)
+		internal static void WriteInt(int value, byte[] target)
 		{
-			// -5 and -4 are the same codes MovePool returns, so a value written here reads back
+			// -5 and -4 are the same codes ReadInt returns, so a value written here reads back
 			// unchanged.
 			if (value == -5)
 			{
-				FillPool(Definitions.ExceptionPoolDef.VisitTag(0x1022), target);
+				WriteString(Definitions.ExceptionPoolDef.VisitTag(0x1022), target);
 			}
 			else if (value == -4)
 			{
-				FillPool(Definitions.ExceptionPoolDef.VisitTag(0x102E), target);
+				WriteString(Definitions.ExceptionPoolDef.VisitTag(0x102E), target);
 			}
 			else if (value < 0 || value > 9999)
 			{
@@ -185,19 +185,19 @@ namespace CyneRa.Mocks
 			}
 			else
 			{
-				FillPool(value.ToString(Definitions.ExceptionPoolDef.VisitTag(0x103A), CultureInfo.InvariantCulture), target);
+				WriteString(value.ToString(Definitions.ExceptionPoolDef.VisitTag(0x103A), CultureInfo.InvariantCulture), target);
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static string ReflectPool(byte[] buffer)
+		internal static string ReadString(byte[] buffer)
 		{
 			// Trailing padding is removed, but leading spaces stay.
-			return DefinePool(buffer).TrimEnd();
+			return ReadRawString(buffer).TrimEnd();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static string DefinePool(byte[] buffer)
+		internal static string ReadRawString(byte[] buffer)
 		{
 			try
 			{
@@ -217,7 +217,7 @@ namespace CyneRa.Mocks
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static string GetPool(byte[] buffer, int maxLength)
+		internal static string ReadRawString(byte[] buffer, int maxLength)
 		{
 			try
 			{
@@ -234,7 +234,7 @@ namespace CyneRa.Mocks
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void FillPool(string value, byte[] target)
+		internal static void WriteString(string value, byte[] target)
 		{
 			try
 			{
@@ -243,7 +243,7 @@ namespace CyneRa.Mocks
 				// the fill loop below: "AB" into 8 bytes becomes "AB  ".
 				if (value.Length * 2 < target.Length)
 				{
-					value += new string((char)0x0020, target.Length / 2 - value.Length);
+					value += new string(' ', target.Length / 2 - value.Length);
 				}
 				int length = encoding.GetByteCount(value);
 				// Text longer than the field is cut from the end until its UTF-16 byte count fits.

@@ -14,12 +14,12 @@ namespace CyneRa.PelleRio
 
         public AwnDateTime(AwnDateTimeType type)
         {
-            DescriptorTemplateVisitor.ListMapping(m_Data);
+            DescriptorTemplateVisitor.WriteBlank(m_Data);
         }
 
         public AwnDateTime(DateTime time)
         {
-            DescriptorTemplateVisitor.RegisterMapping(time.ToString(Format, CultureInfo.InvariantCulture), m_Data);
+            DescriptorTemplateVisitor.WriteString(time.ToString(Format, CultureInfo.InvariantCulture), m_Data);
         }
 
         public AwnDateTime(byte[] data)
@@ -34,7 +34,7 @@ namespace CyneRa.PelleRio
         {
             get
             {
-                var text = DescriptorTemplateVisitor.QueryMapping(m_Data).Trim();
+                var text = DescriptorTemplateVisitor.ReadString(m_Data).Trim();
                 return text.Length == 0 ? DateTime.MinValue : DateTime.ParseExact(text, Format, CultureInfo.InvariantCulture);
             }
         }
@@ -46,7 +46,7 @@ namespace CyneRa.PelleRio
 
         public override string ToString()
         {
-            return DescriptorTemplateVisitor.QueryMapping(m_Data);
+            return DescriptorTemplateVisitor.ReadString(m_Data);
         }
 
         public static implicit operator DateTime(AwnDateTime value)

@@ -31,8 +31,8 @@ namespace CyneRa.PelleRio
 
         public AwnHeaderId Id
         {
-            get => (AwnHeaderId)DescriptorTemplateVisitor.SetupMapping(m_Id);
-            set => DescriptorTemplateVisitor.DeleteMapping((char)value, m_Id);
+            get => (AwnHeaderId)DescriptorTemplateVisitor.ReadChar(m_Id);
+            set => DescriptorTemplateVisitor.WriteChar((char)value, m_Id);
         }
 
         public AwnDateTime Time { get; set; }

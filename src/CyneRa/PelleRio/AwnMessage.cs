@@ -38,19 +38,19 @@ namespace CyneRa.PelleRio
             if (!ReadField(stream, m_Length))
                 return false;
 
-            var text = new byte[DescriptorTemplateVisitor.NewMapping(m_Length) * CharFieldLength];
+            var text = new byte[DescriptorTemplateVisitor.ReadInt(m_Length) * CharFieldLength];
             if (text.Length > 0 && !ReadField(stream, text))
                 return false;
 
-            Text = DescriptorTemplateVisitor.ViewMapping(text);
+            Text = DescriptorTemplateVisitor.ReadRawString(text);
             return true;
         }
 
         public override void SaveToStream(Stream stream, bool saveHeader)
         {
             var text = new byte[Text.Length * CharFieldLength];
-            DescriptorTemplateVisitor.RestartMapping(Text.Length, m_Length);
-            DescriptorTemplateVisitor.RegisterMapping(Text, text);
+            DescriptorTemplateVisitor.WriteInt(Text.Length, m_Length);
+            DescriptorTemplateVisitor.WriteString(Text, text);
 
             if (saveHeader)
                 Header.SaveToStream(stream);

@@ -20,7 +20,7 @@ namespace CyneRa.PelleRio
             m_Token = new byte[NameFieldLength];
             m_Repeat = new byte[CharFieldLength];
             m_RepeatSince = new AwnDateTime(AwnDateTimeType.NotUsed).GetData();
-            DescriptorTemplateVisitor.RegisterMapping(token ?? string.Empty, m_Token);
+            DescriptorTemplateVisitor.WriteString(token ?? string.Empty, m_Token);
         }
 
         private AwnReady(AwnReady other)
@@ -33,8 +33,8 @@ namespace CyneRa.PelleRio
 
         public AwnRepeat Repeat
         {
-            get => (AwnRepeat)DescriptorTemplateVisitor.SetupMapping(m_Repeat);
-            set => DescriptorTemplateVisitor.DeleteMapping((char)value, m_Repeat);
+            get => (AwnRepeat)DescriptorTemplateVisitor.ReadChar(m_Repeat);
+            set => DescriptorTemplateVisitor.WriteChar((char)value, m_Repeat);
         }
 
         public DateTime RepeatSince
@@ -67,7 +67,7 @@ namespace CyneRa.PelleRio
 
         public override string ToString()
         {
-            return Header + " " + DescriptorTemplateVisitor.QueryMapping(m_Token);
+            return Header + " " + DescriptorTemplateVisitor.ReadString(m_Token);
         }
     }
 }

@@ -40,8 +40,8 @@ namespace CyneRa.PelleRio
 
         public AwnOperation Operation
         {
-            get => (AwnOperation)DescriptorTemplateVisitor.SetupMapping(m_Operation);
-            set => DescriptorTemplateVisitor.DeleteMapping((char)value, m_Operation);
+            get => (AwnOperation)DescriptorTemplateVisitor.ReadChar(m_Operation);
+            set => DescriptorTemplateVisitor.WriteChar((char)value, m_Operation);
         }
 
         /// <summary>
@@ -69,15 +69,15 @@ namespace CyneRa.PelleRio
             if (!ReadField(stream, m_Reference) || !ReadField(stream, m_Operation) || !ReadField(stream, m_DataType) || !ReadField(stream, m_Length))
                 return false;
 
-            Reference = new AwnReference { Id = (AwnReferenceId)DescriptorTemplateVisitor.SetupMapping(m_Reference) };
+            Reference = new AwnReference { Id = (AwnReferenceId)DescriptorTemplateVisitor.ReadChar(m_Reference) };
 
-            if ((AwnDataType)DescriptorTemplateVisitor.SetupMapping(m_DataType) == AwnDataType.File)
+            if ((AwnDataType)DescriptorTemplateVisitor.ReadChar(m_DataType) == AwnDataType.File)
             {
                 Data = new AwnFile();
                 return true;
             }
 
-            var data = new byte[DescriptorTemplateVisitor.NewMapping(m_Length)];
+            var data = new byte[DescriptorTemplateVisitor.ReadInt(m_Length)];
             Data = new AwnMemory(new MemoryStream(data));
             return data.Length == 0 || ReadField(stream, data);
         }
@@ -85,9 +85,9 @@ namespace CyneRa.PelleRio
         public override void SaveToStream(Stream stream, bool saveHeader)
         {
             var data = (Data as AwnMemory)?.GetData() ?? Array.Empty<byte>();
-            DescriptorTemplateVisitor.DeleteMapping((char)Reference.Id, m_Reference);
-            DescriptorTemplateVisitor.DeleteMapping((char)GetDataType(), m_DataType);
-            DescriptorTemplateVisitor.RestartMapping(data.Length, m_Length);
+            DescriptorTemplateVisitor.WriteChar((char)Reference.Id, m_Reference);
+            DescriptorTemplateVisitor.WriteChar((char)GetDataType(), m_DataType);
+            DescriptorTemplateVisitor.WriteInt(data.Length, m_Length);
 
             if (saveHeader)
                 Header.SaveToStream(stream);

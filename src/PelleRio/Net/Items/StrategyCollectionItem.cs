@@ -46,7 +46,7 @@ namespace PelleRio.Net.Items
 
         public void PushMapping(int mapping)
         {
-            try { DescriptorTemplateVisitor.RestartMapping(mapping, _Page); }
+            try { DescriptorTemplateVisitor.WriteInt(mapping, _Page); }
             catch (AwnIllegalNumberException ex)
             {
                 Trace.WriteLine(ItemCollectionItem.ComputeCustomer(0) + ex.Message);
@@ -59,7 +59,7 @@ namespace PelleRio.Net.Items
         /// </summary>
         public int MapMapping()
         {
-            try { return DescriptorTemplateVisitor.NewMapping(_Page); }
+            try { return DescriptorTemplateVisitor.ReadInt(_Page); }
             catch (Exception ex) when (ex is AwnIllegalNumberException || ex is FormatException || ex is OverflowException)
             {
                 Trace.WriteLine(ItemCollectionItem.ComputeCustomer(70) + ex.Message);
@@ -68,8 +68,8 @@ namespace PelleRio.Net.Items
             }
         }
 
-        public void CustomizeMapping(DtcIsolationLevel ans) { DescriptorTemplateVisitor.DeleteMapping((char)ans, _Customer); }
-        public DtcIsolationLevel AssetMapping() { return (DtcIsolationLevel)DescriptorTemplateVisitor.SetupMapping(_Customer); }
+        public void CustomizeMapping(DtcIsolationLevel ans) { DescriptorTemplateVisitor.WriteChar((char)ans, _Customer); }
+        public DtcIsolationLevel AssetMapping() { return (DtcIsolationLevel)DescriptorTemplateVisitor.ReadChar(_Customer); }
 
         public override object Clone()
         {

@@ -61,46 +61,46 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
 
     public AwnAction ChangeTag()
     {
-        return (AwnAction)PrinterTagMock.VisitPool(m_DefinitionPool, ExceptionPoolDef.VisitTag(4240));
+        return (AwnAction)PrinterTagMock.ReadChar(m_DefinitionPool, ExceptionPoolDef.VisitTag(4240));
     }
 
     public void PushTag(AwnAction action)
     {
         // The action is stored as a single character in its pool.
-        PrinterTagMock.CallPool((char)action, m_DefinitionPool);
+        PrinterTagMock.WriteChar((char)action, m_DefinitionPool);
     }
 
     public AwnDIQuality DIQuality
     {
-        get => (AwnDIQuality)PrinterTagMock.VisitPool(_StructPool, ExceptionPoolDef.VisitTag(4254));
-        set => PrinterTagMock.CallPool((char)value, _StructPool);
+        get => (AwnDIQuality)PrinterTagMock.ReadChar(_StructPool, ExceptionPoolDef.VisitTag(4254));
+        set => PrinterTagMock.WriteChar((char)value, _StructPool);
     }
 
     public AwnDOQuality DOQuality
     {
-        get => (AwnDOQuality)PrinterTagMock.VisitPool(paramsPool, ExceptionPoolDef.VisitTag(4266));
-        set => PrinterTagMock.CallPool((char)value, paramsPool);
+        get => (AwnDOQuality)PrinterTagMock.ReadChar(paramsPool, ExceptionPoolDef.VisitTag(4266));
+        set => PrinterTagMock.WriteChar((char)value, paramsPool);
     }
 
 
     public string License
     {
-        get => PrinterTagMock.ReflectPool(m_RefPool);
-        set => PrinterTagMock.FillPool(value, m_RefPool);
+        get => PrinterTagMock.ReadString(m_RefPool);
+        set => PrinterTagMock.WriteString(value, m_RefPool);
     }
 
     public int Priority
     {
         // Priority is kept as one character offset from '0'. For example, 3 is stored as '3' (code
         // 51) and read back as 51 - 48 = 3.
-        get => PrinterTagMock.WritePool(interceptorPool) - '0';
-        set => PrinterTagMock.CallPool((char)(value + '0'), interceptorPool);
+        get => PrinterTagMock.ReadChar(interceptorPool) - '0';
+        set => PrinterTagMock.WriteChar((char)(value + '0'), interceptorPool);
     }
 
     public AwnRepeat Repeat
     {
-        get => (AwnRepeat)PrinterTagMock.VisitPool(m_AlgoPool, ExceptionPoolDef.VisitTag(4266));
-        set => PrinterTagMock.CallPool((char)value, m_AlgoPool);
+        get => (AwnRepeat)PrinterTagMock.ReadChar(m_AlgoPool, ExceptionPoolDef.VisitTag(4266));
+        set => PrinterTagMock.WriteChar((char)value, m_AlgoPool);
     }
 
     public DateTime RepeatSince
@@ -113,12 +113,12 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
 
     public string UpdateComparator()
     {
-        return PrinterTagMock.ReflectPool(m_SetterPool);
+        return PrinterTagMock.ReadString(m_SetterPool);
     }
 
     public void RegisterComparator(string comparator)
     {
-        PrinterTagMock.FillPool(comparator, m_SetterPool);
+        PrinterTagMock.WriteString(comparator, m_SetterPool);
     }
 
 

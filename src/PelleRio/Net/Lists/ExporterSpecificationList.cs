@@ -27,35 +27,35 @@ namespace PelleRio.Net.Lists
 
     public AwnAction RevertCustomer()
     {
-      return (AwnAction) DescriptorTemplateVisitor.SetupMapping(m_Configuration);
+      return (AwnAction) DescriptorTemplateVisitor.ReadChar(m_Configuration);
     }
 
     public void DefineModel(AwnAction value)
     {
-      DescriptorTemplateVisitor.DeleteMapping((char)value, m_Configuration);
+      DescriptorTemplateVisitor.WriteChar((char)value, m_Configuration);
     }
 
     private byte[] exceptionPage;
     
     public AwnDIQuality DIQuality
     {
-      get => (AwnDIQuality)DescriptorTemplateVisitor.SetupMapping(m_Info);
+      get => (AwnDIQuality)DescriptorTemplateVisitor.ReadChar(m_Info);
 
-      set => DescriptorTemplateVisitor.DeleteMapping((char)value, m_Info);
+      set => DescriptorTemplateVisitor.WriteChar((char)value, m_Info);
     }
 
     public AwnDOQuality DOQuality
     {
-      get => (AwnDOQuality)DescriptorTemplateVisitor.SetupMapping(_Proc);
+      get => (AwnDOQuality)DescriptorTemplateVisitor.ReadChar(_Proc);
 
-      set => DescriptorTemplateVisitor.DeleteMapping((char)value, _Proc);
+      set => DescriptorTemplateVisitor.WriteChar((char)value, _Proc);
     }
 
     public string License
     {
-      get => DescriptorTemplateVisitor.QueryMapping(_PagePage);
+      get => DescriptorTemplateVisitor.ReadString(_PagePage);
 
-      set => DescriptorTemplateVisitor.RegisterMapping(value, _PagePage);
+      set => DescriptorTemplateVisitor.WriteString(value, _PagePage);
     }
 
     public int Priority
@@ -63,16 +63,16 @@ namespace PelleRio.Net.Lists
       // Priority is stored as a single character offset by 48, so a value of 3 is kept as
       // character 51 and read back as 51 - 48 = 3. Only values whose sum with 48 fits in a char
       // survive the round trip.
-      get => DescriptorTemplateVisitor.SetupMapping(mappingPage) - 48;
+      get => DescriptorTemplateVisitor.ReadChar(mappingPage) - 48;
 
-      set => DescriptorTemplateVisitor.DeleteMapping((char)(48 +value), mappingPage);
+      set => DescriptorTemplateVisitor.WriteChar((char)(48 +value), mappingPage);
     }
 
     public AwnRepeat Repeat
     {
-      get => (AwnRepeat)DescriptorTemplateVisitor.SetupMapping(customerPage);
+      get => (AwnRepeat)DescriptorTemplateVisitor.ReadChar(customerPage);
 
-      set => DescriptorTemplateVisitor.DeleteMapping((char)value, customerPage);
+      set => DescriptorTemplateVisitor.WriteChar((char)value, customerPage);
     }
 
     public DateTime RepeatSince
@@ -83,10 +83,10 @@ namespace PelleRio.Net.Lists
       set => exceptionPage = (new AwnDateTime(value)).GetData();
     }
 
-    public string TestModel() => DescriptorTemplateVisitor.QueryMapping(_ModelPage);
+    public string TestModel() => DescriptorTemplateVisitor.ReadString(_ModelPage);
 
 
-    public void MoveModel(string value) => DescriptorTemplateVisitor.RegisterMapping(value, _ModelPage);
+    public void MoveModel(string value) => DescriptorTemplateVisitor.WriteString(value, _ModelPage);
 
     #endregion Items
 

@@ -13,33 +13,33 @@ namespace PelleRio.Net.Visitors
 	{
 		#region Реализация переменных
 
-		private const char _False = 'F';
-		private const char _True = 'T';
+		private const char FalseChar = 'F';
+		private const char TrueChar = 'T';
 		#endregion
 
 		/// <summary>
 		/// Buffers hold UTF-16 text, two bytes per character; only the first character is read.
 		/// </summary>
-		internal static bool VisitMapping([NotNull] byte[] b)
+		internal static bool ReadBool([NotNull] byte[] b)
 		{
-			return Encoding.Unicode.GetChars(b)[0] == _True;
+			return Encoding.Unicode.GetChars(b)[0] == TrueChar;
 		}
 
-		internal static void StartMapping(bool value, [NotNull] byte[] b)
+		internal static void WriteBool(bool value, [NotNull] byte[] b)
 		{
 			var bvalue = new[]
 			             {
-				             value ? _True : _False
+				             value ? TrueChar : FalseChar
 			             };
 			Encoding.Unicode.GetBytes(bvalue).CopyTo(b, 0);
 		}
 
-		internal static char SetupMapping([NotNull] byte[] b)
+		internal static char ReadChar([NotNull] byte[] b)
 		{
 			return Encoding.Unicode.GetChars(b)[0];
 		}
 
-		internal static void DeleteMapping(char value, [NotNull] byte[] b)
+		internal static void WriteChar(char value, [NotNull] byte[] b)
 		{
 			var bvalue = new[]
 			             {
@@ -48,19 +48,19 @@ namespace PelleRio.Net.Visitors
 			Encoding.Unicode.GetBytes(bvalue).CopyTo(b, 0);
 		}
 
-		internal static void ListMapping([NotNull] byte[] b)
+		internal static void WriteBlank([NotNull] byte[] b)
 		{
 			// Fills with spaces; an odd-length buffer leaves its last byte unchanged.
-			var strb = new string(' ', b.Length / 2);
-			Encoding.Unicode.GetBytes(strb).CopyTo(b, 0);
+			var blank = new string(' ', b.Length / 2);
+			Encoding.Unicode.GetBytes(blank).CopyTo(b, 0);
 		}
 
 		/// <summary>
 		/// Unparsable text is traced and yields 0 instead of throwing.
 		/// </summary>
-		internal static double CallMapping([NotNull] byte[] b)
+		internal static double ReadDouble([NotNull] byte[] b)
 		{
-			var sb = QueryMapping(b);
+			var sb = ReadString(b);
 
 			try
 			{
@@ -75,42 +75,42 @@ namespace PelleRio.Net.Visitors
 			}
 		}
 
-		internal static void CheckMapping(double value, [NotNull] byte[] b)
+		internal static void WriteDouble(double value, [NotNull] byte[] b)
 		{
 			// Numbers are stored as exactly eight characters: shorter ones are left-padded, longer
 			// ones lose characters just before the exponent mark, or from the end when there is
 			// none.
-			var b1 = new StringBuilder(value.ToString(CultureInfo.InvariantCulture));
+			var text = new StringBuilder(value.ToString(CultureInfo.InvariantCulture));
 
-			while (b1.Length < 8)
-				b1.Insert(0, ItemCollectionItem.ComputeCustomer(494));
+			while (text.Length < 8)
+				text.Insert(0, ItemCollectionItem.ComputeCustomer(494));
 
-			while (b1.Length > 8)
+			while (text.Length > 8)
 			{
-				var num = b1.ToString();
+				var num = text.ToString();
 
 				if (num.LastIndexOf('E') != -1)
-					b1.Remove(num.LastIndexOf('E') - 1, 1);
+					text.Remove(num.LastIndexOf('E') - 1, 1);
 				else
-					b1.Remove(b1.Length - 1, 1);
+					text.Remove(text.Length - 1, 1);
 			}
 
-			RegisterMapping(b1.ToString(), b);
+			WriteString(text.ToString(), b);
 		}
 
-		internal static int NewMapping([NotNull] byte[] b)
+		internal static int ReadInt([NotNull] byte[] b)
 		{
-			return ReflectMapping(b, false);
+			return ReadInt(b, false);
 		}
 
-		internal static int ReflectMapping([NotNull] byte[] b, bool until)
+		internal static int ReadInt([NotNull] byte[] b, bool emptyAsBlank)
 		{
-			// Blank text maps to -4 or 0 depending on until; negative numbers read from the buffer
+			// Blank text maps to -4 or 0 depending on emptyAsBlank; negative numbers read from the buffer
 			// throw.
-			var value = QueryMapping(b).Trim();
+			var value = ReadString(b).Trim();
 
 			if (value.Length == 0)
-				return until ? -4 : 0;
+				return emptyAsBlank ? -4 : 0;
 
 			if (string.Compare(value, ItemCollectionItem.ComputeCustomer(2932), StringComparison.Ordinal) == 0)
 				return -5;
@@ -124,31 +124,31 @@ namespace PelleRio.Net.Visitors
 		/// <summary>
 		/// -5 and -4 are written as fixed markers; any other value must be within 0 to 9999.
 		/// </summary>
-		internal static void RestartMapping(int value, [NotNull] byte[] b)
+		internal static void WriteInt(int value, [NotNull] byte[] b)
 		{
 			switch (value)
 			{
 				case -5:
-					RegisterMapping(ItemCollectionItem.ComputeCustomer(2932), b);
+					WriteString(ItemCollectionItem.ComputeCustomer(2932), b);
 					break;
 				case -4:
-					RegisterMapping(ItemCollectionItem.ComputeCustomer(2944), b);
+					WriteString(ItemCollectionItem.ComputeCustomer(2944), b);
 					break;
 				default:
 					if (value < 0 || value > 9999)
 						throw new AwnIllegalNumberException(value);
 
-					RegisterMapping(value.ToString(ItemCollectionItem.ComputeCustomer(2956), CultureInfo.InvariantCulture), b);
+					WriteString(value.ToString(ItemCollectionItem.ComputeCustomer(2956), CultureInfo.InvariantCulture), b);
 					break;
 			}
 		}
 
-		internal static string QueryMapping([NotNull] byte[] b)
+		internal static string ReadString([NotNull] byte[] b)
 		{
-			return ViewMapping(b).TrimEnd(new char[]{});
+			return ReadRawString(b).TrimEnd(new char[]{});
 		}
 
-		internal static string ViewMapping([NotNull] byte[] b)
+		internal static string ReadRawString([NotNull] byte[] b)
 		{
 			try
 			{
@@ -167,7 +167,7 @@ namespace PelleRio.Net.Visitors
 		/// Pads or truncates value so its UTF-16 bytes fill b exactly; for an odd-length buffer the
 		/// final copy can exceed the encoded length and throw.
 		/// </summary>
-		internal static void RegisterMapping([NotNull] string value, [NotNull] byte[] b)
+		internal static void WriteString([NotNull] string value, [NotNull] byte[] b)
 		{
 			try
 			{
