@@ -29,19 +29,19 @@ internal interface TaskCustomer
 	DateTime RepeatSince { get; set; }
 
 	/// <summary>
-	/// Returns the task's action; DefineModel replaces it.
+	/// Returns the task's action; SetAction replaces it.
 	/// </summary>
-	AwnAction RevertCustomer();
+	AwnAction GetAction();
 
-	void DefineModel(AwnAction action);
-
-	/// <summary>
-	/// Gives the task's test as one string.
-	/// </summary>
-	string TestModel();
+	void SetAction(AwnAction action);
 
 	/// <summary>
-	/// Takes all of the task's parameters as a single string, not as separate values.
+	/// Gives the task's label.
 	/// </summary>
-	void MoveModel(string parameters);
+	string GetLabel();
+
+	/// <summary>
+	/// Replaces the task's label.
+	/// </summary>
+	void SetLabel(string label);
 }

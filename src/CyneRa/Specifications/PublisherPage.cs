@@ -297,11 +297,11 @@ namespace CyneRa.Specifications
                 // stream stays in step, but they are discarded.
                 if (m_DataStream != null)
                 {
-                    record.ConnectMapping(m_DataStream);
+                    record.WriteData(m_DataStream);
                     m_DataStream.Flush();
                 }
 
-                if (record.AssetMapping() == StrategyCollectionItem.DtcIsolationLevel.No)
+                if (record.GetMoreFollows() == StrategyCollectionItem.DtcIsolationLevel.No)
                 {
                     StoreContent();
                 }

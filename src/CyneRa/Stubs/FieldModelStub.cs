@@ -12,21 +12,21 @@ namespace CyneRa.Stubs;
 internal interface FieldModelStub
 {
         [SpecialName]
-        PelleRio.AwnAction CompareModel();
+        PelleRio.AwnAction GetAction();
         string License { get; set; }
         [SpecialName]
-        string EnableParam();
+        string GetLabel();
         PelleRio.AwnDOQuality DOQuality { get; set; }
         PelleRio.AwnDIQuality DIQuality { get; set; }
         int Priority { get; set; }
         PelleRio.Interfaces.IAwnHeader Header { get; set; }
         [SpecialName]
-        void DefineModel(PelleRio.AwnAction p0);
+        void SetAction(PelleRio.AwnAction action);
         PelleRio.AwnRepeat Repeat { get; set; }
         /// <summary>
         /// Paired with Repeat to mark when repetition starts.
         /// </summary>
         DateTime RepeatSince { get; set; }
         [SpecialName]
-        void ConcatParam(string p0);
+        void SetLabel(string label);
 }

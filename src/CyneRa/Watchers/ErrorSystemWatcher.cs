@@ -92,7 +92,7 @@ namespace CyneRa.Watchers
               this.m_Stream.Flush();
               // A Logoff sent while DisableOnLogout is set, or an Announce when IsDisconnected
               // returns true, stops exporting once the loop drains.
-              if (awnObject is ExporterSpecificationList exporterSpecificationList && (exporterSpecificationList.RevertCustomer() == AwnAction.Logoff && this.m_Service.DisableOnLogout || exporterSpecificationList.RevertCustomer() == AwnAction.Announce && this.m_Service.IsDisconnected()))
+              if (awnObject is ExporterSpecificationList exporterSpecificationList && (exporterSpecificationList.GetAction() == AwnAction.Logoff && this.m_Service.DisableOnLogout || exporterSpecificationList.GetAction() == AwnAction.Announce && this.m_Service.IsDisconnected()))
               {
                 this.m_Debug.WriteLine("Disable asynchronous exports, because server you logout from server...");
                 this.m_Running = false;

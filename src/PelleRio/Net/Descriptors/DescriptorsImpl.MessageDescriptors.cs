@@ -42,12 +42,12 @@ namespace PelleRio.Net.Descriptors
 
 		#region Properties
 
-		public AwnAction AwakeStatus()
+		public AwnAction GetAction()
 		{
 			return (AwnAction) WrapperTokenAuth.WriteMerchant(m_Action);
 		}
 
-		public void PushStatus(AwnAction e)
+		public void SetAction(AwnAction e)
 		{
 			WrapperTokenAuth.PrintMerchant((char) e, m_Action);
 		}
@@ -93,12 +93,12 @@ namespace PelleRio.Net.Descriptors
 			set { m_RepeatSince = new AwnDateTime(value).GetData(); }
 		}
 
-		public string InstantiateStatus()
+		public string GetLabel()
 		{
 			return WrapperTokenAuth.CancelMerchant(m_Label);
 		}
 
-		public void AssetStatus(string e)
+		public void SetLabel(string e)
 		{
 			WrapperTokenAuth.RateMerchant(e, m_Label);
 		}
@@ -159,7 +159,7 @@ namespace PelleRio.Net.Descriptors
         public override string ToString()
         {
             string tc, tk;
-            AwnAction ac = AwakeStatus();
+            AwnAction ac = GetAction();
             switch (ac)
             {
                 case AwnAction.Announce: tc = FilterToken.ExcludeToken(2984); break;

@@ -20,33 +20,33 @@ namespace PelleRio.Net.Items
         /// Upper bound on payload size. The Data setter truncates to it, and LoadFromStream rejects
         /// stored lengths above it.
         /// </summary>
-        private const int m_Mapping = 4006;
-        private readonly byte[] _Page;
-        private readonly byte[] _Customer;
-        private byte[] m_Heap;
+        private const int MaxDataLength = 4006;
+        private readonly byte[] m_Length;
+        private readonly byte[] m_MoreFollows;
+        private byte[] m_Data;
 
         public StrategyCollectionItem()
         {
-            _Page = new byte[NumberFieldLength];
-            _Customer = new byte[CharFieldLength];
-            m_Heap = Array.Empty<byte>();
+            m_Length = new byte[NumberFieldLength];
+            m_MoreFollows = new byte[CharFieldLength];
+            m_Data = Array.Empty<byte>();
         }
 
         private StrategyCollectionItem(StrategyCollectionItem other)
         {
             Header = other.Header;
-            _Page = (byte[])other._Page.Clone();
-            _Customer = (byte[])other._Customer.Clone();
-            m_Heap = (byte[])other.m_Heap.Clone();
+            m_Length = (byte[])other.m_Length.Clone();
+            m_MoreFollows = (byte[])other.m_MoreFollows.Clone();
+            m_Data = (byte[])other.m_Data.Clone();
         }
         /// <summary>
-        /// Copies at most m_Mapping bytes, so a 5000-byte value keeps only its first 4006.
+        /// Copies at most MaxDataLength bytes, so a 5000-byte value keeps only its first 4006.
         /// </summary>
-        private byte[] Data { get { return m_Heap; } set { m_Heap = new byte[value.Length > m_Mapping ? m_Mapping : value.Length]; Array.Copy(value, m_Heap, m_Heap.Length); } }
+        private byte[] Data { get { return m_Data; } set { m_Data = new byte[value.Length > MaxDataLength ? MaxDataLength : value.Length]; Array.Copy(value, m_Data, m_Data.Length); } }
 
-        public void PushMapping(int mapping)
+        public void SetLength(int length)
         {
-            try { DescriptorTemplateVisitor.WriteInt(mapping, _Page); }
+            try { DescriptorTemplateVisitor.WriteInt(length, m_Length); }
             catch (AwnIllegalNumberException ex)
             {
                 Trace.WriteLine(ItemCollectionItem.ComputeCustomer(0) + ex.Message);
@@ -57,9 +57,9 @@ namespace PelleRio.Net.Items
         /// Returns -1 when the stored length cannot be parsed, so LoadFromStream rejects the item
         /// instead of taking it for an empty chunk.
         /// </summary>
-        public int MapMapping()
+        public int GetLength()
         {
-            try { return DescriptorTemplateVisitor.ReadInt(_Page); }
+            try { return DescriptorTemplateVisitor.ReadInt(m_Length); }
             catch (Exception ex) when (ex is AwnIllegalNumberException || ex is FormatException || ex is OverflowException)
             {
                 Trace.WriteLine(ItemCollectionItem.ComputeCustomer(70) + ex.Message);
@@ -68,8 +68,8 @@ namespace PelleRio.Net.Items
             }
         }
 
-        public void CustomizeMapping(DtcIsolationLevel ans) { DescriptorTemplateVisitor.WriteChar((char)ans, _Customer); }
-        public DtcIsolationLevel AssetMapping() { return (DtcIsolationLevel)DescriptorTemplateVisitor.ReadChar(_Customer); }
+        public void SetMoreFollows(DtcIsolationLevel value) { DescriptorTemplateVisitor.WriteChar((char)value, m_MoreFollows); }
+        public DtcIsolationLevel GetMoreFollows() { return (DtcIsolationLevel)DescriptorTemplateVisitor.ReadChar(m_MoreFollows); }
 
         public override object Clone()
         {
@@ -81,28 +81,28 @@ namespace PelleRio.Net.Items
         /// and flags Yes; with 100 left it reads 100 and flags No. At end of stream it stores an
         /// empty chunk flagged No. The payload, flag and length are set only after the read succeeds.
         /// </summary>
-        public bool DefineMapping(Stream stream)
+        public bool ReadData(Stream stream)
         {
             long remaining = stream.Length - stream.Position;
             int read;
 
-            read = (int)(remaining >= m_Mapping ? m_Mapping : remaining);
+            read = (int)(remaining >= MaxDataLength ? MaxDataLength : remaining);
 
-            byte[] heap = new byte[read];
+            byte[] data = new byte[read];
 
-            if (read > 0 && stream.Read(heap, 0, read) != read)
+            if (read > 0 && stream.Read(data, 0, read) != read)
             {
                 return false;
             }
-            m_Heap = heap;
-            CustomizeMapping(read == m_Mapping ? DtcIsolationLevel.Yes : DtcIsolationLevel.No);
-            PushMapping(read);
+            m_Data = data;
+            SetMoreFollows(read == MaxDataLength ? DtcIsolationLevel.Yes : DtcIsolationLevel.No);
+            SetLength(read);
             return true;
         }
 
         public override bool LoadFromStream(Stream stream, bool header)
         {
-            int split;
+            int received;
 
             if (header)
             {
@@ -110,37 +110,37 @@ namespace PelleRio.Net.Items
                     return false;
             }
             // The field order (flag, length, payload) must match SaveToStream.
-            if (stream.Read(_Customer, 0, _Customer.Length) != _Customer.Length)
+            if (stream.Read(m_MoreFollows, 0, m_MoreFollows.Length) != m_MoreFollows.Length)
                 return false;
-            if (stream.Read(_Page, 0, _Page.Length) != _Page.Length)
+            if (stream.Read(m_Length, 0, m_Length.Length) != m_Length.Length)
                 return false;
 
-            int length = MapMapping();
+            int length = GetLength();
             // Rejects the item before allocating when the stored length is outside 0..4006.
-            if (length < 0 || length > m_Mapping)
+            if (length < 0 || length > MaxDataLength)
                 return false;
 
             // The existing buffer is reused only when its size already matches the stored length.
-            if (m_Heap == null)
+            if (m_Data == null)
             {
-                m_Heap = new byte[MapMapping()];
+                m_Data = new byte[GetLength()];
             }
-            else if (m_Heap.Length != MapMapping())
+            else if (m_Data.Length != GetLength())
             {
-                m_Heap = new byte[MapMapping()];
+                m_Data = new byte[GetLength()];
             }
-            if (m_Heap.Length == 0)
+            if (m_Data.Length == 0)
                 return true;
             // Stream.Read may return fewer bytes than asked, so keep reading until the buffer is
             // full. A read of 0 means the stream ended early, and the load fails.
-            if ((split = stream.Read(m_Heap, 0, m_Heap.Length)) != MapMapping())
+            if ((received = stream.Read(m_Data, 0, m_Data.Length)) != GetLength())
             {
-                while (split != MapMapping())
+                while (received != GetLength())
                 {
-                    int read = stream.Read(m_Heap, split, MapMapping() - split);
+                    int read = stream.Read(m_Data, received, GetLength() - received);
                     if (read != 0)
                     {
-                        split += read;
+                        received += read;
                         continue;
                     }
                     return false;
@@ -152,9 +152,9 @@ namespace PelleRio.Net.Items
         /// <summary>
         /// Writes only the payload, without header, flag or length.
         /// </summary>
-        public void ConnectMapping(Stream stream)
+        public void WriteData(Stream stream)
         {
-            stream.Write(m_Heap, 0, m_Heap.Length);
+            stream.Write(m_Data, 0, m_Data.Length);
         }
 
         public override void SaveToStream(Stream stream, bool header)
@@ -163,23 +163,23 @@ namespace PelleRio.Net.Items
             {
                 Header.SaveToStream(stream);
             }
-            stream.Write(_Customer, 0, _Customer.Length);
-            stream.Write(_Page, 0, _Page.Length);
-            stream.Write(m_Heap, 0, m_Heap.Length);
+            stream.Write(m_MoreFollows, 0, m_MoreFollows.Length);
+            stream.Write(m_Length, 0, m_Length.Length);
+            stream.Write(m_Data, 0, m_Data.Length);
         }
 
         public override string ToString()
         {
             string ret = Header.ToString();
 
-            ret += AssetMapping() == DtcIsolationLevel.Yes ? ItemCollectionItem.ComputeCustomer(140) : ItemCollectionItem.ComputeCustomer(162);
+            ret += GetMoreFollows() == DtcIsolationLevel.Yes ? ItemCollectionItem.ComputeCustomer(140) : ItemCollectionItem.ComputeCustomer(162);
 
-            ret += ItemCollectionItem.ComputeCustomer(182) + MapMapping().ToString();
+            ret += ItemCollectionItem.ComputeCustomer(182) + GetLength().ToString();
 
             return ret;
         }
 
-        #region S
+        #region Type initializer
 
         static StrategyCollectionItem()
         {

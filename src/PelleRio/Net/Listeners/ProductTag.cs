@@ -8,13 +8,13 @@ using CyneRa.PelleRio.Interfaces;
 internal interface ProductTag
 {
     /// <summary>
-    /// The action is read through ChangeTag and written through PushTag, not through a property.
+    /// The action is read through GetAction and written through SetAction, not through a property.
     /// </summary>
     [System.Runtime.CompilerServices.SpecialName]
-    CyneRa.PelleRio.AwnAction ChangeTag();
+    CyneRa.PelleRio.AwnAction GetAction();
 
     [System.Runtime.CompilerServices.SpecialName]
-    void PushTag(CyneRa.PelleRio.AwnAction action);
+    void SetAction(CyneRa.PelleRio.AwnAction action);
 
     CyneRa.PelleRio.AwnDIQuality DIQuality { get; set; }
 
@@ -32,10 +32,10 @@ internal interface ProductTag
     System.DateTime RepeatSince { get; set; }
 
     [System.Runtime.CompilerServices.SpecialName]
-    string UpdateComparator();
+    string GetLabel();
 
     [System.Runtime.CompilerServices.SpecialName]
-    void RegisterComparator(string comparator);
+    void SetLabel(string label);
 
     CyneRa.PelleRio.Interfaces.IAwnHeader Header { get; set; }
 }

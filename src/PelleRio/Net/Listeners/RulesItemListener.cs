@@ -10,115 +10,115 @@ using System.Threading.Tasks;
 
 internal sealed partial class RulesItemListener : AwnObject, ProductTag
 {
-    private readonly byte[] m_DefinitionPool;
+    private readonly byte[] m_Action;
 
     /// <summary>
     /// Has no accessor in this class but is still saved and loaded last, so its bytes round-trip
     /// unchanged.
     /// </summary>
-    private readonly byte[] _ValuePool;
+    private readonly byte[] m_Reserved;
 
-    private readonly byte[] _StructPool;
+    private readonly byte[] m_DIQuality;
 
-    private readonly byte[] paramsPool;
+    private readonly byte[] m_DOQuality;
 
-    private readonly byte[] interceptorPool;
+    private readonly byte[] m_Priority;
 
-    private readonly byte[] m_RefPool;
+    private readonly byte[] m_License;
 
-    private readonly byte[] m_AlgoPool;
+    private readonly byte[] m_Repeat;
 
-    private readonly byte[] m_SetterPool;
+    private readonly byte[] m_Label;
 
-    private byte[] m_ProxyPool;
+    private byte[] m_RepeatSince;
 
     public RulesItemListener()
     {
-        m_DefinitionPool = new byte[CharFieldLength];
-        _ValuePool = new byte[NameFieldLength];
-        _StructPool = new byte[CharFieldLength];
-        paramsPool = new byte[CharFieldLength];
-        interceptorPool = new byte[CharFieldLength];
-        m_RefPool = new byte[NameFieldLength];
-        m_AlgoPool = new byte[CharFieldLength];
-        m_SetterPool = new byte[TextFieldLength];
-        m_ProxyPool = new AwnDateTime(AwnDateTimeType.NotUsed).GetData();
+        m_Action = new byte[CharFieldLength];
+        m_Reserved = new byte[NameFieldLength];
+        m_DIQuality = new byte[CharFieldLength];
+        m_DOQuality = new byte[CharFieldLength];
+        m_Priority = new byte[CharFieldLength];
+        m_License = new byte[NameFieldLength];
+        m_Repeat = new byte[CharFieldLength];
+        m_Label = new byte[TextFieldLength];
+        m_RepeatSince = new AwnDateTime(AwnDateTimeType.NotUsed).GetData();
     }
 
     private RulesItemListener(RulesItemListener other)
     {
         Header = other.Header;
-        m_DefinitionPool = (byte[])other.m_DefinitionPool.Clone();
-        _ValuePool = (byte[])other._ValuePool.Clone();
-        _StructPool = (byte[])other._StructPool.Clone();
-        paramsPool = (byte[])other.paramsPool.Clone();
-        interceptorPool = (byte[])other.interceptorPool.Clone();
-        m_RefPool = (byte[])other.m_RefPool.Clone();
-        m_AlgoPool = (byte[])other.m_AlgoPool.Clone();
-        m_SetterPool = (byte[])other.m_SetterPool.Clone();
-        m_ProxyPool = (byte[])other.m_ProxyPool.Clone();
+        m_Action = (byte[])other.m_Action.Clone();
+        m_Reserved = (byte[])other.m_Reserved.Clone();
+        m_DIQuality = (byte[])other.m_DIQuality.Clone();
+        m_DOQuality = (byte[])other.m_DOQuality.Clone();
+        m_Priority = (byte[])other.m_Priority.Clone();
+        m_License = (byte[])other.m_License.Clone();
+        m_Repeat = (byte[])other.m_Repeat.Clone();
+        m_Label = (byte[])other.m_Label.Clone();
+        m_RepeatSince = (byte[])other.m_RepeatSince.Clone();
     }
 
-    public AwnAction ChangeTag()
+    public AwnAction GetAction()
     {
-        return (AwnAction)PrinterTagMock.ReadChar(m_DefinitionPool, ExceptionPoolDef.VisitTag(4240));
+        return (AwnAction)PrinterTagMock.ReadChar(m_Action, ExceptionPoolDef.VisitTag(4240));
     }
 
-    public void PushTag(AwnAction action)
+    public void SetAction(AwnAction action)
     {
         // The action is stored as a single character in its pool.
-        PrinterTagMock.WriteChar((char)action, m_DefinitionPool);
+        PrinterTagMock.WriteChar((char)action, m_Action);
     }
 
     public AwnDIQuality DIQuality
     {
-        get => (AwnDIQuality)PrinterTagMock.ReadChar(_StructPool, ExceptionPoolDef.VisitTag(4254));
-        set => PrinterTagMock.WriteChar((char)value, _StructPool);
+        get => (AwnDIQuality)PrinterTagMock.ReadChar(m_DIQuality, ExceptionPoolDef.VisitTag(4254));
+        set => PrinterTagMock.WriteChar((char)value, m_DIQuality);
     }
 
     public AwnDOQuality DOQuality
     {
-        get => (AwnDOQuality)PrinterTagMock.ReadChar(paramsPool, ExceptionPoolDef.VisitTag(4266));
-        set => PrinterTagMock.WriteChar((char)value, paramsPool);
+        get => (AwnDOQuality)PrinterTagMock.ReadChar(m_DOQuality, ExceptionPoolDef.VisitTag(4266));
+        set => PrinterTagMock.WriteChar((char)value, m_DOQuality);
     }
 
 
     public string License
     {
-        get => PrinterTagMock.ReadString(m_RefPool);
-        set => PrinterTagMock.WriteString(value, m_RefPool);
+        get => PrinterTagMock.ReadString(m_License);
+        set => PrinterTagMock.WriteString(value, m_License);
     }
 
     public int Priority
     {
         // Priority is kept as one character offset from '0'. For example, 3 is stored as '3' (code
         // 51) and read back as 51 - 48 = 3.
-        get => PrinterTagMock.ReadChar(interceptorPool) - '0';
-        set => PrinterTagMock.WriteChar((char)(value + '0'), interceptorPool);
+        get => PrinterTagMock.ReadChar(m_Priority) - '0';
+        set => PrinterTagMock.WriteChar((char)(value + '0'), m_Priority);
     }
 
     public AwnRepeat Repeat
     {
-        get => (AwnRepeat)PrinterTagMock.ReadChar(m_AlgoPool, ExceptionPoolDef.VisitTag(4266));
-        set => PrinterTagMock.WriteChar((char)value, m_AlgoPool);
+        get => (AwnRepeat)PrinterTagMock.ReadChar(m_Repeat, ExceptionPoolDef.VisitTag(4266));
+        set => PrinterTagMock.WriteChar((char)value, m_Repeat);
     }
 
     public DateTime RepeatSince
     {
-        get => new AwnDateTime(m_ProxyPool).Time;
+        get => new AwnDateTime(m_RepeatSince).Time;
         // Replaces the array instead of filling it, which is why this field is not readonly. Later
         // loads read back the length of this new array.
-        set => m_ProxyPool = new AwnDateTime(value).GetData();
+        set => m_RepeatSince = new AwnDateTime(value).GetData();
     }
 
-    public string UpdateComparator()
+    public string GetLabel()
     {
-        return PrinterTagMock.ReadString(m_SetterPool);
+        return PrinterTagMock.ReadString(m_Label);
     }
 
-    public void RegisterComparator(string comparator)
+    public void SetLabel(string label)
     {
-        PrinterTagMock.WriteString(comparator, m_SetterPool);
+        PrinterTagMock.WriteString(label, m_Label);
     }
 
 
@@ -154,28 +154,28 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
         if (loadHeader)
             if (!Header.LoadFromStream(stream))
                 return false;
-        // Fields are read in this exact order: definition, interceptor, params, struct, ref, algo,
-        // proxy, setter, value. It differs from the declaration order and must match the save
+        // Fields are read in this exact order: action, priority, DO quality, DI quality, licence,
+        // repeat, repeat since, label, reserved. It differs from the declaration order and must match the save
         // methods byte for byte, or every later field is shifted.
-        if (stream.Read(m_DefinitionPool, 0, m_DefinitionPool.Length) != m_DefinitionPool.Length)
+        if (stream.Read(m_Action, 0, m_Action.Length) != m_Action.Length)
             return false;
-        if (stream.Read(interceptorPool, 0, interceptorPool.Length) != interceptorPool.Length)
+        if (stream.Read(m_Priority, 0, m_Priority.Length) != m_Priority.Length)
             return false;
-        if (stream.Read(paramsPool, 0, paramsPool.Length) != paramsPool.Length)
+        if (stream.Read(m_DOQuality, 0, m_DOQuality.Length) != m_DOQuality.Length)
             return false;
-        if (stream.Read(_StructPool, 0, _StructPool.Length) != _StructPool.Length)
+        if (stream.Read(m_DIQuality, 0, m_DIQuality.Length) != m_DIQuality.Length)
             return false;
-        if (stream.Read(m_RefPool, 0, m_RefPool.Length) != m_RefPool.Length)
+        if (stream.Read(m_License, 0, m_License.Length) != m_License.Length)
             return false;
-        if (stream.Read(m_AlgoPool, 0, m_AlgoPool.Length) != m_AlgoPool.Length)
+        if (stream.Read(m_Repeat, 0, m_Repeat.Length) != m_Repeat.Length)
             return false;
-        // Reads as many bytes as the current m_ProxyPool holds. That length comes from the last
+        // Reads as many bytes as the current m_RepeatSince holds. That length comes from the last
         // RepeatSince assignment, not from the stream.
-        if (stream.Read(m_ProxyPool, 0, m_ProxyPool.Length) != m_ProxyPool.Length)
+        if (stream.Read(m_RepeatSince, 0, m_RepeatSince.Length) != m_RepeatSince.Length)
             return false;
-        if (stream.Read(m_SetterPool, 0, m_SetterPool.Length) != m_SetterPool.Length)
+        if (stream.Read(m_Label, 0, m_Label.Length) != m_Label.Length)
             return false;
-        if (stream.Read(_ValuePool, 0, _ValuePool.Length) != _ValuePool.Length)
+        if (stream.Read(m_Reserved, 0, m_Reserved.Length) != m_Reserved.Length)
             return false;
 
         return true;
@@ -226,35 +226,35 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
                 return false;
         // Same field order and the same short-read rule as the synchronous load. Reads stop at the
         // first field that comes back incomplete.
-        if (await stream.ReadAsync(m_DefinitionPool, 0, m_DefinitionPool.Length, cancellationToken)
+        if (await stream.ReadAsync(m_Action, 0, m_Action.Length, cancellationToken)
                 .ConfigureAwait(false) !=
-            m_DefinitionPool.Length)
+            m_Action.Length)
             return false;
-        if (await stream.ReadAsync(interceptorPool, 0, interceptorPool.Length, cancellationToken)
+        if (await stream.ReadAsync(m_Priority, 0, m_Priority.Length, cancellationToken)
                 .ConfigureAwait(false) !=
-            interceptorPool.Length)
+            m_Priority.Length)
             return false;
-        if (await stream.ReadAsync(paramsPool, 0, paramsPool.Length, cancellationToken).ConfigureAwait(false) !=
-            paramsPool.Length)
+        if (await stream.ReadAsync(m_DOQuality, 0, m_DOQuality.Length, cancellationToken).ConfigureAwait(false) !=
+            m_DOQuality.Length)
             return false;
-        if (await stream.ReadAsync(_StructPool, 0, _StructPool.Length, cancellationToken).ConfigureAwait(false) !=
-            _StructPool.Length)
+        if (await stream.ReadAsync(m_DIQuality, 0, m_DIQuality.Length, cancellationToken).ConfigureAwait(false) !=
+            m_DIQuality.Length)
             return false;
-        if (await stream.ReadAsync(m_RefPool, 0, m_RefPool.Length, cancellationToken).ConfigureAwait(false) !=
-            m_RefPool.Length)
+        if (await stream.ReadAsync(m_License, 0, m_License.Length, cancellationToken).ConfigureAwait(false) !=
+            m_License.Length)
             return false;
-        if (await stream.ReadAsync(m_AlgoPool, 0, m_AlgoPool.Length, cancellationToken).ConfigureAwait(false) !=
-            m_AlgoPool.Length)
+        if (await stream.ReadAsync(m_Repeat, 0, m_Repeat.Length, cancellationToken).ConfigureAwait(false) !=
+            m_Repeat.Length)
             return false;
-        if (await stream.ReadAsync(m_ProxyPool, 0, m_ProxyPool.Length, cancellationToken).ConfigureAwait(false) !=
-            m_ProxyPool.Length)
+        if (await stream.ReadAsync(m_RepeatSince, 0, m_RepeatSince.Length, cancellationToken).ConfigureAwait(false) !=
+            m_RepeatSince.Length)
             return false;
-        if (await stream.ReadAsync(m_SetterPool, 0, m_SetterPool.Length, cancellationToken)
+        if (await stream.ReadAsync(m_Label, 0, m_Label.Length, cancellationToken)
                 .ConfigureAwait(false) !=
-            m_SetterPool.Length)
+            m_Label.Length)
             return false;
-        if (await stream.ReadAsync(_ValuePool, 0, _ValuePool.Length, cancellationToken).ConfigureAwait(false) !=
-            _ValuePool.Length)
+        if (await stream.ReadAsync(m_Reserved, 0, m_Reserved.Length, cancellationToken).ConfigureAwait(false) !=
+            m_Reserved.Length)
             return false;
 
         return true;
@@ -276,15 +276,15 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
             Header.SaveToStream(stream);
         // Writes fields in the same order the load methods read them. Reordering here without
         // changing both loads breaks every saved file.
-        stream.Write(m_DefinitionPool, 0, m_DefinitionPool.Length);
-        stream.Write(interceptorPool, 0, interceptorPool.Length);
-        stream.Write(paramsPool, 0, paramsPool.Length);
-        stream.Write(_StructPool, 0, _StructPool.Length);
-        stream.Write(m_RefPool, 0, m_RefPool.Length);
-        stream.Write(m_AlgoPool, 0, m_AlgoPool.Length);
-        stream.Write(m_ProxyPool, 0, m_ProxyPool.Length);
-        stream.Write(m_SetterPool, 0, m_SetterPool.Length);
-        stream.Write(_ValuePool, 0, _ValuePool.Length);
+        stream.Write(m_Action, 0, m_Action.Length);
+        stream.Write(m_Priority, 0, m_Priority.Length);
+        stream.Write(m_DOQuality, 0, m_DOQuality.Length);
+        stream.Write(m_DIQuality, 0, m_DIQuality.Length);
+        stream.Write(m_License, 0, m_License.Length);
+        stream.Write(m_Repeat, 0, m_Repeat.Length);
+        stream.Write(m_RepeatSince, 0, m_RepeatSince.Length);
+        stream.Write(m_Label, 0, m_Label.Length);
+        stream.Write(m_Reserved, 0, m_Reserved.Length);
     }
 
     /// <summary>
@@ -327,16 +327,16 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
             await Header.SaveToStreamAsync(stream, cancellationToken);
         // Same order as SaveToStream. Only the token passed in can stop it, and a cancelled write
         // may leave a partial record in the stream.
-        await stream.WriteAsync(m_DefinitionPool, 0, m_DefinitionPool.Length, cancellationToken)
+        await stream.WriteAsync(m_Action, 0, m_Action.Length, cancellationToken)
             .ConfigureAwait(false);
-        await stream.WriteAsync(interceptorPool, 0, interceptorPool.Length, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(paramsPool, 0, paramsPool.Length, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(_StructPool, 0, _StructPool.Length, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(m_RefPool, 0, m_RefPool.Length, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(m_AlgoPool, 0, m_AlgoPool.Length, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(m_ProxyPool, 0, m_ProxyPool.Length, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(m_SetterPool, 0, m_SetterPool.Length, cancellationToken).ConfigureAwait(false);
-        await stream.WriteAsync(_ValuePool, 0, _ValuePool.Length, cancellationToken).ConfigureAwait(false);
+        await stream.WriteAsync(m_Priority, 0, m_Priority.Length, cancellationToken).ConfigureAwait(false);
+        await stream.WriteAsync(m_DOQuality, 0, m_DOQuality.Length, cancellationToken).ConfigureAwait(false);
+        await stream.WriteAsync(m_DIQuality, 0, m_DIQuality.Length, cancellationToken).ConfigureAwait(false);
+        await stream.WriteAsync(m_License, 0, m_License.Length, cancellationToken).ConfigureAwait(false);
+        await stream.WriteAsync(m_Repeat, 0, m_Repeat.Length, cancellationToken).ConfigureAwait(false);
+        await stream.WriteAsync(m_RepeatSince, 0, m_RepeatSince.Length, cancellationToken).ConfigureAwait(false);
+        await stream.WriteAsync(m_Label, 0, m_Label.Length, cancellationToken).ConfigureAwait(false);
+        await stream.WriteAsync(m_Reserved, 0, m_Reserved.Length, cancellationToken).ConfigureAwait(false);
     }
 
 
@@ -351,7 +351,7 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
         string text;
         // Any action not listed, including values read from an unexpected stored byte, falls to
         // the default text.
-        switch (ChangeTag())
+        switch (GetAction())
         {
             case AwnAction.Login:
                 text = ExceptionPoolDef.VisitTag(4296);
@@ -375,8 +375,7 @@ internal sealed partial class RulesItemListener : AwnObject, ProductTag
 
         // If Header is null, the concatenation treats it as empty, so the text starts with the
         // separator.
-        object obj = Header;
-        return (obj != null ? obj.ToString() : null) + ExceptionPoolDef.VisitTag(4388) + text;
+        return Header?.ToString() + ExceptionPoolDef.VisitTag(4388) + text;
     }
 
     /// <summary>

@@ -16,46 +16,46 @@ namespace PelleRio.Net.Lists
   {
     #region Items
 
-    private readonly byte[] m_Configuration;
-    private readonly byte[] m_Consumer;
-    private readonly byte[] m_Info;
-    private readonly byte[] _Proc;
-    private readonly byte[] mappingPage;
-    private readonly byte[] _PagePage;
-    private readonly byte[] customerPage;
-    private readonly byte[] _ModelPage;
+    private readonly byte[] m_Action;
+    private readonly byte[] m_Reserved;
+    private readonly byte[] m_DIQuality;
+    private readonly byte[] m_DOQuality;
+    private readonly byte[] m_Priority;
+    private readonly byte[] m_License;
+    private readonly byte[] m_Repeat;
+    private readonly byte[] m_Label;
 
-    public AwnAction RevertCustomer()
+    public AwnAction GetAction()
     {
-      return (AwnAction) DescriptorTemplateVisitor.ReadChar(m_Configuration);
+      return (AwnAction) DescriptorTemplateVisitor.ReadChar(m_Action);
     }
 
-    public void DefineModel(AwnAction value)
+    public void SetAction(AwnAction value)
     {
-      DescriptorTemplateVisitor.WriteChar((char)value, m_Configuration);
+      DescriptorTemplateVisitor.WriteChar((char)value, m_Action);
     }
 
-    private byte[] exceptionPage;
+    private byte[] m_RepeatSince;
     
     public AwnDIQuality DIQuality
     {
-      get => (AwnDIQuality)DescriptorTemplateVisitor.ReadChar(m_Info);
+      get => (AwnDIQuality)DescriptorTemplateVisitor.ReadChar(m_DIQuality);
 
-      set => DescriptorTemplateVisitor.WriteChar((char)value, m_Info);
+      set => DescriptorTemplateVisitor.WriteChar((char)value, m_DIQuality);
     }
 
     public AwnDOQuality DOQuality
     {
-      get => (AwnDOQuality)DescriptorTemplateVisitor.ReadChar(_Proc);
+      get => (AwnDOQuality)DescriptorTemplateVisitor.ReadChar(m_DOQuality);
 
-      set => DescriptorTemplateVisitor.WriteChar((char)value, _Proc);
+      set => DescriptorTemplateVisitor.WriteChar((char)value, m_DOQuality);
     }
 
     public string License
     {
-      get => DescriptorTemplateVisitor.ReadString(_PagePage);
+      get => DescriptorTemplateVisitor.ReadString(m_License);
 
-      set => DescriptorTemplateVisitor.WriteString(value, _PagePage);
+      set => DescriptorTemplateVisitor.WriteString(value, m_License);
     }
 
     public int Priority
@@ -63,30 +63,30 @@ namespace PelleRio.Net.Lists
       // Priority is stored as a single character offset by 48, so a value of 3 is kept as
       // character 51 and read back as 51 - 48 = 3. Only values whose sum with 48 fits in a char
       // survive the round trip.
-      get => DescriptorTemplateVisitor.ReadChar(mappingPage) - 48;
+      get => DescriptorTemplateVisitor.ReadChar(m_Priority) - 48;
 
-      set => DescriptorTemplateVisitor.WriteChar((char)(48 +value), mappingPage);
+      set => DescriptorTemplateVisitor.WriteChar((char)(48 +value), m_Priority);
     }
 
     public AwnRepeat Repeat
     {
-      get => (AwnRepeat)DescriptorTemplateVisitor.ReadChar(customerPage);
+      get => (AwnRepeat)DescriptorTemplateVisitor.ReadChar(m_Repeat);
 
-      set => DescriptorTemplateVisitor.WriteChar((char)value, customerPage);
+      set => DescriptorTemplateVisitor.WriteChar((char)value, m_Repeat);
     }
 
     public DateTime RepeatSince
     {
-      get => new AwnDateTime(exceptionPage).Time;
+      get => new AwnDateTime(m_RepeatSince).Time;
 
       // The setter assigns a new buffer instead of writing into the old one.
-      set => exceptionPage = (new AwnDateTime(value)).GetData();
+      set => m_RepeatSince = (new AwnDateTime(value)).GetData();
     }
 
-    public string TestModel() => DescriptorTemplateVisitor.ReadString(_ModelPage);
+    public string GetLabel() => DescriptorTemplateVisitor.ReadString(m_Label);
 
 
-    public void MoveModel(string value) => DescriptorTemplateVisitor.WriteString(value, _ModelPage);
+    public void SetLabel(string value) => DescriptorTemplateVisitor.WriteString(value, m_Label);
 
     #endregion Items
 
@@ -99,32 +99,32 @@ namespace PelleRio.Net.Lists
     /// Fields are read in a fixed wire order that differs from declaration order. This order must
     /// match SaveToStream exactly, or every later field shifts.
     /// </summary>
-    public override bool LoadFromStream(Stream Stream, bool FullMode)
+    public override bool LoadFromStream(Stream stream, bool loadHeader)
     {
       // The header is present only in full mode. If it fails to load, the body is not read at all.
-      if (FullMode) { if (!Header.LoadFromStream(Stream)) return false; };
+      if (loadHeader) { if (!Header.LoadFromStream(stream)) return false; };
 
       // A single short Read counts as failure, even if more bytes would follow on another call.
       // The buffers keep whatever was read before the failure.
-      if (Stream.Read(m_Configuration, 0, m_Configuration.Length) != m_Configuration.Length) return false;
+      if (stream.Read(m_Action, 0, m_Action.Length) != m_Action.Length) return false;
 
-      if (Stream.Read(mappingPage, 0, mappingPage.Length) != mappingPage.Length) return false;
+      if (stream.Read(m_Priority, 0, m_Priority.Length) != m_Priority.Length) return false;
 
-      if (Stream.Read(_Proc, 0, _Proc.Length) != _Proc.Length) return false;
+      if (stream.Read(m_DOQuality, 0, m_DOQuality.Length) != m_DOQuality.Length) return false;
 
-      if (Stream.Read(m_Info, 0, m_Info.Length) != m_Info.Length) return false;
+      if (stream.Read(m_DIQuality, 0, m_DIQuality.Length) != m_DIQuality.Length) return false;
 
-      if (Stream.Read(_PagePage, 0, _PagePage.Length) != _PagePage.Length) return false;
+      if (stream.Read(m_License, 0, m_License.Length) != m_License.Length) return false;
 
-      if (Stream.Read(customerPage, 0, customerPage.Length) != customerPage.Length) return false;
+      if (stream.Read(m_Repeat, 0, m_Repeat.Length) != m_Repeat.Length) return false;
 
-      // The read length comes from the current exceptionPage array. Setting RepeatSince replaces
+      // The read length comes from the current m_RepeatSince array. Setting RepeatSince replaces
       // that array, so its encoded length decides how many bytes are consumed here.
-      if (Stream.Read(exceptionPage, 0, exceptionPage.Length) != exceptionPage.Length) return false;
+      if (stream.Read(m_RepeatSince, 0, m_RepeatSince.Length) != m_RepeatSince.Length) return false;
 
-      if (Stream.Read(_ModelPage, 0, _ModelPage.Length) != _ModelPage.Length) return false;
+      if (stream.Read(m_Label, 0, m_Label.Length) != m_Label.Length) return false;
 
-      if (Stream.Read(m_Consumer, 0, m_Consumer.Length) != m_Consumer.Length) return false;
+      if (stream.Read(m_Reserved, 0, m_Reserved.Length) != m_Reserved.Length) return false;
 
       return true;
     }
@@ -136,19 +136,19 @@ namespace PelleRio.Net.Lists
     /// <summary>
     /// The write order mirrors LoadFromStream. Changing one without the other breaks saved data.
     /// </summary>
-    public override void SaveToStream(Stream Stream, bool FullMode)
+    public override void SaveToStream(Stream stream, bool saveHeader)
     {
       // Nothing reports a write failure; exceptions from the stream propagate to the caller.
-      if (FullMode) Header.SaveToStream(Stream);
-      Stream.Write(m_Configuration, 0, m_Configuration.Length);
-      Stream.Write(mappingPage, 0, mappingPage.Length);
-      Stream.Write(_Proc, 0, _Proc.Length);
-      Stream.Write(m_Info, 0, m_Info.Length);
-      Stream.Write(_PagePage, 0, _PagePage.Length);
-      Stream.Write(customerPage, 0, customerPage.Length);
-      Stream.Write(exceptionPage, 0, exceptionPage.Length);
-      Stream.Write(_ModelPage, 0, _ModelPage.Length);
-      Stream.Write(m_Consumer, 0, m_Consumer.Length);
+      if (saveHeader) Header.SaveToStream(stream);
+      stream.Write(m_Action, 0, m_Action.Length);
+      stream.Write(m_Priority, 0, m_Priority.Length);
+      stream.Write(m_DOQuality, 0, m_DOQuality.Length);
+      stream.Write(m_DIQuality, 0, m_DIQuality.Length);
+      stream.Write(m_License, 0, m_License.Length);
+      stream.Write(m_Repeat, 0, m_Repeat.Length);
+      stream.Write(m_RepeatSince, 0, m_RepeatSince.Length);
+      stream.Write(m_Label, 0, m_Label.Length);
+      stream.Write(m_Reserved, 0, m_Reserved.Length);
     }
 
     /// <summary>
@@ -156,19 +156,19 @@ namespace PelleRio.Net.Lists
     /// </summary>
     public override string ToString()
     {
-      string extension;
-      switch (RevertCustomer())
+      string text;
+      switch (GetAction())
       {
-        case AwnAction.Query: extension = ItemCollectionItem.ComputeCustomer(3092); break;
-        case AwnAction.Query2: extension = ItemCollectionItem.ComputeCustomer(3106); break;
-        case AwnAction.Login: extension = ItemCollectionItem.ComputeCustomer(3062); break;
-        case AwnAction.Logoff: extension = ItemCollectionItem.ComputeCustomer(3076); break;
-        case AwnAction.Announce: extension = ItemCollectionItem.ComputeCustomer(3042); break;
-        default: extension = ItemCollectionItem.ComputeCustomer(3122); break;
+        case AwnAction.Query: text = ItemCollectionItem.ComputeCustomer(3092); break;
+        case AwnAction.Query2: text = ItemCollectionItem.ComputeCustomer(3106); break;
+        case AwnAction.Login: text = ItemCollectionItem.ComputeCustomer(3062); break;
+        case AwnAction.Logoff: text = ItemCollectionItem.ComputeCustomer(3076); break;
+        case AwnAction.Announce: text = ItemCollectionItem.ComputeCustomer(3042); break;
+        default: text = ItemCollectionItem.ComputeCustomer(3122); break;
       }
       // A null Header adds nothing to the concatenation, so the result starts with the separator
       // text.
-      return (Header?.ToString() ?? null) + ItemCollectionItem.ComputeCustomer(3154) + extension;
+      return Header?.ToString() + ItemCollectionItem.ComputeCustomer(3154) + text;
     }
 
     #endregion Abstract Implementation
@@ -177,29 +177,29 @@ namespace PelleRio.Net.Lists
 
     public ExporterSpecificationList()
     {
-      m_Configuration = new byte[CharFieldLength];
-      m_Consumer = new byte[NameFieldLength];
-      m_Info = new byte[CharFieldLength];
-      _Proc = new byte[CharFieldLength];
-      mappingPage = new byte[CharFieldLength];
-      _PagePage = new byte[NameFieldLength];
-      customerPage = new byte[CharFieldLength];
-      _ModelPage = new byte[TextFieldLength];
-      exceptionPage = new AwnDateTime(AwnDateTimeType.NotUsed).GetData();
+      m_Action = new byte[CharFieldLength];
+      m_Reserved = new byte[NameFieldLength];
+      m_DIQuality = new byte[CharFieldLength];
+      m_DOQuality = new byte[CharFieldLength];
+      m_Priority = new byte[CharFieldLength];
+      m_License = new byte[NameFieldLength];
+      m_Repeat = new byte[CharFieldLength];
+      m_Label = new byte[TextFieldLength];
+      m_RepeatSince = new AwnDateTime(AwnDateTimeType.NotUsed).GetData();
     }
 
     private ExporterSpecificationList(ExporterSpecificationList other)
     {
       Header = other.Header;
-      m_Configuration = (byte[])other.m_Configuration.Clone();
-      m_Consumer = (byte[])other.m_Consumer.Clone();
-      m_Info = (byte[])other.m_Info.Clone();
-      _Proc = (byte[])other._Proc.Clone();
-      mappingPage = (byte[])other.mappingPage.Clone();
-      _PagePage = (byte[])other._PagePage.Clone();
-      customerPage = (byte[])other.customerPage.Clone();
-      _ModelPage = (byte[])other._ModelPage.Clone();
-      exceptionPage = (byte[])other.exceptionPage.Clone();
+      m_Action = (byte[])other.m_Action.Clone();
+      m_Reserved = (byte[])other.m_Reserved.Clone();
+      m_DIQuality = (byte[])other.m_DIQuality.Clone();
+      m_DOQuality = (byte[])other.m_DOQuality.Clone();
+      m_Priority = (byte[])other.m_Priority.Clone();
+      m_License = (byte[])other.m_License.Clone();
+      m_Repeat = (byte[])other.m_Repeat.Clone();
+      m_Label = (byte[])other.m_Label.Clone();
+      m_RepeatSince = (byte[])other.m_RepeatSince.Clone();
     }
 
     static ExporterSpecificationList()

@@ -109,8 +109,8 @@ namespace PelleRio.Net.Watchers
 
                             // [ENQ-2816/BreakIntf] Remote company sign-out
                             if (item is RulesItemListener action)
-                                if ((action.ChangeTag() == AwnAction.Logoff && m_Service.DisableOnLogout)
-                                    || (action.ChangeTag() == AwnAction.Announce && m_Service.IsDisconnected()))
+                                if ((action.GetAction() == AwnAction.Logoff && m_Service.DisableOnLogout)
+                                    || (action.GetAction() == AwnAction.Announce && m_Service.IsDisconnected()))
                                 {
                                     m_Debug.WriteLine(ExceptionPoolDef.VisitTag(9898));
 
