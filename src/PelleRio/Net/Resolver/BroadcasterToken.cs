@@ -4,10 +4,10 @@ namespace PelleRio.Net.Resolver
 {
     internal class BroadcasterToken
     {
-        #region AxesFixingToken
+        #region Fields
         private static Boolean _InvocationToken = false;
         #endregion
-        #region MovingToken
+        #region Methods
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void ResetToken()

@@ -60,11 +60,11 @@ namespace PelleRio.Net.Visitors
 		/// </summary>
 		internal static double ReadDouble([NotNull] byte[] b)
 		{
-			var sb = ReadString(b);
+			var text = ReadString(b);
 
 			try
 			{
-				return Double.Parse(sb, CultureInfo.InvariantCulture);
+				return Double.Parse(text, CultureInfo.InvariantCulture);
 			}
 			catch (FormatException fe)
 			{
@@ -87,10 +87,10 @@ namespace PelleRio.Net.Visitors
 
 			while (text.Length > 8)
 			{
-				var num = text.ToString();
+				var current = text.ToString();
 
-				if (num.LastIndexOf('E') != -1)
-					text.Remove(num.LastIndexOf('E') - 1, 1);
+				if (current.LastIndexOf('E') != -1)
+					text.Remove(current.LastIndexOf('E') - 1, 1);
 				else
 					text.Remove(text.Length - 1, 1);
 			}
