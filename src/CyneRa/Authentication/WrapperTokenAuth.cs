@@ -6,35 +6,35 @@ namespace CyneRa.Authentication
 {
 	internal struct WrapperTokenAuth
 	{
-		private const char _Comparator = 'F';
+		private const char FalseChar = 'F';
 
-		private const char m_Val = 'T';
+		private const char TrueChar = 'T';
 
 		/// <summary>
 		/// Decodes the buffer as UTF-16 and compares only the first character. The buffer needs at
 		/// least two bytes, or indexing throws.
 		/// </summary>
-		internal static bool DisableMerchant(Byte[] buffer)
+		internal static bool ReadBool(Byte[] buffer)
 		{
 			String text = System.Text.Encoding.Unicode.GetChars(buffer)[0].ToString();
-			return text == m_Val.ToString(); // Retorna si la cadena comienza por la letra 'T'
+			return text == TrueChar.ToString(); // Retorna si la cadena comienza por la letra 'T'
 		}
 
 		/// <summary>
 		/// Writes two bytes at offset 0 and leaves the rest of the buffer untouched.
 		/// </summary>
-		internal static void OrderMerchant(bool value, Byte[] buffer)
+		internal static void WriteBool(bool value, Byte[] buffer)
 		{
-			Char[] chars = {(value ? m_Val : _Comparator)};
+			Char[] chars = {(value ? TrueChar : FalseChar)};
 			System.Text.Encoding.Unicode.GetBytes(chars).CopyTo(buffer, 0);
 		}
 
-		internal static char WriteMerchant(Byte[] buffer)
+		internal static char ReadChar(Byte[] buffer)
 		{
 			return System.Text.Encoding.Unicode.GetChars(buffer)[0];
 		}
 
-		internal static void PrintMerchant(char value, Byte[] buffer)
+		internal static void WriteChar(char value, Byte[] buffer)
 		{
 			Char[] chars = {value};
 			System.Text.Encoding.Unicode.GetBytes(chars).CopyTo(buffer, 0);
@@ -43,7 +43,7 @@ namespace CyneRa.Authentication
 		/// <summary>
 		/// Fills the buffer with spaces. With an odd length, the last byte is left as it was.
 		/// </summary>
-		internal static void InvokeMerchant(byte[] buffer)
+		internal static void WriteBlank(byte[] buffer)
 		{
 			String blank = new String(' ', buffer.Length / 2);
 			System.Text.Encoding.Unicode.GetBytes(blank).CopyTo(buffer, 0);
@@ -52,9 +52,9 @@ namespace CyneRa.Authentication
 		/// <summary>
 		/// Unparsable text yields 0 after tracing. Overflow and other exceptions still propagate.
 		/// </summary>
-		internal static double LogoutMerchant(byte[] buffer)
+		internal static double ReadDouble(byte[] buffer)
 		{
-			String text = CancelMerchant(buffer);
+			String text = ReadString(buffer);
 			try
 			{
 				return Double.Parse(text, CultureInfo.InvariantCulture);
@@ -72,7 +72,7 @@ namespace CyneRa.Authentication
 		/// before 'E' is dropped repeatedly, so "1.2345678E-05" becomes "1.23E-05". Without one,
 		/// the tail is cut: 123.456789 gives "123.4567".
 		/// </summary>
-		internal static void ReflectMerchant(double value, byte[] buffer)
+		internal static void WriteDouble(double value, byte[] buffer)
 		{
 			System.Text.StringBuilder text = new System.Text.StringBuilder(value.ToString(CultureInfo.InvariantCulture));
 			while (text.Length < 8)
@@ -91,21 +91,21 @@ namespace CyneRa.Authentication
 					text.Remove(text.Length - 1, 1);
 				}
 			}
-			RateMerchant(text.ToString(), buffer);
+			WriteString(text.ToString(), buffer);
 		}
 
-		internal static int CountMerchant(Byte[] buffer)
+		internal static int ReadInt(Byte[] buffer)
 		{
-			return FindMerchant(buffer, false);
+			return ReadInt(buffer, false);
 		}
 
 		/// <summary>
 		/// Blank gives 0, or -4 when flagEmpty is set. A matching marker gives -5. Otherwise
 		/// int.Parse may throw FormatException, and negatives throw.
 		/// </summary>
-		internal static int FindMerchant(Byte[] buffer, bool flagEmpty)
+		internal static int ReadInt(Byte[] buffer, bool flagEmpty)
 		{
-			String Valor = CancelMerchant(buffer).Trim(); // Retorna toda la cadena como Unicode.
+			String Valor = ReadString(buffer).Trim(); // Retorna toda la cadena como Unicode.
 			if (Valor.Length == 0)
 			{
 				if (flagEmpty)
@@ -127,15 +127,15 @@ namespace CyneRa.Authentication
 		}
 
 		/// <summary>Writes in the specified byte buffer arrangement the given integer.</summary>
-		internal static void ResolveMerchant(int value, Byte[] buffer)
+		internal static void WriteInt(int value, Byte[] buffer)
 		{
 			if (value == -5)
 			{
-				RateMerchant(FilterToken.ExcludeToken(2874), buffer);
+				WriteString(FilterToken.ExcludeToken(2874), buffer);
 			}
 			else if (value == -4)
 			{
-				RateMerchant(FilterToken.ExcludeToken(2886), buffer);
+				WriteString(FilterToken.ExcludeToken(2886), buffer);
 			}
 			else if (value < 0 || value > 9999)
 			{
@@ -143,19 +143,19 @@ namespace CyneRa.Authentication
 			}
 			else
 			{
-				RateMerchant(value.ToString(FilterToken.ExcludeToken(2898), CultureInfo.InvariantCulture), buffer);
+				WriteString(value.ToString(FilterToken.ExcludeToken(2898), CultureInfo.InvariantCulture), buffer);
 			}
 		}
 
-		internal static string CancelMerchant(Byte[] buffer)
+		internal static string ReadString(Byte[] buffer)
 		{
-			return ComputeMerchant(buffer).TrimEnd();
+			return ReadRawString(buffer).TrimEnd();
 		}
 
 		/// <summary>
 		/// If decoding is unsupported, the result is the array's type name, not its content.
 		/// </summary>
-		internal static String ComputeMerchant(Byte[] buffer)
+		internal static String ReadRawString(Byte[] buffer)
 		{
 			try
 			{
@@ -174,7 +174,7 @@ namespace CyneRa.Authentication
 		/// grows until it fills the buffer. With an odd length, for example 5 bytes, the text
 		/// encodes to 6 bytes and only the first 5 are copied.
 		/// </summary>
-		internal static void RateMerchant(String text, Byte[] buffer)
+		internal static void WriteString(String text, Byte[] buffer)
 		{
 			try
 			{

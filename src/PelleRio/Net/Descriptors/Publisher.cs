@@ -44,30 +44,30 @@ namespace PelleRio.Net.Descriptors
 
 		public AwnAction GetAction()
 		{
-			return (AwnAction) WrapperTokenAuth.WriteMerchant(m_Action);
+			return (AwnAction) WrapperTokenAuth.ReadChar(m_Action);
 		}
 
 		public void SetAction(AwnAction e)
 		{
-			WrapperTokenAuth.PrintMerchant((char) e, m_Action);
+			WrapperTokenAuth.WriteChar((char) e, m_Action);
 		}
 		
 		public AwnDIQuality DIQuality
 		{
-            get { return (AwnDIQuality) WrapperTokenAuth.WriteMerchant(m_DIQuality); }
-			set	{ WrapperTokenAuth.PrintMerchant((char) value, m_DIQuality); }
+            get { return (AwnDIQuality) WrapperTokenAuth.ReadChar(m_DIQuality); }
+			set	{ WrapperTokenAuth.WriteChar((char) value, m_DIQuality); }
 		}
 
 		public AwnDOQuality DOQuality
 		{
-            get { return (AwnDOQuality) WrapperTokenAuth.WriteMerchant(m_DOQuality); }
-			set { WrapperTokenAuth.PrintMerchant((char) value, m_DOQuality); }
+            get { return (AwnDOQuality) WrapperTokenAuth.ReadChar(m_DOQuality); }
+			set { WrapperTokenAuth.WriteChar((char) value, m_DOQuality); }
 		}
 
 		public string License
 		{
-			get { return WrapperTokenAuth.CancelMerchant(m_License); }
-			set { WrapperTokenAuth.RateMerchant(value, m_License); }
+			get { return WrapperTokenAuth.ReadString(m_License); }
+			set { WrapperTokenAuth.WriteString(value, m_License); }
 		}
 
 		public int Priority
@@ -75,14 +75,14 @@ namespace PelleRio.Net.Descriptors
             // Priority is kept as one ASCII digit, where 48 is '0'. For example, 3 is stored as
             // '3' (51) and read back as 51 - 48 = 3. Values outside 0 to 9 store a non-digit
             // character.
-            get { return WrapperTokenAuth.WriteMerchant(m_Priority) - 48; }
-			set { WrapperTokenAuth.PrintMerchant((char) (48 + value), m_Priority); }
+            get { return WrapperTokenAuth.ReadChar(m_Priority) - 48; }
+			set { WrapperTokenAuth.WriteChar((char) (48 + value), m_Priority); }
 		}
 
 		public AwnRepeat Repeat
 		{
-            get { return (AwnRepeat) WrapperTokenAuth.WriteMerchant(m_Repeat); }
-			set	{ WrapperTokenAuth.PrintMerchant((char) value, m_Repeat); }
+            get { return (AwnRepeat) WrapperTokenAuth.ReadChar(m_Repeat); }
+			set	{ WrapperTokenAuth.WriteChar((char) value, m_Repeat); }
 		}
 
 		public DateTime RepeatSince
@@ -95,12 +95,12 @@ namespace PelleRio.Net.Descriptors
 
 		public string GetLabel()
 		{
-			return WrapperTokenAuth.CancelMerchant(m_Label);
+			return WrapperTokenAuth.ReadString(m_Label);
 		}
 
 		public void SetLabel(string e)
 		{
-			WrapperTokenAuth.RateMerchant(e, m_Label);
+			WrapperTokenAuth.WriteString(e, m_Label);
 		}
 		#endregion
 

@@ -9,30 +9,30 @@ namespace PelleRio.Net.Polices;
 
 internal struct ListCallbackPolicy
 {
-    private const char exporter = 'F';
-    private const char _Candidate = 'T';
+    private const char FalseChar = 'F';
+    private const char TrueChar = 'T';
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static bool VisitError(byte[] e) => Encoding.Unicode.GetChars(e)[0] == _Candidate;
+    internal static bool ReadBool(byte[] buffer) => Encoding.Unicode.GetChars(buffer)[0] == TrueChar;
 
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static void ValidateError (bool e, byte[] o) {
-        var chars = new [] { e ? _Candidate : exporter };
+    internal static void WriteBool (bool value, byte[] buffer) {
+        var chars = new [] { value ? TrueChar : FalseChar };
         Encoding.Unicode.GetBytes(chars)
-            .CopyTo(o, 0);
+            .CopyTo(buffer, 0);
     }
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static char CustomizeError (byte[] e) => Encoding.Unicode.GetChars(e)[0];
+    internal static char ReadChar (byte[] buffer) => Encoding.Unicode.GetChars(buffer)[0];
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static char RestartError (byte[] e, string o) {
+    internal static char ReadChar (byte[] buffer, string allowed) {
         // An empty array throws here, outside the try.
-        var value = Encoding.Unicode.GetChars(e)[0];
+        var value = Encoding.Unicode.GetChars(buffer)[0];
         try
         {
             var srcString = new string(value, 1);
-            if (o.Contains(srcString))
+            if (allowed.Contains(srcString))
             {
                 return value;
             }
@@ -44,20 +44,20 @@ internal struct ListCallbackPolicy
     }
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static void PrintError (char e, byte[] o) =>
-        Encoding.Unicode.GetBytes([e])
-            .CopyTo(o, 0);
+    internal static void WriteChar (char value, byte[] buffer) =>
+        Encoding.Unicode.GetBytes([value])
+            .CopyTo(buffer, 0);
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static void InterruptError (byte[] e) =>
-        Encoding.Unicode.GetBytes(new string (' ', e.Length / 2)).CopyTo(e, 0);
+    internal static void WriteBlank (byte[] buffer) =>
+        Encoding.Unicode.GetBytes(new string (' ', buffer.Length / 2)).CopyTo(buffer, 0);
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static double CalcError (byte[] e) {
-        var releaseVersion = RemoveError(e);
+    internal static double ReadDouble (byte[] buffer) {
+        var text = ReadString(buffer);
         try
         {
-            return double.Parse(releaseVersion, CultureInfo.InvariantCulture);
+            return double.Parse(text, CultureInfo.InvariantCulture);
         }
         catch (FormatException formatException)
         {
@@ -68,8 +68,8 @@ internal struct ListCallbackPolicy
     }
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static void CountError (double e, byte[] o) {
-        var builder = new StringBuilder(e.ToString(CultureInfo.InvariantCulture));
+    internal static void WriteDouble (double value, byte[] buffer) {
+        var builder = new StringBuilder(value.ToString(CultureInfo.InvariantCulture));
         while (builder.Length < 8)
         {
             builder.Insert(0, RegExceptionCollection.CustomizeModel (236));
@@ -88,18 +88,18 @@ internal struct ListCallbackPolicy
                 builder.Remove(builder.Length - 1, 1);
             }
         }
-        ManageError(builder.ToString(), o);
+        WriteString(builder.ToString(), buffer);
     }
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static int RateError (byte[] e) => DisableError(e, false);
+    internal static int ReadInt (byte[] buffer) => ReadInt(buffer, false);
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static int DisableError (byte[] e, bool o) {
-        var text = RemoveError(e).Trim();
+    internal static int ReadInt (byte[] buffer, bool emptyAsBlank) {
+        var text = ReadString(buffer).Trim();
         if (text.Length == 0)
         {
-            return o ? -4 : 0;
+            return emptyAsBlank ? -4 : 0;
         }
         if (string.Compare(text, RegExceptionCollection.CustomizeModel (4130), StringComparison.Ordinal) == 0)
         {
@@ -114,91 +114,91 @@ internal struct ListCallbackPolicy
     }
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static void DestroyError (int e, byte[] o) {
-        if (e == -5)
+    internal static void WriteInt (int value, byte[] buffer) {
+        if (value == -5)
         {
-            ManageError(RegExceptionCollection.CustomizeModel (4130), o);
+            WriteString(RegExceptionCollection.CustomizeModel (4130), buffer);
             return;
         }
-        if (e == -4)
+        if (value == -4)
         {
-            ManageError(RegExceptionCollection.CustomizeModel (4142), o);
+            WriteString(RegExceptionCollection.CustomizeModel (4142), buffer);
             return;
         }
-        if (e < 0 || e > 9999)
+        if (value < 0 || value > 9999)
         {
-            throw new AwnIllegalNumberException(e);
+            throw new AwnIllegalNumberException(value);
         }
-        ManageError(e.ToString(RegExceptionCollection.CustomizeModel (4154), CultureInfo.InvariantCulture), o);
+        WriteString(value.ToString(RegExceptionCollection.CustomizeModel (4154), CultureInfo.InvariantCulture), buffer);
     }
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static string RemoveError (byte[] e) => InvokeError(e).TrimEnd();
+    internal static string ReadString (byte[] buffer) => ReadRawString(buffer).TrimEnd();
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static string InvokeError (byte[] e) {
+    internal static string ReadRawString (byte[] buffer) {
         try
         {
-            return Encoding.Unicode.GetString(e, 0, e.Length);
+            return Encoding.Unicode.GetString(buffer, 0, buffer.Length);
         }
         catch (NotSupportedException notSupportedException)
         {
             Trace.WriteLine(RegExceptionCollection.CustomizeModel (4166) + notSupportedException.Message);
             Trace.Write(notSupportedException.StackTrace);
             // The fallback returns the array's type name, not its contents.
-            return e.ToString();
+            return buffer.ToString();
         }
     }
     
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static string PopError(byte[] e, int o)
+    internal static string ReadRawString(byte[] buffer, int maxLength)
     {
         try
         {
             // The requested length is capped at the array length.
-            var num = o > e.Length ? e.Length : o;
-            return Encoding.Unicode.GetString(e, 0, num);
+            var num = maxLength > buffer.Length ? buffer.Length : maxLength;
+            return Encoding.Unicode.GetString(buffer, 0, num);
         }
         catch (NotSupportedException notSupportedException)
         {
             Trace.WriteLine(RegExceptionCollection.CustomizeModel (4166) + notSupportedException.Message);
             Trace.Write(notSupportedException.StackTrace);
-            return e.ToString();
+            return buffer.ToString();
         }
     }
 
     [MethodImpl (MethodImplOptions.NoInlining)]
-    internal static void ManageError (string e, byte[] o) {
+    internal static void WriteString (string value, byte[] buffer) {
         try
         {
             var unicode = Encoding.Unicode;
-            // Each UTF-16 char here takes 2 bytes, so o.Length / 2 is the field width in chars.
-            if (e.Length * 2 < o.Length)
+            // Each UTF-16 char here takes 2 bytes, so buffer.Length / 2 is the field width in chars.
+            if (value.Length * 2 < buffer.Length)
             {
-                e += new string(' ', o.Length / 2 - e.Length);
+                value += new string(' ', buffer.Length / 2 - value.Length);
             }
-            var index = unicode.GetByteCount(e);
-            while (index > o.Length)
+            var index = unicode.GetByteCount(value);
+            while (index > buffer.Length)
             {
-                e = e.Remove(e.Length - 1, 1);
-                index = unicode.GetByteCount(e);
+                value = value.Remove(value.Length - 1, 1);
+                index = unicode.GetByteCount(value);
             }
             // Filler is appended until the byte count reaches the field size. Array.Copy then
-            // takes only the first o.Length bytes.
-            while (index < o.Length)
+            // takes only the first buffer.Length bytes.
+            while (index < buffer.Length)
             {
-                e += RegExceptionCollection.CustomizeModel (236);
-                index = unicode.GetByteCount(e);
+                value += RegExceptionCollection.CustomizeModel (236);
+                index = unicode.GetByteCount(value);
             }
-            Array.Copy(unicode.GetBytes(e), o, o.Length);
+            Array.Copy(unicode.GetBytes(value), buffer, buffer.Length);
         }
         catch (NotSupportedException notSupportedException)
         {
             Trace.WriteLine(RegExceptionCollection.CustomizeModel (4204) + notSupportedException.Message);
             Trace.Write(notSupportedException.StackTrace);
             // On failure the field is left as all 0x20 bytes rather than half-written.
-            for (var index1 = 0; index1 < o.Length; ++index1)
-                o[index1] = 32;
+            for (var index1 = 0; index1 < buffer.Length; ++index1)
+                buffer[index1] = 32;
         }
     }
     

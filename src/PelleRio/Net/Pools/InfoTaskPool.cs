@@ -37,7 +37,7 @@ internal sealed partial class InfoTaskPool : AwnObject
     {
         try
         {
-            ListCallbackPolicy.DestroyError(e, consumer);
+            ListCallbackPolicy.WriteInt(e, consumer);
         }
         catch (AwnIllegalNumberException exception)
         {
@@ -51,7 +51,7 @@ internal sealed partial class InfoTaskPool : AwnObject
     {
         try
         {
-            return ListCallbackPolicy.RateError(consumer);
+            return ListCallbackPolicy.ReadInt(consumer);
         }
         catch (Exception exception) when (exception is AwnIllegalNumberException || exception is FormatException || exception is OverflowException)
         {
@@ -65,13 +65,13 @@ internal sealed partial class InfoTaskPool : AwnObject
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetDefinition(ExtraInfo e)
     {
-        ListCallbackPolicy.PrintError((char)e, identifier);
+        ListCallbackPolicy.WriteChar((char)e, identifier);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ExtraInfo CollectDefinition()
     {
-        return (ExtraInfo)ListCallbackPolicy.CustomizeError(identifier);
+        return (ExtraInfo)ListCallbackPolicy.ReadChar(identifier);
     }
 
     #endregion

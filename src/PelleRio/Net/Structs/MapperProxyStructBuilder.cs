@@ -45,7 +45,7 @@ namespace PelleRio.Net.Structs
             {
                 // Stores the count in the length code; a rejected value is traced and the code is
                 // left as it was.
-                WrapperTokenAuth.ResolveMerchant(number, _Code);
+                WrapperTokenAuth.WriteInt(number, _Code);
             }
             catch (AwnIllegalNumberException exception)
             {
@@ -59,7 +59,7 @@ namespace PelleRio.Net.Structs
             try
             {
                 // Returns -1 when decoding fails, which makes LoadFromStream reject the record.
-                return WrapperTokenAuth.CountMerchant(_Code);
+                return WrapperTokenAuth.ReadInt(_Code);
             }
             catch (Exception exception) when (exception is AwnIllegalNumberException || exception is FormatException || exception is OverflowException)
             {
@@ -71,12 +71,12 @@ namespace PelleRio.Net.Structs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetupMerchant(AccessibleObjectType type)
         {
-            WrapperTokenAuth.PrintMerchant((char)type, m_Token);
+            WrapperTokenAuth.WriteChar((char)type, m_Token);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public AccessibleObjectType RegisterMerchant()
         {
-            int numAccounts = WrapperTokenAuth.WriteMerchant(m_Token);
+            int numAccounts = WrapperTokenAuth.ReadChar(m_Token);
             return (AccessibleObjectType)numAccounts;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
