@@ -294,11 +294,11 @@ namespace CyneRa.Shared
 
                 if (stream != null)
                 {
-                    patch.DisableDefinition(stream);
+                    patch.WriteData(stream);
                     stream.Flush();
                 }
 
-                if (patch.CollectDefinition() == InfoTaskPool.ExtraInfo.InvalidSequence)
+                if (patch.GetMarker() == InfoTaskPool.ExtraInfo.InvalidSequence)
                 {
                     ComputeError(message, stream);
                     return false;

@@ -82,9 +82,9 @@ namespace CyneRa.Shared
                     return null;
                 }
 
-                await infoTaskPool.DestroyDefinition(blobStream).ConfigureAwait(false);
+                await infoTaskPool.WriteDataAsync(blobStream).ConfigureAwait(false);
                 await blobStream.FlushAsync(cancellationToken).ConfigureAwait(false);
-                if (infoTaskPool.CollectDefinition() == InfoTaskPool.ExtraInfo.End)
+                if (infoTaskPool.GetMarker() == InfoTaskPool.ExtraInfo.End)
                 {
                     CompareInterceptor(send, blobStream);
                     return false;

@@ -316,14 +316,14 @@ namespace PelleRio.Net.Descriptors
                 // is still read and acknowledged, only its payload is not kept.
                 if (_dataStream != null) {
                     // Copy the payload from the stream to memory or the local temp file
-                    AwnMessage.RemoveMerchant(_dataStream);
+                    AwnMessage.WriteData(_dataStream);
                     _dataStream.Flush();
                 }
 
                 // The last record of a transfer closes the storage and hands the send to the
                 // service; every other record is answered with a ready message so the peer sends
                 // the next one.
-                switch (AwnMessage.RegisterMerchant()) {
+                switch (AwnMessage.GetMarker()) {
                     case MapperProxyStructBuilder.AccessibleObjectType.End:
                         StoreContent();
                         break;

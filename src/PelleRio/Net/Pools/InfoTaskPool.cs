@@ -13,31 +13,31 @@ namespace PelleRio.Net.Pools;
 
 internal sealed partial class InfoTaskPool : AwnObject
 {
-    private const int _Info = 4006;
-    private readonly byte[] consumer;
-    private readonly byte[] identifier;
-    private byte[] _Field;
+    private const int MaxDataLength = 4006;
+    private readonly byte[] m_Length;
+    private readonly byte[] m_Marker;
+    private byte[] m_Data;
 
     private byte[] Data
     {
-        get => _Field;
+        get => m_Data;
         
         set
         {
-            int extraType = value.Length > _Info ? _Info : value.Length;
-            _Field = new byte[extraType];
-            Array.Copy(value, _Field, extraType);
+            int length = value.Length > MaxDataLength ? MaxDataLength : value.Length;
+            m_Data = new byte[length];
+            Array.Copy(value, m_Data, length);
         }
     }
 
-    #region Poki
+    #region Accessors
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ManageDefinition(int e)
+    public void SetLength(int length)
     {
         try
         {
-            ListCallbackPolicy.WriteInt(e, consumer);
+            ListCallbackPolicy.WriteInt(length, m_Length);
         }
         catch (AwnIllegalNumberException exception)
         {
@@ -47,11 +47,11 @@ internal sealed partial class InfoTaskPool : AwnObject
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int PopDefinition()
+    public int GetLength()
     {
         try
         {
-            return ListCallbackPolicy.ReadInt(consumer);
+            return ListCallbackPolicy.ReadInt(m_Length);
         }
         catch (Exception exception) when (exception is AwnIllegalNumberException || exception is FormatException || exception is OverflowException)
         {
@@ -63,15 +63,15 @@ internal sealed partial class InfoTaskPool : AwnObject
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ResetDefinition(ExtraInfo e)
+    public void SetMarker(ExtraInfo value)
     {
-        ListCallbackPolicy.WriteChar((char)e, identifier);
+        ListCallbackPolicy.WriteChar((char)value, m_Marker);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public ExtraInfo CollectDefinition()
+    public ExtraInfo GetMarker()
     {
-        return (ExtraInfo)ListCallbackPolicy.ReadChar(identifier);
+        return (ExtraInfo)ListCallbackPolicy.ReadChar(m_Marker);
     }
 
     #endregion
@@ -83,34 +83,34 @@ internal sealed partial class InfoTaskPool : AwnObject
 
     /// <summary>False means Fail</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CountDefinition(Stream e)
+    public bool ReadData(Stream stream)
     {
-        long num = e.Length - e.Position;
-        int num2 = num >= 4006 ? _Info : (int)num;
-        byte[] field = new byte[num2];
-        if (num2 > 0 && e.Read(field, 0, num2) != num2)
+        long remaining = stream.Length - stream.Position;
+        int count = remaining >= MaxDataLength ? MaxDataLength : (int)remaining;
+        byte[] field = new byte[count];
+        if (count > 0 && stream.Read(field, 0, count) != count)
         {
             return false;
         }
-        _Field = field;
-        ResetDefinition((num2 == _Info) ? ExtraInfo.Normal : ExtraInfo.Low);
-        ManageDefinition(num2);
+        m_Data = field;
+        SetMarker((count == MaxDataLength) ? ExtraInfo.Normal : ExtraInfo.Low);
+        SetLength(count);
         return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task<bool> RateDefinition(Stream inputStream, CancellationToken cancellationToken)
+    public async Task<bool> ReadDataAsync(Stream inputStream, CancellationToken cancellationToken)
     {
-        long num = inputStream.Length - inputStream.Position;
-        int count = num >= 4006 ? _Info : (int)num;
+        long remaining = inputStream.Length - inputStream.Position;
+        int count = remaining >= MaxDataLength ? MaxDataLength : (int)remaining;
         byte[] field = new byte[count];
         if (count > 0 && await inputStream.ReadAsync(field, 0, count, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) != count)
         {
             return false;
         }
-        _Field = field;
-        ResetDefinition((count == _Info) ? ExtraInfo.Normal : ExtraInfo.Low);
-        ManageDefinition(count);
+        m_Data = field;
+        SetMarker((count == MaxDataLength) ? ExtraInfo.Normal : ExtraInfo.Low);
+        SetLength(count);
         return true;
     }
 
@@ -121,36 +121,36 @@ internal sealed partial class InfoTaskPool : AwnObject
         {
             return false;
         }
-        if (inputStream.Read(identifier, 0, identifier.Length) != identifier.Length)
+        if (inputStream.Read(m_Marker, 0, m_Marker.Length) != m_Marker.Length)
         {
             return false;
         }
-        if (inputStream.Read(consumer, 0, consumer.Length) != consumer.Length)
+        if (inputStream.Read(m_Length, 0, m_Length.Length) != m_Length.Length)
         {
             return false;
         }
-        int length = PopDefinition();
-        if (length < 0 || length > _Info)
+        int length = GetLength();
+        if (length < 0 || length > MaxDataLength)
         {
             return false;
         }
-        if (_Field.Length != length)
+        if (m_Data.Length != length)
         {
-            _Field = new byte[length];
+            m_Data = new byte[length];
         }
-        if (_Field.Length == 0)
+        if (m_Data.Length == 0)
         {
             return true;
         }
-        int num = inputStream.Read(_Field, 0, _Field.Length);
-        while (num != PopDefinition())
+        int received = inputStream.Read(m_Data, 0, m_Data.Length);
+        while (received != GetLength())
         {
-            int num2 = inputStream.Read(_Field, num, PopDefinition() - num);
-            if (num2 == 0)
+            int read = inputStream.Read(m_Data, received, GetLength() - received);
+            if (read == 0)
             {
                 return false;
             }
-            num += num2;
+            received += read;
         }
         return true;
     }
@@ -169,50 +169,50 @@ internal sealed partial class InfoTaskPool : AwnObject
         {
             return false;
         }
-        if (await inputStream.ReadAsync(identifier, 0, identifier.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) != identifier.Length)
+        if (await inputStream.ReadAsync(m_Marker, 0, m_Marker.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) != m_Marker.Length)
         {
             return false;
         }
-        if (await inputStream.ReadAsync(consumer, 0, consumer.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) != consumer.Length)
+        if (await inputStream.ReadAsync(m_Length, 0, m_Length.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) != m_Length.Length)
         {
             return false;
         }
-        int length = PopDefinition();
-        if (length < 0 || length > _Info)
+        int length = GetLength();
+        if (length < 0 || length > MaxDataLength)
         {
             return false;
         }
-        if (_Field.Length != length)
+        if (m_Data.Length != length)
         {
-            _Field = new byte[length];
+            m_Data = new byte[length];
         }
-        if (_Field.Length == 0)
+        if (m_Data.Length == 0)
         {
             return true;
         }
-        int num = await inputStream.ReadAsync(_Field, 0, _Field.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        while (num != PopDefinition())
+        int received = await inputStream.ReadAsync(m_Data, 0, m_Data.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        while (received != GetLength())
         {
-            int num2 = await inputStream.ReadAsync(_Field, num, PopDefinition() - num, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (num2 == 0)
+            int read = await inputStream.ReadAsync(m_Data, received, GetLength() - received, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            if (read == 0)
             {
                 return false;
             }
-            num += num2;
+            received += read;
         }
         return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DisableDefinition(Stream e)
+    public void WriteData(Stream stream)
     {
-        e.Write(_Field, 0, _Field.Length);
+        stream.Write(m_Data, 0, m_Data.Length);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task DestroyDefinition(Stream outputStream)
+    public async Task WriteDataAsync(Stream outputStream)
     {
-        await outputStream.WriteAsync(_Field, 0, _Field.Length).ConfigureAwait(continueOnCapturedContext: false);
+        await outputStream.WriteAsync(m_Data, 0, m_Data.Length).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -222,9 +222,9 @@ internal sealed partial class InfoTaskPool : AwnObject
         {
             Header.SaveToStream(outputStream);
         }
-        outputStream.Write(identifier, 0, identifier.Length);
-        outputStream.Write(consumer, 0, consumer.Length);
-        outputStream.Write(_Field, 0, _Field.Length);
+        outputStream.Write(m_Marker, 0, m_Marker.Length);
+        outputStream.Write(m_Length, 0, m_Length.Length);
+        outputStream.Write(m_Data, 0, m_Data.Length);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -241,16 +241,16 @@ internal sealed partial class InfoTaskPool : AwnObject
         {
             await Header.SaveToStreamAsync(outputStream, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
-        await outputStream.WriteAsync(identifier, 0, identifier.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        await outputStream.WriteAsync(consumer, 0, consumer.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        await outputStream.WriteAsync(_Field, 0, _Field.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await outputStream.WriteAsync(m_Marker, 0, m_Marker.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await outputStream.WriteAsync(m_Length, 0, m_Length.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await outputStream.WriteAsync(m_Data, 0, m_Data.Length, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string ToString()
     {
         string text = Header.ToString();
-        if (CollectDefinition() != ExtraInfo.Normal)
+        if (GetMarker() != ExtraInfo.Normal)
         {
             text += RegExceptionCollection.CustomizeModel(1086);
         }
@@ -258,7 +258,7 @@ internal sealed partial class InfoTaskPool : AwnObject
         {
             text += RegExceptionCollection.CustomizeModel(1064);
         }
-        text = text + RegExceptionCollection.CustomizeModel(1106) + PopDefinition();
+        text = text + RegExceptionCollection.CustomizeModel(1106) + GetLength();
         return text;
     }
 }

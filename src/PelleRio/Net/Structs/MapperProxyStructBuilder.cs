@@ -14,38 +14,38 @@ namespace PelleRio.Net.Structs
         /// Upper bound on payload bytes held per record; a chunk of exactly this size is marked N,
         /// any shorter one E.
         /// </summary>
-        private const int _Merchant = 4006;
+        private const int MaxDataLength = 4006;
 
-        private readonly byte[] _Code;
+        private readonly byte[] m_Length;
 
-        private readonly byte[] m_Token;
+        private readonly byte[] m_Marker;
 
-        private byte[] m_Status;
+        private byte[] m_Data;
         private byte[] Data
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return m_Status;
+                return m_Data;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 // Longer input is truncated to the first 4006 bytes rather than rejected.
-                int newSize = (value.Length > _Merchant) ? _Merchant : value.Length;
-                m_Status = new byte[newSize];
-                Array.Copy(value, m_Status, newSize);
+                int newSize = (value.Length > MaxDataLength) ? MaxDataLength : value.Length;
+                m_Data = new byte[newSize];
+                Array.Copy(value, m_Data, newSize);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void PushMerchant(int number)
+        public void SetLength(int length)
         {
             try
             {
                 // Stores the count in the length code; a rejected value is traced and the code is
                 // left as it was.
-                WrapperTokenAuth.WriteInt(number, _Code);
+                WrapperTokenAuth.WriteInt(length, m_Length);
             }
             catch (AwnIllegalNumberException exception)
             {
@@ -54,12 +54,12 @@ namespace PelleRio.Net.Structs
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public int AwakeMerchant()
+        public int GetLength()
         {
             try
             {
                 // Returns -1 when decoding fails, which makes LoadFromStream reject the record.
-                return WrapperTokenAuth.ReadInt(_Code);
+                return WrapperTokenAuth.ReadInt(m_Length);
             }
             catch (Exception exception) when (exception is AwnIllegalNumberException || exception is FormatException || exception is OverflowException)
             {
@@ -69,15 +69,14 @@ namespace PelleRio.Net.Structs
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetupMerchant(AccessibleObjectType type)
+        public void SetMarker(AccessibleObjectType value)
         {
-            WrapperTokenAuth.WriteChar((char)type, m_Token);
+            WrapperTokenAuth.WriteChar((char)value, m_Marker);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public AccessibleObjectType RegisterMerchant()
+        public AccessibleObjectType GetMarker()
         {
-            int numAccounts = WrapperTokenAuth.ReadChar(m_Token);
-            return (AccessibleObjectType)numAccounts;
+            return (AccessibleObjectType)WrapperTokenAuth.ReadChar(m_Marker);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override object Clone()
@@ -85,62 +84,62 @@ namespace PelleRio.Net.Structs
             return new MapperProxyStructBuilder(this);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool StartMerchant(Stream dataStream)
+        public bool ReadData(Stream dataStream)
         {
             // Only the bytes left after the current position count, so the stream must support
             // Length and Position.
             long remaining = dataStream.Length - dataStream.Position;
-            int numberBytes = (remaining >= _Merchant) ? _Merchant : (int)remaining;
-            byte[] status = new byte[numberBytes];
+            int numberBytes = (remaining >= MaxDataLength) ? MaxDataLength : (int)remaining;
+            byte[] data = new byte[numberBytes];
             // Zero remaining bytes still succeeds and yields an empty payload marked E with length
             // code 0.
-            if (numberBytes > 0 && dataStream.Read(status, 0, numberBytes) != numberBytes)
+            if (numberBytes > 0 && dataStream.Read(data, 0, numberBytes) != numberBytes)
             {
                 return false;
             }
-            m_Status = status;
+            m_Data = data;
             // A full chunk means more data may follow; for example, 10000 bytes split as 4006,
             // 4006, 1988, and only the last gets E.
-            SetupMerchant((numberBytes == _Merchant) ? AccessibleObjectType.N : AccessibleObjectType.E);
-            PushMerchant(numberBytes);
+            SetMarker((numberBytes == MaxDataLength) ? AccessibleObjectType.N : AccessibleObjectType.E);
+            SetLength(numberBytes);
             return true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool LoadFromStream(Stream dataStream, bool isWithExtension)
+        public override bool LoadFromStream(Stream dataStream, bool loadHeader)
         {
             // Field order must match SaveToStream: optional header, type marker, length code, then
             // payload.
-            if (isWithExtension && !Header.LoadFromStream(dataStream))
+            if (loadHeader && !Header.LoadFromStream(dataStream))
             {
                 return false;
             }
-            if (dataStream.Read(m_Token, 0, m_Token.Length) != m_Token.Length)
+            if (dataStream.Read(m_Marker, 0, m_Marker.Length) != m_Marker.Length)
             {
                 return false;
             }
-            if (dataStream.Read(_Code, 0, _Code.Length) != _Code.Length)
+            if (dataStream.Read(m_Length, 0, m_Length.Length) != m_Length.Length)
             {
                 return false;
             }
-            if (AwakeMerchant() < 0)
+            if (GetLength() < 0)
             {
                 return false;
             }
             // The payload buffer is reused only when it already has the decoded length.
-            if (m_Status == null || m_Status.Length != AwakeMerchant())
+            if (m_Data == null || m_Data.Length != GetLength())
             {
-                m_Status = new byte[AwakeMerchant()];
+                m_Data = new byte[GetLength()];
             }
-            if (m_Status.Length == 0)
+            if (m_Data.Length == 0)
             {
                 return true;
             }
             // Stream.Read may return fewer bytes than asked, so reading continues until the length
             // code is reached.
-            int numberBytes = dataStream.Read(m_Status, 0, m_Status.Length);
-            while (numberBytes != AwakeMerchant())
+            int numberBytes = dataStream.Read(m_Data, 0, m_Data.Length);
+            while (numberBytes != GetLength())
             {
-                int read = dataStream.Read(m_Status, numberBytes, AwakeMerchant() - numberBytes);
+                int read = dataStream.Read(m_Data, numberBytes, GetLength() - numberBytes);
                 // End of stream before the full payload arrives makes the load fail.
                 if (read == 0)
                 {
@@ -151,33 +150,33 @@ namespace PelleRio.Net.Structs
             return true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RemoveMerchant(Stream dataStream)
+        public void WriteData(Stream dataStream)
         {
             // Writes the payload alone, with no header, marker or length code.
-            dataStream.Write(m_Status, 0, m_Status.Length);
+            dataStream.Write(m_Data, 0, m_Data.Length);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void SaveToStream(Stream dataStream, bool isWithExtension)
+        public override void SaveToStream(Stream dataStream, bool saveHeader)
         {
-            if (isWithExtension)
+            if (saveHeader)
             {
                 Header.SaveToStream(dataStream);
             }
-            dataStream.Write(m_Token, 0, m_Token.Length);
-            dataStream.Write(_Code, 0, _Code.Length);
+            dataStream.Write(m_Marker, 0, m_Marker.Length);
+            dataStream.Write(m_Length, 0, m_Length.Length);
             // Assumes the payload is set; a record never filled or loaded has no payload buffer.
-            dataStream.Write(m_Status, 0, m_Status.Length);
+            dataStream.Write(m_Data, 0, m_Data.Length);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override string ToString()
         {
-            string _str = Header.ToString();
+            string text = Header.ToString();
             // The text shows one label for a full chunk (N) and another for every other marker,
             // followed by the length code.
-            _str += (RegisterMerchant() == AccessibleObjectType.N) ? FilterToken.ExcludeToken(140) : FilterToken.ExcludeToken(162);
-            _str += FilterToken.ExcludeToken(0xb6);
-            _str += AwakeMerchant();
-            return _str;
+            text += (GetMarker() == AccessibleObjectType.N) ? FilterToken.ExcludeToken(140) : FilterToken.ExcludeToken(162);
+            text += FilterToken.ExcludeToken(0xb6);
+            text += GetLength();
+            return text;
         }
 
         internal static bool StopStrategy()
