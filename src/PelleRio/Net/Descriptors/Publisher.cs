@@ -47,9 +47,9 @@ namespace PelleRio.Net.Descriptors
 			return (AwnAction) WrapperTokenAuth.ReadChar(m_Action);
 		}
 
-		public void SetAction(AwnAction e)
+		public void SetAction(AwnAction action)
 		{
-			WrapperTokenAuth.WriteChar((char) e, m_Action);
+			WrapperTokenAuth.WriteChar((char) action, m_Action);
 		}
 		
 		public AwnDIQuality DIQuality
@@ -98,9 +98,9 @@ namespace PelleRio.Net.Descriptors
 			return WrapperTokenAuth.ReadString(m_Label);
 		}
 
-		public void SetLabel(string e)
+		public void SetLabel(string label)
 		{
-			WrapperTokenAuth.WriteString(e, m_Label);
+			WrapperTokenAuth.WriteString(label, m_Label);
 		}
 		#endregion
 
@@ -119,59 +119,57 @@ namespace PelleRio.Net.Descriptors
 		/// bytes. Stream.Read may return fewer bytes than asked even before the end, which also
 		/// returns false here.
 		/// </summary>
-		public override bool LoadFromStream(Stream e, bool p)
+		public override bool LoadFromStream(Stream stream, bool loadHeader)
 		{
-			// The header is read only when p is true; the writer must have been called with the
-			// same p.
-			if (p && !Header.LoadFromStream(e)) return false;
-			if (e.Read(m_Action, 0, m_Action.Length) != m_Action.Length) return false;
-			if (e.Read(m_Priority, 0, m_Priority.Length) != m_Priority.Length) return false;
-			if (e.Read(m_DOQuality, 0, m_DOQuality.Length) != m_DOQuality.Length) return false;
-			if (e.Read(m_DIQuality, 0, m_DIQuality.Length) != m_DIQuality.Length) return false;
-			if (e.Read(m_License, 0, m_License.Length) != m_License.Length) return false;
-			if (e.Read(m_Repeat, 0, m_Repeat.Length) != m_Repeat.Length) return false;
-			if (e.Read(m_RepeatSince, 0, m_RepeatSince.Length) != m_RepeatSince.Length) return false;
-			if (e.Read(m_Label, 0, m_Label.Length) != m_Label.Length) return false;
-			if (e.Read(m_Reserved, 0, m_Reserved.Length) != m_Reserved.Length) return false;
+			// The header is read only when loadHeader is true; the writer must have been called with
+			// the same value.
+			if (loadHeader && !Header.LoadFromStream(stream)) return false;
+			if (stream.Read(m_Action, 0, m_Action.Length) != m_Action.Length) return false;
+			if (stream.Read(m_Priority, 0, m_Priority.Length) != m_Priority.Length) return false;
+			if (stream.Read(m_DOQuality, 0, m_DOQuality.Length) != m_DOQuality.Length) return false;
+			if (stream.Read(m_DIQuality, 0, m_DIQuality.Length) != m_DIQuality.Length) return false;
+			if (stream.Read(m_License, 0, m_License.Length) != m_License.Length) return false;
+			if (stream.Read(m_Repeat, 0, m_Repeat.Length) != m_Repeat.Length) return false;
+			if (stream.Read(m_RepeatSince, 0, m_RepeatSince.Length) != m_RepeatSince.Length) return false;
+			if (stream.Read(m_Label, 0, m_Label.Length) != m_Label.Length) return false;
+			if (stream.Read(m_Reserved, 0, m_Reserved.Length) != m_Reserved.Length) return false;
 			return true;
 		}
 
 		/// <summary>
-		/// p must match the value given to LoadFromStream, so that the header is present on both
-		/// sides or on neither.
+		/// saveHeader must match the value given to LoadFromStream, so that the header is present on
+		/// both sides or on neither.
 		/// </summary>
-		public override void SaveToStream(Stream e, bool p)
+		public override void SaveToStream(Stream stream, bool saveHeader)
 		{
-			if (p) Header.SaveToStream(e);
-			e.Write(m_Action, 0, m_Action.Length);
-			e.Write(m_Priority, 0, m_Priority.Length);
-			e.Write(m_DOQuality, 0, m_DOQuality.Length);
-			e.Write(m_DIQuality, 0, m_DIQuality.Length);
-			e.Write(m_License, 0, m_License.Length);
-			e.Write(m_Repeat, 0, m_Repeat.Length);
-			e.Write(m_RepeatSince, 0, m_RepeatSince.Length);
-			e.Write(m_Label, 0, m_Label.Length);
-			e.Write(m_Reserved, 0, m_Reserved.Length);
+			if (saveHeader) Header.SaveToStream(stream);
+			stream.Write(m_Action, 0, m_Action.Length);
+			stream.Write(m_Priority, 0, m_Priority.Length);
+			stream.Write(m_DOQuality, 0, m_DOQuality.Length);
+			stream.Write(m_DIQuality, 0, m_DIQuality.Length);
+			stream.Write(m_License, 0, m_License.Length);
+			stream.Write(m_Repeat, 0, m_Repeat.Length);
+			stream.Write(m_RepeatSince, 0, m_RepeatSince.Length);
+			stream.Write(m_Label, 0, m_Label.Length);
+			stream.Write(m_Reserved, 0, m_Reserved.Length);
 		}
 		#endregion
 
-        #region Amazing ToString()
+        #region ToString()
         public override string ToString()
         {
-            string tc, tk;
-            AwnAction ac = GetAction();
-            switch (ac)
+            string text;
+            switch (GetAction())
             {
-                case AwnAction.Announce: tc = FilterToken.ExcludeToken(2984); break;
-                case AwnAction.Query: tc = FilterToken.ExcludeToken(3034); break;
-                case AwnAction.Login: tc = FilterToken.ExcludeToken(3004); break;
-                case AwnAction.Logoff: tc = FilterToken.ExcludeToken(3018); break;
-                case AwnAction.Query2: tc = FilterToken.ExcludeToken(3048); break;
-                default: tc = FilterToken.ExcludeToken(3064); break;
+                case AwnAction.Announce: text = FilterToken.ExcludeToken(2984); break;
+                case AwnAction.Query: text = FilterToken.ExcludeToken(3034); break;
+                case AwnAction.Login: text = FilterToken.ExcludeToken(3004); break;
+                case AwnAction.Logoff: text = FilterToken.ExcludeToken(3018); break;
+                case AwnAction.Query2: text = FilterToken.ExcludeToken(3048); break;
+                default: text = FilterToken.ExcludeToken(3064); break;
             }
-            // With no header, tk is null, and string concatenation treats null as empty.
-            tk = (Header != null) ? Header.ToString() : null;
-            return tk + FilterToken.ExcludeToken(3096) + tc;
+            // With no header, the header text is null, and string concatenation treats null as empty.
+            return Header?.ToString() + FilterToken.ExcludeToken(3096) + text;
         }
         #endregion
 
