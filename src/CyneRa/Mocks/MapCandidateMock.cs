@@ -11,9 +11,9 @@ namespace CyneRa.Mocks
     internal sealed class MapCandidateMock : EventArgs
     {
 
-        private readonly IPAddress test;
+        private readonly IPAddress m_Address;
 
-		private readonly string m_Mock;
+		private readonly string m_Version;
         
         /// <summary>
         /// The type initialiser spins forever unless the transformed public key token matches the
@@ -33,16 +33,16 @@ namespace CyneRa.Mocks
         /// <summary>
         /// Returns the stored address as is, with no copy and no null check.
         /// </summary>
-        internal IPAddress CustomizeMerchant()
+        internal IPAddress GetAddress()
         {
-            return test;
+            return m_Address;
         }
         
         internal String Version
         {
             get
             {
-                return m_Mock;
+                return m_Version;
             }
         }
 

@@ -16,108 +16,108 @@ namespace PelleRio.Net.Exporters
 {
 	sealed partial class AccountCustomerExporter : IDisposable
 	{
-		internal const Int32 _Advisor = 23232;
-		const Int32 m_System = 3000;
-		const String collection = "AWN-NETMAN";
-		const String _Worker = "AWN-REQUEST";
-		const Int32 client = 100;
+		internal const Int32 Port = 23232;
+		const Int32 RetryDelay = 3000;
+		const String ServerTag = "AWN-NETMAN";
+		const String RequestTag = "AWN-REQUEST";
+		const Int32 PollTimeout = 100;
 
 
-		static readonly object role;
-		static AccountCustomerExporter wrapper;
-		readonly AwnDebug m_Message;
-		readonly List<IPAddress> context;
+		static readonly object m_SyncRoot;
+		static AccountCustomerExporter m_Instance;
+		readonly AwnDebug m_Debug;
+		readonly List<IPAddress> m_LocalAddresses;
 
-		readonly Byte[] listener;
-		readonly Byte[] m_List;
+		readonly Byte[] m_ReceiveBuffer;
+		readonly Byte[] m_RequestBytes;
 
-		readonly List<Socket> candidate;
+		readonly List<Socket> m_Sockets;
 
-		IPAddress _Writer;
-		String _Watcher;
-		Boolean m_Tokenizer;
-		volatile Boolean rule;
-		Boolean definition;
-		EndPoint value;
-		String @struct;
+		IPAddress m_ServerAddress;
+		String m_Response;
+		Boolean m_Disposed;
+		volatile Boolean m_Running;
+		Boolean m_Found;
+		EndPoint m_RemoteEndPoint;
+		String m_ServerName;
 		// The latest search thread; an older one still running leaves the sockets and the flag to it.
-		volatile Thread m_Search;
+		volatile Thread m_SearchThread;
 
-		StateCustomerExporter m_Params;
-		public event StateCustomerExporter RateInstance
+		StateCustomerExporter m_ServerFound;
+		public event StateCustomerExporter ServerFound
 		{
 			add
 			{
-				StateCustomerExporter current = m_Params;
+				StateCustomerExporter current = m_ServerFound;
 				while (true)
 				{
 					StateCustomerExporter original = current;
 					StateCustomerExporter combined = (StateCustomerExporter)Delegate.Combine(original, value);
-					current = Interlocked.CompareExchange(ref m_Params, combined, original);
+					current = Interlocked.CompareExchange(ref m_ServerFound, combined, original);
 					if (ReferenceEquals(current, original)) break;
 				}
 			}
 			remove
 			{
-				StateCustomerExporter current = m_Params;
+				StateCustomerExporter current = m_ServerFound;
 				while (true)
 				{
 					StateCustomerExporter original = current;
 					StateCustomerExporter combined = (StateCustomerExporter)Delegate.Remove(original, value);
-					current = Interlocked.CompareExchange(ref m_Params, combined, original);
+					current = Interlocked.CompareExchange(ref m_ServerFound, combined, original);
 					if (ReferenceEquals(current, original)) break;
 				}
 			}
 		}
 
 
-		Boolean SelectInstance() { lock (this) return rule; }
+		Boolean IsRunning() { lock (this) return m_Running; }
 
-		void CompareInstance(Boolean enable)
+		void SetRunning(Boolean value)
 		{
-			if (rule == enable) return;
+			if (m_Running == value) return;
 			lock (this)
 			{
-				if (rule == enable) return;
-				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1220) + enable.ToString(), true);
-				rule = enable;
-				if (enable) PrepareInstance();
+				if (m_Running == value) return;
+				m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1220) + value.ToString(), true);
+				m_Running = value;
+				if (value) StartSearch();
 			}
 		}
 
-		public IPAddress InterruptInstance() { lock (this) return _Writer; }
-		public Boolean PrintInstance() { lock (this) return definition; }
-		public String SortInstance() { lock (this) return @struct; }
-		public void Dispose() { RestartInstance(true); GC.SuppressFinalize(this); }
-		public void EnableInstance() => RestartInstance(true);
-		public static AccountCustomerExporter SetInstance(AwnDebug debug) { lock (role) return wrapper ??= new AccountCustomerExporter(debug); }
+		public IPAddress GetServerAddress() { lock (this) return m_ServerAddress; }
+		public Boolean IsFound() { lock (this) return m_Found; }
+		public String GetServerName() { lock (this) return m_ServerName; }
+		public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
+		public void Close() => Dispose(true);
+		public static AccountCustomerExporter GetInstance(AwnDebug debug) { lock (m_SyncRoot) return m_Instance ??= new AccountCustomerExporter(debug); }
 
-		public void ComputeInstance() { InsertInstance(); lock (this) { definition = false; @struct = String.Empty; _Writer = IPAddress.None; } }
-		public void StopInstance() => CompareInstance(true);
-		public void InsertInstance() => CompareInstance(false);
+		public void Reset() { Stop(); lock (this) { m_Found = false; m_ServerName = String.Empty; m_ServerAddress = IPAddress.None; } }
+		public void Start() => SetRunning(true);
+		public void Stop() => SetRunning(false);
 
 
-		void CollectInstance()
+		void CloseSockets()
 		{
 			// Locked, since Dispose may run while a search uses the list.
-			lock (candidate)
+			lock (m_Sockets)
 			{
-				foreach (Socket socket in candidate) socket?.Close();
-				candidate.Clear();
+				foreach (Socket socket in m_Sockets) socket?.Close();
+				m_Sockets.Clear();
 			}
 		}
 
-		void RestartInstance(Boolean disposing)
+		void Dispose(Boolean disposing)
 		{
-			if (m_Tokenizer) return;
-			m_Tokenizer = true;
+			if (m_Disposed) return;
+			m_Disposed = true;
 			if (!disposing) return;
-			CompareInstance(false);
-			CollectInstance();
+			SetRunning(false);
+			CloseSockets();
 		}
-		void ManageInstance()
+		void CollectAddresses()
 		{
-			context.Clear();
+			m_LocalAddresses.Clear();
 			try
 			{
 				foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
@@ -128,90 +128,90 @@ namespace PelleRio.Net.Exporters
 					foreach (var unicast in properties.UnicastAddresses)
 					{
 						if (unicast.Address.AddressFamily != AddressFamily.InterNetwork) continue;
-						m_Message.WriteLine($"{ExceptionPoolDef.VisitTag(82)}{unicast.Address}");
-						context.Add(unicast.Address);
+						m_Debug.WriteLine($"{ExceptionPoolDef.VisitTag(82)}{unicast.Address}");
+						m_LocalAddresses.Add(unicast.Address);
 					}
 				}
 			}
-			catch (Exception ex){m_Message.WriteLine(ExceptionPoolDef.VisitTag(134) + ex.Message, true);}
+			catch (Exception ex){m_Debug.WriteLine(ExceptionPoolDef.VisitTag(134) + ex.Message, true);}
 
-			m_Message.WriteLine(ExceptionPoolDef.VisitTag(186) + context.Count.ToString());
+			m_Debug.WriteLine(ExceptionPoolDef.VisitTag(186) + m_LocalAddresses.Count.ToString());
 		}
-		void QueryInstance() { var handler = m_Params; handler?.Invoke(this, new WriterDispatcherRole(@struct, _Writer)); }
-		Boolean PostInstance()
+		void OnServerFound() { var handler = m_ServerFound; handler?.Invoke(this, new WriterDispatcherRole(m_ServerName, m_ServerAddress)); }
+		Boolean ReceiveResponses()
 		{
-			lock (candidate)
-			foreach (Socket socket in candidate) 
+			lock (m_Sockets)
+			foreach (Socket socket in m_Sockets) 
 			if (socket!=null)
 			try
 			{
-				if (!socket.Poll(client * 1000, SelectMode.SelectRead)) continue;
-				Int32 received = socket.ReceiveFrom(listener, ref value);
+				if (!socket.Poll(PollTimeout * 1000, SelectMode.SelectRead)) continue;
+				Int32 received = socket.ReceiveFrom(m_ReceiveBuffer, ref m_RemoteEndPoint);
 				if (received <= 0) continue;
-				_Watcher = Encoding.ASCII.GetString(listener, 0, received);
-				m_Message.WriteLine(string.Concat(value?.ToString(), ExceptionPoolDef.VisitTag(236), _Watcher), true);
-				if (!_Watcher.StartsWith(ExceptionPoolDef.VisitTag(1268)) || !rule) continue;
-				RemoveInstance(true);
+				m_Response = Encoding.ASCII.GetString(m_ReceiveBuffer, 0, received);
+				m_Debug.WriteLine(string.Concat(m_RemoteEndPoint?.ToString(), ExceptionPoolDef.VisitTag(236), m_Response), true);
+				if (!m_Response.StartsWith(ExceptionPoolDef.VisitTag(1268)) || !m_Running) continue;
+				SetFound(true);
 				return true;
 			}
 			catch (SocketException ex)
 			{
-				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1292) + socket.LocalEndPoint + ExceptionPoolDef.VisitTag(1366) + ex.ErrorCode + ExceptionPoolDef.VisitTag(236) + ex.Message, true);
+				m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1292) + socket.LocalEndPoint + ExceptionPoolDef.VisitTag(1366) + ex.ErrorCode + ExceptionPoolDef.VisitTag(236) + ex.Message, true);
 			}
 			catch (Exception ex)
 			{
-				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1374) + ex, true);
+				m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1374) + ex, true);
 			}
 
 			return false;
 		}
 
-		void StartInstance()
+		void SearchLoop()
 		{
 			try
 			{
-				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1434), true);
+				m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1434), true);
 
-				while (SelectInstance() && m_Search == Thread.CurrentThread)
+				while (IsRunning() && m_SearchThread == Thread.CurrentThread)
 				{
 					try
 					{
-						ManageInstance();
-						CalculateInstance();
-						if (PostInstance()) break;
-						Thread.Sleep(m_System);
+						CollectAddresses();
+						SendRequests();
+						if (ReceiveResponses()) break;
+						Thread.Sleep(RetryDelay);
 					}
 					catch (Exception ex)
 					{
-						m_Message.WriteLine(ExceptionPoolDef.VisitTag(1474) + ex, true);
+						m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1474) + ex, true);
 					}
 				}
 
-				CollectInstance();
-				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1528), true);
-				if (PrintInstance()) QueryInstance();
-				lock (this) if (m_Search == Thread.CurrentThread) rule = false;
+				CloseSockets();
+				m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1528), true);
+				if (IsFound()) OnServerFound();
+				lock (this) if (m_SearchThread == Thread.CurrentThread) m_Running = false;
 
-				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1586), true);
+				m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1586), true);
 			}
 			catch (Exception ex)
 			{
-				m_Message.WriteLine(ExceptionPoolDef.VisitTag(1644) + ex, true);
+				m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1644) + ex, true);
 			}
 		}
-		void CalculateInstance()
+		void SendRequests()
 		{
-			CollectInstance();
-			CreateInstance(null);
-			if (context.Count <= 0)
+			CloseSockets();
+			SendRequest(null);
+			if (m_LocalAddresses.Count <= 0)
 			{
-				CreateInstance(IPAddress.Any);
+				SendRequest(IPAddress.Any);
 				return;
 			}
-			foreach (IPAddress address in context)
-				CreateInstance(address);
+			foreach (IPAddress address in m_LocalAddresses)
+				SendRequest(address);
 		}
-		void CreateInstance(IPAddress address)
+		void SendRequest(IPAddress address)
 		{
 			Socket socket = null;
 			try
@@ -220,13 +220,13 @@ namespace PelleRio.Net.Exporters
 				IPEndPoint target; IPEndPoint local;
 
 				socket.EnableBroadcast = true;
-				target = new IPEndPoint(IPAddress.Broadcast, _Advisor);
+				target = new IPEndPoint(IPAddress.Broadcast, Port);
 
 				if (address == null)
 				{
-					m_Message.WriteLine(ExceptionPoolDef.VisitTag(1842), true);
+					m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1842), true);
 
-					target = new IPEndPoint(IPAddress.Loopback, _Advisor);
+					target = new IPEndPoint(IPAddress.Loopback, Port);
 					local = new IPEndPoint(IPAddress.Any, 0);
 				}
 				else
@@ -235,74 +235,74 @@ namespace PelleRio.Net.Exporters
 
 					if (IPAddress.IsLoopback(address))
 					{
-						target = new IPEndPoint(IPAddress.Loopback, _Advisor);
-						m_Message.WriteLine(ExceptionPoolDef.VisitTag(1714) + address, true);
+						target = new IPEndPoint(IPAddress.Loopback, Port);
+						m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1714) + address, true);
 					}
-					else m_Message.WriteLine(ExceptionPoolDef.VisitTag(1776) + address, true);
+					else m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1776) + address, true);
 				}
 
 				socket.Bind(local);
-				socket.SendTo(m_List, target);
-				lock (candidate) candidate.Add(socket);
+				socket.SendTo(m_RequestBytes, target);
+				lock (m_Sockets) m_Sockets.Add(socket);
 			}
-			catch (Exception ex){socket?.Close(); m_Message.WriteLine(ex.ToString(), true);}
+			catch (Exception ex){socket?.Close(); m_Debug.WriteLine(ex.ToString(), true);}
 		}
-		void RemoveInstance(Boolean found)
+		void SetFound(Boolean found)
 		{
 			lock (this)
 			{
-				if (found == definition) return;
+				if (found == m_Found) return;
 
 				if (found)
 				{
-					_Writer = ((IPEndPoint)value).Address;
-					@struct = _Watcher.Substring(_Watcher.LastIndexOf(ExceptionPoolDef.VisitTag(226), StringComparison.Ordinal) + 3);
+					m_ServerAddress = ((IPEndPoint)m_RemoteEndPoint).Address;
+					m_ServerName = m_Response.Substring(m_Response.LastIndexOf(ExceptionPoolDef.VisitTag(226), StringComparison.Ordinal) + 3);
 
-					if (@struct.IndexOf(ExceptionPoolDef.VisitTag(236), StringComparison.Ordinal) > -1)
-						@struct = @struct.Substring(0, @struct.IndexOf(ExceptionPoolDef.VisitTag(236), StringComparison.Ordinal));
+					if (m_ServerName.IndexOf(ExceptionPoolDef.VisitTag(236), StringComparison.Ordinal) > -1)
+						m_ServerName = m_ServerName.Substring(0, m_ServerName.IndexOf(ExceptionPoolDef.VisitTag(236), StringComparison.Ordinal));
 
-					if (_Watcher.IndexOf(ExceptionPoolDef.VisitTag(242), StringComparison.Ordinal) > -1)
+					if (m_Response.IndexOf(ExceptionPoolDef.VisitTag(242), StringComparison.Ordinal) > -1)
 					{
-						var start = _Watcher.IndexOf(ExceptionPoolDef.VisitTag(242), StringComparison.Ordinal) + 3;
-						String address = _Watcher[start..];
+						var start = m_Response.IndexOf(ExceptionPoolDef.VisitTag(242), StringComparison.Ordinal) + 3;
+						String address = m_Response[start..];
 
-						_Writer = IPAddress.Parse(address);
-						m_Message.WriteLine(ExceptionPoolDef.VisitTag(252) + address, true);
+						m_ServerAddress = IPAddress.Parse(address);
+						m_Debug.WriteLine(ExceptionPoolDef.VisitTag(252) + address, true);
 					}
 
-					m_Message.WriteLine(ExceptionPoolDef.VisitTag(1928), true);
+					m_Debug.WriteLine(ExceptionPoolDef.VisitTag(1928), true);
 				}
 				else
 				{
-					_Writer = IPAddress.None;
-					@struct = String.Empty;
+					m_ServerAddress = IPAddress.None;
+					m_ServerName = String.Empty;
 				}
 				// Set last, so a reply whose address does not parse does not count as found.
-				definition = found;
+				m_Found = found;
 			}
 		}
-		void PrepareInstance()
+		void StartSearch()
 		{
-			definition = false;
+			m_Found = false;
 
 			// A search restarted while the previous thread still winds down waits for it.
-			Thread previous = m_Search;
-			Thread worker = new(() => { previous?.Join(); StartInstance(); })
+			Thread previous = m_SearchThread;
+			Thread worker = new(() => { previous?.Join(); SearchLoop(); })
 				       {
 					       Name = ExceptionPoolDef.VisitTag(1960),
 					       IsBackground = true
 				       };
 
-			m_Search = worker;
-			m_Message.WriteLine(ExceptionPoolDef.VisitTag(2000), true);
+			m_SearchThread = worker;
+			m_Debug.WriteLine(ExceptionPoolDef.VisitTag(2000), true);
 
 			worker.Start();
 
-			m_Message.WriteLine(ExceptionPoolDef.VisitTag(2058), true);
+			m_Debug.WriteLine(ExceptionPoolDef.VisitTag(2058), true);
 		}
 
 
-		~AccountCustomerExporter() => RestartInstance(false);
+		~AccountCustomerExporter() => Dispose(false);
 
 		static AccountCustomerExporter()
 		{
@@ -310,7 +310,7 @@ namespace PelleRio.Net.Exporters
 				while (true) ExceptionPoolDef.ce4DmfsmSrOT856tDgfrkMb();
 
 			TaskPredicateClass.SLV0fFIsptsZtjvFft17();
-			role = new object();
+			m_SyncRoot = new object();
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace PelleRio.Net.Identifiers
     internal sealed partial class ObjectValueID : IDisposable
     {
         #region Fields
-        internal const int _Mock = 23232;
+        internal const int Port = 23232;
         private const int RetryDelay = 3000;
         private const string ServerTag = "AWN-NETMAN";
         private const string RequestTag = "AWN-REQUEST";
@@ -37,7 +37,7 @@ namespace PelleRio.Net.Identifiers
         private string serverName;
         // The latest search thread; an older one still running leaves the sockets and the flag to it.
         private volatile Thread searchThread;
-        public event InstanceSystemMock SearchDefinition;
+        public event InstanceSystemMock ServerFound;
         #endregion
 
         #region Properties
@@ -71,7 +71,7 @@ namespace PelleRio.Net.Identifiers
             #endregion
         }
 
-        public IPAddress InstantiateDefinition
+        public IPAddress ServerAddress
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
@@ -83,7 +83,7 @@ namespace PelleRio.Net.Identifiers
                 }
         }
 
-        public bool StartDefinition
+        public bool IsFound
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
@@ -95,7 +95,7 @@ namespace PelleRio.Net.Identifiers
                 }
         }
 
-        public string InitDefinition
+        public string ServerName
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
@@ -121,27 +121,27 @@ namespace PelleRio.Net.Identifiers
         ~ObjectValueID() { Dispose(false); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void WriteDefinition() { Dispose(true); }
+        public void Close() { Dispose(true); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static ObjectValueID UpdateDefinition(AwnDebug e)
+        public static ObjectValueID GetInstance(AwnDebug debug)
         {
             #region Logic
             if (instance == null)
                 lock (syncRoot)
                 {
                     if (instance == null)
-                        instance = new ObjectValueID(e);
+                        instance = new ObjectValueID(debug);
                 }
             return instance;
             #endregion
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void NewDefinition()
+        public void Reset()
         {
             #region Logic
-            AssetDefinition();
+            Stop();
             lock (this)
             {
                 serverName = string.Empty;
@@ -152,10 +152,10 @@ namespace PelleRio.Net.Identifiers
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void LoginDefinition() { SetRunning(true); }
+        public void Start() { SetRunning(true); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AssetDefinition() { SetRunning(false); }
+        public void Stop() { SetRunning(false); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void CloseSockets()
@@ -209,7 +209,7 @@ namespace PelleRio.Net.Identifiers
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnServerFound() { SearchDefinition?.Invoke(this, new RuleRoleWriter(serverName, serverAddress)); }
+        private void OnServerFound() { ServerFound?.Invoke(this, new RuleRoleWriter(serverName, serverAddress)); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReceiveResponses()
@@ -262,7 +262,7 @@ namespace PelleRio.Net.Identifiers
                 }
                 CloseSockets();
                 debug.WriteLine(RegExceptionCollection.CustomizeModel(1528), true);
-                if (StartDefinition)
+                if (IsFound)
                     OnServerFound();
                 lock (this) { if (searchThread == Thread.CurrentThread) running = false; }
                 debug.WriteLine(RegExceptionCollection.CustomizeModel(1586), true);
@@ -294,11 +294,11 @@ namespace PelleRio.Net.Identifiers
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 IPEndPoint target, local;
                 socket.EnableBroadcast = true;
-                target = new IPEndPoint(IPAddress.Broadcast, _Mock);
+                target = new IPEndPoint(IPAddress.Broadcast, Port);
                 if (address == null)
                 {
                     debug.WriteLine(RegExceptionCollection.CustomizeModel(1842), true);
-                    target = new IPEndPoint(IPAddress.Loopback, _Mock);
+                    target = new IPEndPoint(IPAddress.Loopback, Port);
                     local = new IPEndPoint(IPAddress.Any, 0);
                 }
                 else
@@ -306,7 +306,7 @@ namespace PelleRio.Net.Identifiers
                     local = new IPEndPoint(address, 0);
                     if (IPAddress.IsLoopback(address))
                     {
-                        target = new IPEndPoint(IPAddress.Loopback, _Mock);
+                        target = new IPEndPoint(IPAddress.Loopback, Port);
                         debug.WriteLine(RegExceptionCollection.CustomizeModel(1714) + address, true);
                     }
                     else

@@ -14,161 +14,161 @@ namespace PelleRio.Net.Schemes
     using System.Threading;
     internal sealed partial class Instance : IDisposable
     {
-        internal const int _Candidate = 23232;
-        private const int configuration = 3000;
-        private const string service = "AWN-NETMAN";
-        private const string m_Proxy = "AWN-REQUEST";
-        private const int item = 100;
-        private static readonly object _Client;
-        private static Instance definition;
-        private readonly AwnDebug attribute;
-        private readonly List<IPAddress> initializer;
-        private readonly byte[] _Object;
-        private readonly byte[] m_Config;
-        private readonly List<Socket> order;
-        private IPAddress _Descriptor;
-        private string parameter;
-        private bool property;
-        private volatile bool m_Callback;
-        private bool getter;
-        private EndPoint _Registry;
-        private string m_Message;
+        internal const int Port = 23232;
+        private const int RetryDelay = 3000;
+        private const string ServerTag = "AWN-NETMAN";
+        private const string RequestTag = "AWN-REQUEST";
+        private const int PollTimeout = 100;
+        private static readonly object m_SyncRoot;
+        private static Instance m_Instance;
+        private readonly AwnDebug m_Debug;
+        private readonly List<IPAddress> m_LocalAddresses;
+        private readonly byte[] m_ReceiveBuffer;
+        private readonly byte[] m_RequestBytes;
+        private readonly List<Socket> m_Sockets;
+        private IPAddress m_ServerAddress;
+        private string m_Response;
+        private bool m_Disposed;
+        private volatile bool m_Running;
+        private bool m_Found;
+        private EndPoint m_RemoteEndPoint;
+        private string m_ServerName;
         // The latest search thread; an older one still running leaves the sockets and the flag to it.
-        private volatile Thread m_Search;
-        public event Customer NewMerchant;
+        private volatile Thread m_SearchThread;
+        public event Customer ServerFound;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool PopMerchant()
+        private bool IsRunning()
         {
             lock (this)
             {
-                return this.m_Callback;
+                return this.m_Running;
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void MapMerchant(bool e)
+        private void SetRunning(bool value)
         {
-            if (this.m_Callback == e)
+            if (this.m_Running == value)
             {
                 return;
             }
             lock (this)
             {
-                if (this.m_Callback == e)
+                if (this.m_Running == value)
                 {
                     return;
                 }
-                this.attribute.WriteLine(FilterToken.ExcludeToken(296) + e, true);
-                this.m_Callback = e;
-                if (e)
+                this.m_Debug.WriteLine(FilterToken.ExcludeToken(296) + value, true);
+                this.m_Running = value;
+                if (value)
                 {
-                    this.QueryMerchant();
+                    this.StartSearch();
                 }
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public IPAddress SetMerchant()
+        public IPAddress GetServerAddress()
         {
             lock (this)
             {
-                return this._Descriptor;
+                return this.m_ServerAddress;
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool ExcludeMerchant()
+        public bool IsFound()
         {
             lock (this)
             {
-                return this.getter;
+                return this.m_Found;
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public string PrepareMerchant()
+        public string GetServerName()
         {
             lock (this)
             {
-                return this.m_Message;
+                return this.m_ServerName;
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
-            ResetMerchant(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ValidateMerchant()
+        public void Close()
         {
-            ResetMerchant(true);
+            Dispose(true);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Instance CollectMerchant(AwnDebug e)
+        public static Instance GetInstance(AwnDebug debug)
         {
-            if (Instance.definition == null)
+            if (Instance.m_Instance == null)
             {
-                lock (Instance._Client)
+                lock (Instance.m_SyncRoot)
                 {
-                    if (Instance.definition == null)
+                    if (Instance.m_Instance == null)
                     {
-                        Instance.definition = new Instance(e);
+                        Instance.m_Instance = new Instance(debug);
                     }
                 }
             }
-            return Instance.definition;
+            return Instance.m_Instance;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CloneMerchant()
+        public void Reset()
         {
-            this.ReadMerchant();
+            this.Stop();
             lock (this)
             {
-                this.getter = false;
-                this.m_Message = string.Empty;
-                this._Descriptor = IPAddress.None;
+                this.m_Found = false;
+                this.m_ServerName = string.Empty;
+                this.m_ServerAddress = IPAddress.None;
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void PublishMerchant()
+        public void Start()
         {
-            this.MapMerchant(true);
+            this.SetRunning(true);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ReadMerchant()
+        public void Stop()
         {
-            this.MapMerchant(false);
+            this.SetRunning(false);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void VerifyMerchant()
+        private void CloseSockets()
         {
             // Locked, since Dispose may run while a search uses the list.
-            lock (this.order)
+            lock (this.m_Sockets)
             {
-                foreach (Socket current in this.order)
+                foreach (Socket current in this.m_Sockets)
                 {
                     current.Close();
                 }
-                this.order.Clear();
+                this.m_Sockets.Clear();
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ResetMerchant(bool e)
+        private void Dispose(bool disposing)
         {
-            if (!this.property)
+            if (!this.m_Disposed)
             {
-                this.property = true;
-                if (e)
+                this.m_Disposed = true;
+                if (disposing)
                 {
-                    this.MapMerchant(false);
-                    this.VerifyMerchant();
+                    this.SetRunning(false);
+                    this.CloseSockets();
                 }
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void AddMerchant()
+        private void CollectAddresses()
         {
-            this.initializer.Clear();
+            this.m_LocalAddresses.Clear();
             try
             {
                 NetworkInterface[] allNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
@@ -183,40 +183,40 @@ namespace PelleRio.Net.Schemes
                             {
                                 continue;
                             }
-                            this.initializer.Add(unicastIPAddressInformation.Address);
+                            this.m_LocalAddresses.Add(unicastIPAddressInformation.Address);
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                this.attribute.WriteLine(FilterToken.ExcludeToken(344) + ex);
+                this.m_Debug.WriteLine(FilterToken.ExcludeToken(344) + ex);
             }
-            this.attribute.WriteLine(FilterToken.ExcludeToken(396) + this.initializer.Count.ToString());
+            this.m_Debug.WriteLine(FilterToken.ExcludeToken(396) + this.m_LocalAddresses.Count.ToString());
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void InstantiateMerchant()
+        private void OnServerFound()
         {
-            this.NewMerchant?.Invoke(this, new MapCandidateMock(this.m_Message, this._Descriptor));
+            this.ServerFound?.Invoke(this, new MapCandidateMock(this.m_ServerName, this.m_ServerAddress));
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool AssetMerchant()
+        private bool ReceiveResponses()
         {
-            lock (this.order)
-            foreach (Socket current in this.order)
+            lock (this.m_Sockets)
+            foreach (Socket current in this.m_Sockets)
             {
                 try
                 {
                     if (current.Poll(100000, SelectMode.SelectRead))
                     {
-                        int num = current.ReceiveFrom(this._Object, ref this._Registry);
-                        if (num > 0)
+                        int count = current.ReceiveFrom(this.m_ReceiveBuffer, ref this.m_RemoteEndPoint);
+                        if (count > 0)
                         {
-                            this.parameter = Encoding.ASCII.GetString(this._Object, 0, num);
-                            this.attribute.WriteLine(this._Registry?.ToString() + FilterToken.ExcludeToken(436) + this.parameter, true);
-                            if (this.parameter.StartsWith(FilterToken.ExcludeToken(442)) && this.m_Callback)
+                            this.m_Response = Encoding.ASCII.GetString(this.m_ReceiveBuffer, 0, count);
+                            this.m_Debug.WriteLine(this.m_RemoteEndPoint?.ToString() + FilterToken.ExcludeToken(436) + this.m_Response, true);
+                            if (this.m_Response.StartsWith(FilterToken.ExcludeToken(442)) && this.m_Running)
                             {
-                                this.DeleteMerchant(true);
+                                this.SetFound(true);
                                 return true;
                             }
                         }
@@ -224,166 +224,166 @@ namespace PelleRio.Net.Schemes
                 }
                 catch (SocketException ex)
                 {
-                    this.attribute.WriteLine(string.Format(FilterToken.ExcludeToken(466), current.LocalEndPoint, ex.ErrorCode, ex.Message));
+                    this.m_Debug.WriteLine(string.Format(FilterToken.ExcludeToken(466), current.LocalEndPoint, ex.ErrorCode, ex.Message));
                 }
                 catch (Exception ex2)
                 {
-                    this.attribute.WriteLine(FilterToken.ExcludeToken(564) + ex2);
+                    this.m_Debug.WriteLine(FilterToken.ExcludeToken(564) + ex2);
                 }
             }
             return false;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CheckMerchant()
+        private void SearchLoop()
         {
             try
             {
-                this.attribute.WriteLine(FilterToken.ExcludeToken(624), true);
-                while (this.PopMerchant() && this.m_Search == Thread.CurrentThread)
+                this.m_Debug.WriteLine(FilterToken.ExcludeToken(624), true);
+                while (this.IsRunning() && this.m_SearchThread == Thread.CurrentThread)
                 {
                     try
                     {
-                        this.AddMerchant();
-                        this.CreateMerchant();
-                        if (this.AssetMerchant())
+                        this.CollectAddresses();
+                        this.SendRequests();
+                        if (this.ReceiveResponses())
                         {
                             break;
                         }
-                        Thread.Sleep(configuration);
+                        Thread.Sleep(RetryDelay);
                     }
                     catch (Exception ex)
                     {
-                        this.attribute.WriteLine(FilterToken.ExcludeToken(664) + ex, true);
+                        this.m_Debug.WriteLine(FilterToken.ExcludeToken(664) + ex, true);
                     }
                 }
-                this.VerifyMerchant();
-                this.attribute.WriteLine(FilterToken.ExcludeToken(718), true);
-                if (this.ExcludeMerchant())
+                this.CloseSockets();
+                this.m_Debug.WriteLine(FilterToken.ExcludeToken(718), true);
+                if (this.IsFound())
                 {
-                    this.InstantiateMerchant();
+                    this.OnServerFound();
                 }
                 lock (this)
                 {
-                    if (this.m_Search == Thread.CurrentThread)
-                        this.m_Callback = false;
+                    if (this.m_SearchThread == Thread.CurrentThread)
+                        this.m_Running = false;
                 }
-                this.attribute.WriteLine(FilterToken.ExcludeToken(776), true);
+                this.m_Debug.WriteLine(FilterToken.ExcludeToken(776), true);
             }
             catch (Exception ex2)
             {
-                this.attribute.WriteLine(FilterToken.ExcludeToken(834) + ex2, true);
+                this.m_Debug.WriteLine(FilterToken.ExcludeToken(834) + ex2, true);
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CreateMerchant()
+        private void SendRequests()
         {
-            this.VerifyMerchant();
-            this.MoveMerchant(null);
-            if (this.initializer.Count > 0)
+            this.CloseSockets();
+            this.SendRequest(null);
+            if (this.m_LocalAddresses.Count > 0)
             {
-                foreach (IPAddress current in this.initializer)
+                foreach (IPAddress current in this.m_LocalAddresses)
                 {
-                    this.MoveMerchant(current);
+                    this.SendRequest(current);
                 }
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void MoveMerchant(IPAddress e)
+        private void SendRequest(IPAddress address)
         {
             Socket socket = null;
             try
             {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-                IPEndPoint remoteEP = new IPEndPoint(IPAddress.Broadcast, _Candidate);
+                IPEndPoint remoteEP = new IPEndPoint(IPAddress.Broadcast, Port);
                 IPEndPoint localEP;
-                if (e == null)
+                if (address == null)
                 {
-                    this.attribute.WriteLine(FilterToken.ExcludeToken(1032), true);
-                    remoteEP = new IPEndPoint(IPAddress.Loopback, _Candidate);
+                    this.m_Debug.WriteLine(FilterToken.ExcludeToken(1032), true);
+                    remoteEP = new IPEndPoint(IPAddress.Loopback, Port);
                     localEP = new IPEndPoint(IPAddress.Any, 0);
                 }
                 else
                 {
-                    localEP = new IPEndPoint(e, 0);
-                    if (IPAddress.IsLoopback(e))
+                    localEP = new IPEndPoint(address, 0);
+                    if (IPAddress.IsLoopback(address))
                     {
-                        remoteEP = new IPEndPoint(IPAddress.Loopback, _Candidate);
-                        this.attribute.WriteLine(FilterToken.ExcludeToken(904) + e, true);
+                        remoteEP = new IPEndPoint(IPAddress.Loopback, Port);
+                        this.m_Debug.WriteLine(FilterToken.ExcludeToken(904) + address, true);
                     }
                     else
                     {
-                        this.attribute.WriteLine(FilterToken.ExcludeToken(966) + e, true);
+                        this.m_Debug.WriteLine(FilterToken.ExcludeToken(966) + address, true);
                     }
                 }
                 socket.Bind(localEP);
-                socket.SendTo(this.m_Config, remoteEP);
-                lock (this.order)
-                    this.order.Add(socket);
+                socket.SendTo(this.m_RequestBytes, remoteEP);
+                lock (this.m_Sockets)
+                    this.m_Sockets.Add(socket);
             }
             catch (Exception ex)
             {
                 socket?.Close();
-                this.attribute.WriteLine(ex.ToString());
+                this.m_Debug.WriteLine(ex.ToString());
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void DeleteMerchant(bool e)
+        private void SetFound(bool value)
         {
-            if (e == this.getter)
+            if (value == this.m_Found)
             {
                 return;
             }
             lock (this)
             {
-                if (e == this.getter)
+                if (value == this.m_Found)
                 {
                     return;
                 }
-                if (e)
+                if (value)
                 {
-                    this._Descriptor = ((IPEndPoint)this._Registry).Address;
-                    this.m_Message = this.parameter.Substring(this.parameter.LastIndexOf(FilterToken.ExcludeToken(1118), StringComparison.Ordinal) + 3);
-                    if (this.m_Message.IndexOf(FilterToken.ExcludeToken(436), StringComparison.Ordinal) > -1)
+                    this.m_ServerAddress = ((IPEndPoint)this.m_RemoteEndPoint).Address;
+                    this.m_ServerName = this.m_Response.Substring(this.m_Response.LastIndexOf(FilterToken.ExcludeToken(1118), StringComparison.Ordinal) + 3);
+                    if (this.m_ServerName.IndexOf(FilterToken.ExcludeToken(436), StringComparison.Ordinal) > -1)
                     {
-                        this.m_Message = this.m_Message.Substring(0, this.m_Message.IndexOf(FilterToken.ExcludeToken(436), StringComparison.Ordinal));
+                        this.m_ServerName = this.m_ServerName.Substring(0, this.m_ServerName.IndexOf(FilterToken.ExcludeToken(436), StringComparison.Ordinal));
                     }
-                    if (this.parameter.IndexOf(FilterToken.ExcludeToken(1128), StringComparison.Ordinal) > -1)
+                    if (this.m_Response.IndexOf(FilterToken.ExcludeToken(1128), StringComparison.Ordinal) > -1)
                     {
-                        string s = this.parameter.Substring(this.parameter.IndexOf(FilterToken.ExcludeToken(1128), StringComparison.Ordinal) + 3);
-                        this._Descriptor = IPAddress.Parse(s);
-                        this.attribute.WriteLine(FilterToken.ExcludeToken(1138) + s, true);
+                        string address = this.m_Response.Substring(this.m_Response.IndexOf(FilterToken.ExcludeToken(1128), StringComparison.Ordinal) + 3);
+                        this.m_ServerAddress = IPAddress.Parse(address);
+                        this.m_Debug.WriteLine(FilterToken.ExcludeToken(1138) + address, true);
                     }
-                    this.attribute.WriteLine(FilterToken.ExcludeToken(1172), true);
+                    this.m_Debug.WriteLine(FilterToken.ExcludeToken(1172), true);
                 }
                 else
                 {
-                    this._Descriptor = IPAddress.None;
-                    this.m_Message = string.Empty;
+                    this.m_ServerAddress = IPAddress.None;
+                    this.m_ServerName = string.Empty;
                 }
                 // Set last, so a reply whose address does not parse does not count as found.
-                this.getter = e;
+                this.m_Found = value;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void QueryMerchant()
+        private void StartSearch()
         {
-            this.getter = false;
+            this.m_Found = false;
             // A search restarted while the previous thread still winds down waits for it.
-            Thread previous = this.m_Search;
-            Thread thread = new Thread(() => { previous?.Join(); this.CheckMerchant(); });
-            this.m_Search = thread;
+            Thread previous = this.m_SearchThread;
+            Thread thread = new Thread(() => { previous?.Join(); this.SearchLoop(); });
+            this.m_SearchThread = thread;
             thread.Name = FilterToken.ExcludeToken(1204);
             thread.IsBackground = true;
-            this.attribute.WriteLine(FilterToken.ExcludeToken(1244), true);
+            this.m_Debug.WriteLine(FilterToken.ExcludeToken(1244), true);
             thread.Start();
-            this.attribute.WriteLine(FilterToken.ExcludeToken(1302), true);
+            this.m_Debug.WriteLine(FilterToken.ExcludeToken(1302), true);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         ~Instance()
         {
-            this.ResetMerchant(false);
+            this.Dispose(false);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         static Instance()
@@ -396,7 +396,7 @@ namespace PelleRio.Net.Schemes
                 }
             }
             BroadcasterToken.SLV0fFIsptsZtjvFft17();
-            Instance._Client = new object();
+            Instance.m_SyncRoot = new object();
         }
         internal static bool FindStrategy()
         {

@@ -5,19 +5,19 @@ namespace PelleRio.Net.Writers;
 
 internal sealed class RuleRoleWriter : EventArgs
 {
-    private readonly IPAddress m_Context;
-    private readonly string m_Creator;
+    private readonly IPAddress m_Address;
+    private readonly string m_Version;
 
-    internal IPAddress FillDefinition()
+    internal IPAddress GetAddress()
     {
-        return m_Context;
+        return m_Address;
     }
 
     internal string Version
     {
         get
         {
-            return m_Creator;
+            return m_Version;
         }
     }
 
