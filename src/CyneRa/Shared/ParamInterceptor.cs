@@ -15,17 +15,17 @@ namespace CyneRa.Shared
     {
         /// <summary>
         /// Volatile because the reader thread polls this flag while other threads switch it through
-        /// CreateError.
+        /// SetRunning.
         /// </summary>
-        private readonly AwnDebug dicInterceptor;
-        private readonly Stream m_CodeInterceptor;
-        private readonly Stream _ExceptionInterceptor;
-        private readonly AwnService regInterceptor;
+        private readonly AwnDebug m_Debug;
+        private readonly Stream m_InputStream;
+        private readonly Stream m_OutputStream;
+        private readonly AwnService m_Service;
 
-        private volatile bool m_AccountInterceptor;
-        private AwnMessage valueInterceptor;
-        private AwnReady m_ListenerInterceptor;
-        private Thread observerInterceptor;
+        private volatile bool m_Running;
+        private AwnMessage m_Message;
+        private AwnReady m_Ready;
+        private Thread m_Thread;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         static ParamInterceptor()
@@ -40,7 +40,7 @@ namespace CyneRa.Shared
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal bool InitError() => m_AccountInterceptor;
+        internal bool IsRunning() => m_Running;
 
         /// <summary>
         /// Does nothing if the flag already has the requested value. Clearing it closes the input
@@ -48,14 +48,14 @@ namespace CyneRa.Shared
         /// for that thread to exit. Setting it only raises the flag and starts nothing.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal void CreateError(bool value)
+        internal void SetRunning(bool value)
         {
-            if (m_AccountInterceptor == value)
+            if (m_Running == value)
             {
                 return;
             }
 
-            m_AccountInterceptor = value;
+            m_Running = value;
 
             if (value)
             {
@@ -64,28 +64,28 @@ namespace CyneRa.Shared
 
             try
             {
-                m_CodeInterceptor.Close();
+                m_InputStream.Close();
             }
             catch (Exception ex)
             {
-                dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7646) + observerInterceptor?.Name + RegExceptionCollection.CustomizeModel(7658) + ex.Message);
+                m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7646) + m_Thread?.Name + RegExceptionCollection.CustomizeModel(7658) + ex.Message);
             }
 
-            observerInterceptor?.Join(500);
+            m_Thread?.Join(500);
         }
 
         /// <summary>
         /// Ends a file transfer. In memory mode the stream must be the MemoryStream made in
-        /// FlushError, or the cast throws. Its content is wrapped before the stream is closed.
-        /// SelectError then passes the message on, even if closing fails.
+        /// OpenTargetStream, or the cast throws. Its content is wrapped before the stream is closed.
+        /// ReceiveFile then passes the message on, even if closing fails.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ComputeError(IAwnSend message, Stream stream)
+        private void CompleteTransfer(IAwnSend message, Stream stream)
         {
             AwnMemory memory = default;
             try
             {
-                if (regInterceptor.UseMemory && stream != null)
+                if (m_Service.UseMemory && stream != null)
                 {
                     memory = new AwnMemory((MemoryStream)stream);
                     message.Data = memory;
@@ -96,78 +96,78 @@ namespace CyneRa.Shared
             }
             catch (IOException ex)
             {
-                dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7666) + ex.Message);
+                m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7666) + ex.Message);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private string WriteError()
+        private string CreateTempFileName()
         {
             // Gives a name that differs on every call, because of the new GUID.
             return RegExceptionCollection.CustomizeModel(7758) + Guid.NewGuid().ToString() + RegExceptionCollection.CustomizeModel(7768);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void UpdateError(EndOfStreamException error)
+        private void HandleEndOfStream(EndOfStreamException error)
         {
-            dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7780) + error.Message);
-            CreateError(false);
-            regInterceptor.InsertInterceptor();
+            m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7780) + error.Message);
+            SetRunning(false);
+            m_Service.OnLinkLost();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void NewError(IOException error)
+        private void HandleIOException(IOException error)
         {
-            dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7812) + error.Message + RegExceptionCollection.CustomizeModel(7840) + (error.InnerException is not null ? error.InnerException.Message : string.Empty));
+            m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7812) + error.Message + RegExceptionCollection.CustomizeModel(7840) + (error.InnerException is not null ? error.InnerException.Message : string.Empty));
 
-            // Read the flag before clearing it. Closing the stream in CreateError makes the
+            // Read the flag before clearing it. Closing the stream in SetRunning makes the
             // blocked read fail with an IOException, and that must not be reported to the service
             // as a connection fault.
-            bool wasRunning = InitError();
-            CreateError(false);
+            bool wasRunning = IsRunning();
+            SetRunning(false);
             if (wasRunning)
             {
-                regInterceptor.InsertInterceptor();
+                m_Service.OnLinkLost();
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void LoginError(NotSupportedException error)
+        private void HandleNotSupportedException(NotSupportedException error)
         {
-            dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7850) + error.Message);
-            CreateError(false);
-            regInterceptor.InsertInterceptor();
+            m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7850) + error.Message);
+            SetRunning(false);
+            m_Service.OnLinkLost();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void AssetError(SocketException error)
+        private void HandleSocketException(SocketException error)
         {
-            dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7900) + error.Message);
-            CreateError(false);
-            regInterceptor.InsertInterceptor();
+            m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7900) + error.Message);
+            SetRunning(false);
+            m_Service.OnLinkLost();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ForgotError(IAwnHeader header)
+        private void DispatchHeader(IAwnHeader header)
         {
             var id = header.Id;
 
             if (id == AwnHeaderId.MessageId)
             {
-                AddError(header);
+                ReceiveMessage(header);
             }
             else if (id == AwnHeaderId.SendId)
             {
-                PublishError(header);
+                ReceiveSend(header);
             }
             else
             {
-                dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7938) + header);
+                m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7938) + header);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void PatchError(AwnSend message)
+        private void ProcessSend(AwnSend message)
         {
             // Messages without a reference are dropped.
             if (message.Reference is null)
@@ -181,8 +181,8 @@ namespace CyneRa.Shared
             switch (referenceId)
             {
                 case AwnReferenceId.TimeSync:
-                    PostError();
-                    AwakeError(message);
+                    LogResponseTime();
+                    ForwardSend(message);
                     return;
                 case AwnReferenceId.VehicleType:
                 case AwnReferenceId.Customer:
@@ -191,20 +191,20 @@ namespace CyneRa.Shared
                 case AwnReferenceId.Order:
                 case AwnReferenceId.Config:
                 case (AwnReferenceId)75:
-                case (AwnReferenceId)76:
+                case AwnReferenceId.LiveStream:
                 case (AwnReferenceId)77:
                 case AwnReferenceId.Remote:
                 case AwnReferenceId.Config2:
                 case AwnReferenceId.Install:
                     // File payloads are received chunk by chunk. Other payloads are passed on
                     // directly.
-                    if (message.CallError() == AwnDataType.File || message.CallError() == AwnDataType.EncryptedFile)
+                    if (message.GetDataType() == AwnDataType.File || message.GetDataType() == AwnDataType.EncryptedFile)
                     {
-                        SelectError(message);
+                        ReceiveFile(message);
                     }
                     else
                     {
-                        AwakeError(message);
+                        ForwardSend(message);
                     }
                     return;
                 // An echo request is answered by sending the same message back as a Delete. An
@@ -212,22 +212,22 @@ namespace CyneRa.Shared
                 case AwnReferenceId.Echo:
                     if (message.Operation == AwnOperation.Delete)
                     {
-                        AwakeError(message);
+                        ForwardSend(message);
                         return;
                     }
 
                     try
                     {
                         message.Operation = AwnOperation.Delete;
-                        GetError(message);
+                        Send(message);
                     }
                     catch (AwnIllegalOperationException ex)
                     {
-                        dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7990) + ex.Message);
+                        m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7990) + ex.Message);
                     }
                     catch (AwnIllegalNumberException ex)
                     {
-                        dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7990) + ex.Message);
+                        m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7990) + ex.Message);
                     }
                     return;
             }
@@ -235,34 +235,34 @@ namespace CyneRa.Shared
 
         /// <summary>
         /// A file message is followed by a run of sequence headers, each with one chunk of the
-        /// file. A ready acknowledgement goes out before the first chunk, in FlushError, and after
-        /// each accepted chunk. The message is passed on once, even when no chunk arrived, the
+        /// file. A ready acknowledgement goes out before the first chunk, in OpenTargetStream, and
+        /// after each accepted chunk. The message is passed on once, even when no chunk arrived, the
         /// target stream could not be opened (its chunks are then read and dropped) or the
         /// transfer broke off. A header of another kind ends the run and is handled after it.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void SelectError(AwnSend message)
+        private void ReceiveFile(AwnSend message)
         {
-            Stream stream = FlushError(message.CallError() == AwnDataType.EncryptedFile, message);
-            IAwnHeader header = SetupError();
+            Stream stream = OpenTargetStream(message.GetDataType() == AwnDataType.EncryptedFile, message);
+            IAwnHeader header = ReadHeader();
 
-            while (header != null && header.Id == AwnHeaderId.SeqId && ExcludeError(header, message, stream))
+            while (header != null && header.Id == AwnHeaderId.SeqId && ReceiveSequence(header, message, stream))
             {
-                header = SetupError();
+                header = ReadHeader();
             }
 
             // A file target left open by a transfer that broke off is released; a memory target
             // stays readable as the message's data.
-            if (!regInterceptor.UseMemory)
+            if (!m_Service.UseMemory)
             {
                 stream?.Dispose();
             }
 
-            AwakeError(message);
+            ForwardSend(message);
 
             if (header != null && header.Id != AwnHeaderId.SeqId)
             {
-                ForgotError(header);
+                DispatchHeader(header);
             }
         }
 
@@ -272,90 +272,90 @@ namespace CyneRa.Shared
         /// caller stops reading chunks.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ExcludeError(IAwnHeader header, IAwnSend message, Stream stream)
+        private bool ReceiveSequence(IAwnHeader header, IAwnSend message, Stream stream)
         {
-            var patch = new InfoTaskPool { Header = header };
+            var record = new InfoTaskPool { Header = header };
 
             try
             {
-                if (patch.LoadFromStream(m_CodeInterceptor, false))
+                if (record.LoadFromStream(m_InputStream, false))
                 {
-                    dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8054) + patch);
+                    m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8054) + record);
                 }
                 else
                 {
                     // A chunk that could not be read in full leaves the stream out of step: it is
                     // not written, reading stops and the service resets the connection.
-                    dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8082) + patch, true);
-                    m_AccountInterceptor = false;
-                    regInterceptor.InsertInterceptor();
+                    m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8082) + record, true);
+                    m_Running = false;
+                    m_Service.OnLinkLost();
                     return false;
                 }
 
                 if (stream != null)
                 {
-                    patch.WriteData(stream);
+                    record.WriteData(stream);
                     stream.Flush();
                 }
 
-                if (patch.GetMarker() == InfoTaskPool.ExtraInfo.InvalidSequence)
+                if (record.GetMarker() == InfoTaskPool.ExtraInfo.InvalidSequence)
                 {
-                    ComputeError(message, stream);
+                    CompleteTransfer(message, stream);
                     return false;
                 }
 
-                ReadError();
+                SendReady();
                 return true;
             }
             catch (SocketException ex)
             {
-                AssetError(ex);
+                HandleSocketException(ex);
             }
             catch (EndOfStreamException ex)
             {
-                UpdateError(ex);
+                HandleEndOfStream(ex);
             }
             catch (IOException ex)
             {
-                NewError(ex);
+                HandleIOException(ex);
             }
             catch (AwnIllegalNumberException ex)
             {
-                dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8154) + ex.Message);
+                m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8154) + ex.Message);
             }
             catch (NotSupportedException ex2)
             {
-                LoginError(ex2);
+                HandleNotSupportedException(ex2);
             }
             return false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void AddError(IAwnHeader header)
+        private void ReceiveMessage(IAwnHeader header)
         {
-            // Kept in a field, where StartError hands it to the service.
-            valueInterceptor = new AwnMessage { Header = header };
+            // Kept in a field, where ForwardMessage hands it to the service.
+            m_Message = new AwnMessage { Header = header };
 
             try
             {
-                valueInterceptor.LoadFromStream(m_CodeInterceptor, false);
-                StartError();
+                m_Message.LoadFromStream(m_InputStream, false);
+                ForwardMessage();
             }
             catch (SocketException ex)
             {
-                AssetError(ex);
+                HandleSocketException(ex);
             }
             catch (EndOfStreamException ex)
             {
-                UpdateError(ex);
+                HandleEndOfStream(ex);
             }
             catch (IOException ex)
             {
-                NewError(ex);
+                HandleIOException(ex);
             }
             catch (NotSupportedException ex)
             {
-                LoginError(ex);
+                HandleNotSupportedException(ex);
             }
         }
 
@@ -364,77 +364,77 @@ namespace CyneRa.Shared
         /// without closing the stream, and asks the service to reset the connection.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private IAwnHeader SetupError()
+        private IAwnHeader ReadHeader()
         {
             AwnHeader header = new();
 
             try
             {
-                dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8176));
+                m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8176));
 
-                if (!header.LoadFromStream(m_CodeInterceptor))
+                if (!header.LoadFromStream(m_InputStream))
                 {
-                    m_AccountInterceptor = false;
-                    dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8266));
-                    regInterceptor.InsertInterceptor();
+                    m_Running = false;
+                    m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8266));
+                    m_Service.OnLinkLost();
                 }
                 else
                 {
-                    dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8366) + header + RegExceptionCollection.CustomizeModel(8378));
+                    m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8366) + header + RegExceptionCollection.CustomizeModel(8378));
                     return header;
                 }
             }
             catch (SocketException ex)
             {
-                AssetError(ex);
+                HandleSocketException(ex);
             }
             catch (EndOfStreamException ex)
             {
-                UpdateError(ex);
+                HandleEndOfStream(ex);
             }
             catch (IOException ex)
             {
-                NewError(ex);
+                HandleIOException(ex);
             }
             catch (NotSupportedException ex)
             {
-                LoginError(ex);
+                HandleNotSupportedException(ex);
             }
             return null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void PublishError(IAwnHeader header)
+        private void ReceiveSend(IAwnHeader header)
         {
-            AwnSend patch = new()
+            AwnSend send = new()
             {
                 Header = header
             };
 
             try
             {
-                patch.LoadFromStream(m_CodeInterceptor, false);
-                PatchError(patch);
+                send.LoadFromStream(m_InputStream, false);
+                ProcessSend(send);
             }
             catch (SocketException ex)
             {
-                AssetError(ex);
+                HandleSocketException(ex);
             }
             catch (EndOfStreamException ex)
             {
-                UpdateError(ex);
+                HandleEndOfStream(ex);
             }
             catch (IOException ex)
             {
-                NewError(ex);
+                HandleIOException(ex);
             }
             catch (AwnIllegalNumberException ex)
             {
-                dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8424) + ex.Message);
+                m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8424) + ex.Message);
             }
             catch (NotSupportedException ex)
             {
-                LoginError(ex);
+                HandleNotSupportedException(ex);
             }
         }
 
@@ -443,47 +443,47 @@ namespace CyneRa.Shared
         /// always closes the input stream and clears the flag when it leaves, whatever the reason.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void FindError()
+        private void Run()
         {
-            dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8446) + observerInterceptor?.Name);
+            m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8446) + m_Thread?.Name);
             try
             {
-                while (InitError())
+                while (IsRunning())
                 {
-                    IAwnHeader head = SetupError();
+                    IAwnHeader header = ReadHeader();
 
-                    if (head != null)
+                    if (header != null)
                     {
-                        ForgotError(head);
+                        DispatchHeader(header);
                     }
                 }
             }
             catch (ThreadAbortException exc)
             {
-                dicInterceptor.WriteLine(exc.Message + RegExceptionCollection.CustomizeModel(236) + exc.ExceptionState);
-                m_AccountInterceptor = false;
+                m_Debug.WriteLine(exc.Message + RegExceptionCollection.CustomizeModel(236) + exc.ExceptionState);
+                m_Running = false;
             }
             catch (ObjectDisposedException ex)
             {
-                dicInterceptor.WriteLine(ex.Message);
+                m_Debug.WriteLine(ex.Message);
             }
             finally
             {
                 try
                 {
-                    m_CodeInterceptor.Close();
-                    dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8466));
+                    m_InputStream.Close();
+                    m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8466));
                 }
                 catch (IOException ex)
                 {
-                    dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(7812) + ex.Message);
+                    m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(7812) + ex.Message);
                 }
                 catch (ObjectDisposedException ex2)
                 {
-                    dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8522) + ex2.Message);
+                    m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8522) + ex2.Message);
                 }
-                dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8576));
-                CreateError(false);
+                m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8576));
+                SetRunning(false);
             }
         }
 
@@ -492,19 +492,19 @@ namespace CyneRa.Shared
         /// before each send.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ReadError()
+        private void SendReady()
         {
-            if (m_ListenerInterceptor == null)
+            if (m_Ready == null)
             {
-                m_ListenerInterceptor = new AwnReady(regInterceptor.QueryInterceptor())
+                m_Ready = new AwnReady(m_Service.ReadToken())
                 {
                     Repeat = AwnRepeat.Last,
-                    RepeatSince = (DateTime)new AwnDateTime(AwnDateTimeType.NotUsed)
+                    RepeatSince = new AwnDateTime(AwnDateTimeType.NotUsed)
                 };
             }
 
-            m_ListenerInterceptor.Header.Time = new AwnDateTime(DateTime.Now);
-            GetError(m_ListenerInterceptor);
+            m_Ready.Header.Time = new AwnDateTime(DateTime.Now);
+            Send(m_Ready);
         }
 
         /// <summary>
@@ -513,20 +513,20 @@ namespace CyneRa.Shared
         /// and the buffer grows as needed.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void GetError(IAwnObject item)
+        private void Send(IAwnObject item)
         {
             MemoryStream buffer = new MemoryStream(500);
             item.SaveToStream(buffer, true);
-            buffer.WriteTo(_ExceptionInterceptor);
-            _ExceptionInterceptor.Flush();
+            buffer.WriteTo(m_OutputStream);
+            m_OutputStream.Flush();
             buffer.Close();
             buffer.Dispose();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void PostError()
+        private void LogResponseTime()
         {
-            dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8594));
+            m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8594));
         }
 
         /// <summary>
@@ -535,15 +535,15 @@ namespace CyneRa.Shared
         /// been replaced by then.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private Stream FlushError(bool encrypted, IAwnSend message)
+        private Stream OpenTargetStream(bool encrypted, IAwnSend message)
         {
             Stream stream = default;
             IAwnMemory memory = default;
             string fileName = default;
-            ReadError();
+            SendReady();
             try
             {
-                if (regInterceptor.UseMemory)
+                if (m_Service.UseMemory)
                 {
                     if (encrypted)
                     {
@@ -561,14 +561,14 @@ namespace CyneRa.Shared
                 {
                     // The fallback to the system temp path is stored back on the service, so later
                     // transfers use it too.
-                    if (string.IsNullOrEmpty(regInterceptor.TempDir) || !Directory.Exists(regInterceptor.TempDir))
+                    if (string.IsNullOrEmpty(m_Service.TempDir) || !Directory.Exists(m_Service.TempDir))
                     {
-                        regInterceptor.TempDir = Path.GetTempPath();
+                        m_Service.TempDir = Path.GetTempPath();
                     }
 
                     // A new GUID per transfer keeps file names apart. FileMode.Create would
                     // overwrite an existing file of the same name.
-                    fileName = regInterceptor.TempDir + Path.DirectorySeparatorChar + WriteError();
+                    fileName = m_Service.TempDir + Path.DirectorySeparatorChar + CreateTempFileName();
                     stream = new BufferedStream(new FileStream(fileName, FileMode.Create));
 
                     IAwnFile file;
@@ -584,39 +584,39 @@ namespace CyneRa.Shared
                     file.FileName = fileName;
                     message.Data = file;
 
-                    dicInterceptor.WriteLine(RegExceptionCollection.CustomizeModel(8686) + fileName);
+                    m_Debug.WriteLine(RegExceptionCollection.CustomizeModel(8686) + fileName);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                dicInterceptor.WriteLine(ex.Message);
+                m_Debug.WriteLine(ex.Message);
                 stream = null;
             }
             return stream;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void InstantiateError()
+        private void StartThread()
         {
             // A background thread, so it does not keep the process alive on shutdown.
-            observerInterceptor = new Thread(FindError)
+            m_Thread = new Thread(Run)
             {
-                Name = RegExceptionCollection.CustomizeModel(8728) + regInterceptor.DId + RegExceptionCollection.CustomizeModel(3302) + regInterceptor.DLoc,
+                Name = RegExceptionCollection.CustomizeModel(8728) + m_Service.DId + RegExceptionCollection.CustomizeModel(3302) + m_Service.DLoc,
                 IsBackground = true
             };
-            observerInterceptor.Start();
+            m_Thread.Start();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void AwakeError(IAwnSend message)
+        private void ForwardSend(IAwnSend message)
         {
-            regInterceptor.ReflectInterceptor(message);
+            m_Service.OnSendReceived(message);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void StartError()
+        private void ForwardMessage()
         {
-            regInterceptor.PrepareInterceptor(valueInterceptor);
+            m_Service.OnMessageReceived(m_Message);
         }
 
         internal static bool ReflectClient()

@@ -148,7 +148,7 @@ namespace PelleRio.Net.Descriptors
 
             // The service is called even when closing the storage raised an IOException, so it
             // always gets the send operation that ended the transfer.
-            _service.DefineCode(_send); // _send: Received Send Operation containing Image Data as byte[] in MemoryMethod, and as Filepath string in FileMethod
+            _service.OnSendReceived(_send); // _send: Received Send Operation containing Image Data as byte[] in MemoryMethod, and as Filepath string in FileMethod
         }
 
         /// <summary>
@@ -164,19 +164,19 @@ namespace PelleRio.Net.Descriptors
         private void HandleEndOfStream(EndOfStreamException E) {
             _debug.WriteLine("Stream elegantly closed. Error message: " + E.Message);
             Processing = false;
-            _service?.CompareCode();
+            _service?.OnLinkLost();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void HandleIOException(IOException E) {
             _debug.WriteLine("broken content caused simply by IOE exception. IOE message: " + E.Message + ", IOE Inner-Exception: " + (E.InnerException != null ? E.InnerException.Message : string.Empty));
-            // CompareCode is called only when this call is the one that stops processing, so an
+            // OnLinkLost is called only when this call is the one that stops processing, so an
             // IOException that arrives after shutdown has begun (for example from the stream being
             // closed) does not notify the service twice.
             bool wasProcessing = Processing;
             Processing = false;
             if (_service != null && wasProcessing) {
-                _service.CompareCode();
+                _service.OnLinkLost();
             }
         }
 
@@ -184,7 +184,7 @@ namespace PelleRio.Net.Descriptors
         private void HandleNotSupportedException(NotSupportedException E) {
             _debug.WriteLine("broken content caused simply by NSE exception. NSE message: " + E.Message);
             Processing = false;
-            _service?.CompareCode();
+            _service?.OnLinkLost();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -192,7 +192,7 @@ namespace PelleRio.Net.Descriptors
             // [Connection Shutdown]: either from the client or the server.
             _debug.WriteLine("broken content caused simply by SE exception. SE message: " + E.Message);
             Processing = false;
-            _service?.CompareCode();
+            _service?.OnLinkLost();
         }
 
         #endregion
@@ -232,7 +232,7 @@ namespace PelleRio.Net.Descriptors
             // skipped: processing stops as after a header that could not be read.
             _debug.WriteLine("Message Unknown, skipping: " + _header);
             _processing = false;
-            _service?.CompareCode();
+            _service?.OnLinkLost();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -278,7 +278,7 @@ namespace PelleRio.Net.Descriptors
                 case AwnReferenceId.Install:
                     // Only file-typed data needs a follow-up transfer of records; other data types
                     // arrive complete in the send itself and go straight to the service.
-                    if (_send.InstantiateCode() != AwnDataType.File) {
+                    if (_send.GetDataType() != AwnDataType.File) {
                         HandOverSend();
                     }
                     else {
@@ -308,7 +308,7 @@ namespace PelleRio.Net.Descriptors
                     // of step, so processing stops as after a header that could not be read.
                     _debug.WriteLine("Loading Record has not enough data. Incomplete: " + AwnMessage, true);
                     _processing = false;
-                    _service?.CompareCode();
+                    _service?.OnLinkLost();
                     return;
                 }
 
@@ -423,7 +423,7 @@ namespace PelleRio.Net.Descriptors
                             // Seems like we had EoF
                             _processing = false;
                             _debug.WriteLine("Loading Header was not successful (not enough data in stream).");
-                            _service?.CompareCode();
+                            _service?.OnLinkLost();
                         }
                         else {
                             _debug.WriteLine("Successfully Loaded Header: " + _header + ".");
@@ -595,7 +595,7 @@ namespace PelleRio.Net.Descriptors
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void HandOverSend() {
-            _service.DefineCode(_send);
+            _service.OnSendReceived(_send);
         }
         #endregion
 
@@ -605,7 +605,7 @@ namespace PelleRio.Net.Descriptors
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void HandOverMessage() {
-            _service.FlushCode(_message);
+            _service.OnMessageReceived(_message);
         }
         #endregion
     }

@@ -81,32 +81,32 @@ namespace PelleRio.Net.Listeners
         {
             _debug.WriteLine(">>> End Of Stream Exception !!!\n>>> " + ex.Message);
             SetRunning(false);
-            _service.MapPredicate();
+            _service.OnLinkLost();
         }
         private void HandleIOException(IOException ex)
         {
             _debug.WriteLine(">>> IO Exception !!!\n>>> " + ex.Message + "\n>>> " + (ex.InnerException is not null ? ex.InnerException.Message : string.Empty));
-            // The state is captured before SetRunning clears it, so MapPredicate is reported only
+            // The state is captured before SetRunning clears it, so OnLinkLost is called only
             // by the first failure path. A second IOException raised after shutdown began stays
             // silent.
             bool wasRunning = IsRunning();
             SetRunning(false);
             if (wasRunning)
             {
-                _service.MapPredicate();
+                _service.OnLinkLost();
             }
         }
         private void HandleNotSupported(NotSupportedException ex)
         {
             _debug.WriteLine(">>> Not Supported Exception !!!\n>>> " + ex.Message);
             SetRunning(false);
-            _service.MapPredicate();
+            _service.OnLinkLost();
         }
         private void HandleSocketException(SocketException ex)
         {
             _debug.WriteLine(">>> Socket Exception !!!\n>>> " + ex.Message);
             SetRunning(false);
-            _service.MapPredicate();
+            _service.OnLinkLost();
         }
         private void DispatchHeader(IAwnHeader header)
         {
@@ -172,7 +172,7 @@ namespace PelleRio.Net.Listeners
                 case AwnReferenceId.Install:
                     // Only file-type payloads start a chunked transfer on the following headers.
                     // All other data types arrive in full within this send.
-                    switch (send.DeletePool())
+                    switch (send.GetDataType())
                     {
                         case AwnDataType.File:
                         case AwnDataType.EncryptedFile:
@@ -187,7 +187,7 @@ namespace PelleRio.Net.Listeners
         }
         private void ReceiveFile(AwnSend send)
         {
-            Stream target = OpenTargetStream(send.DeletePool() == AwnDataType.EncryptedFile, send);
+            Stream target = OpenTargetStream(send.GetDataType() == AwnDataType.EncryptedFile, send);
             IAwnHeader header = ReadHeader();
             // Each chunk needs its own SeqId header. A missing header or a header of another id
             // ends the loop; a null target still reads its chunks and drops them. The send is
@@ -223,7 +223,7 @@ namespace PelleRio.Net.Listeners
                 {
                     _debug.WriteLine(">>> Warning !!! " + account, true);
                     _isRunning = false;
-                    _service.MapPredicate();
+                    _service.OnLinkLost();
                     return false;
                 }
 
@@ -318,7 +318,7 @@ namespace PelleRio.Net.Listeners
                     // the Run loop then exits and its finally block closes the stream.
                     _isRunning = false;
                     _debug.WriteLine("- Error while receiving Header.");
-                    _service.MapPredicate();
+                    _service.OnLinkLost();
                 }
             }
             catch (SocketException ex)
@@ -423,7 +423,7 @@ namespace PelleRio.Net.Listeners
             {
                 // The ready notice is built once and reused. Only its header time is refreshed for
                 // each send.
-                _ready = new AwnReady(_service.InvokePredicate())
+                _ready = new AwnReady(_service.ReadToken())
                 {
                     Repeat = AwnRepeat.Last,
                     RepeatSince = (DateTime)new AwnDateTime(AwnDateTimeType.NotUsed)
@@ -515,11 +515,11 @@ namespace PelleRio.Net.Listeners
         }
         private void ForwardSend(IAwnSend send)
         {
-            _service.ConnectPredicate(send);
+            _service.OnSendReceived(send);
         }
         private void ForwardMessage()
         {
-            _service.PatchPredicate(_message);
+            _service.OnMessageReceived(_message);
         }
 
         static ConfigurationPredicate()
