@@ -12,46 +12,46 @@ namespace CyneRa.Shared
 {
     internal class ResolverInterceptor
     {
-        private readonly IAwnDebug decoratorInterceptor;
-        private readonly Stream _FacadeInterceptor;
-        private AwnReady paramsInterceptor;
-        private readonly AwnAsyncService _PublisherInterceptor;
+        private readonly IAwnDebug m_Debug;
+        private readonly Stream m_Stream;
+        private AwnReady m_Ready;
+        private readonly AwnAsyncService m_Service;
         internal AwnMessage Message { get; private set; }
 
-        internal async Task<IAwnSend> SearchInterceptor(CancellationToken cancellationToken)
+        internal async Task<IAwnSend> ReceiveAsync(CancellationToken cancellationToken)
         {
-            return await DefineInterceptor(await FillInterceptor(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+            return await DispatchHeaderAsync(await ReadHeaderAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
         }
 
-        private async Task<AwnHeader> FillInterceptor(CancellationToken cancellationToken)
+        private async Task<AwnHeader> ReadHeaderAsync(CancellationToken cancellationToken)
         {
             var header = new AwnHeader();
             try
             {
-                decoratorInterceptor.WriteLine("CLIENT: Start receiving ...");
-                if (await header.LoadFromStreamAsync(_FacadeInterceptor, cancellationToken).ConfigureAwait(false))
+                m_Debug.WriteLine("CLIENT: Start receiving ...");
+                if (await header.LoadFromStreamAsync(m_Stream, cancellationToken).ConfigureAwait(false))
                 {
                     return header;
                 }
 
-                decoratorInterceptor.WriteLine("<RESPONSE>No header received");
-                await _PublisherInterceptor.DisconnectAsync(cancellationToken).ConfigureAwait(false);
+                m_Debug.WriteLine("<RESPONSE>No header received");
+                await m_Service.DisconnectAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (SocketException ex)
             {
-                await PushModel(ex).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex).ConfigureAwait(false);
             }
             catch (EndOfStreamException ex2)
             {
-                await PushModel(ex2).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex2).ConfigureAwait(false);
             }
             catch (IOException ex3)
             {
-                await PushModel(ex3).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex3).ConfigureAwait(false);
             }
             catch (NotSupportedException ex4)
             {
-                await PushModel(ex4).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex4).ConfigureAwait(false);
             }
 
             return null;
@@ -61,7 +61,7 @@ namespace CyneRa.Shared
         /// True when another block is expected, false after the end block, null when the transfer
         /// failed.
         /// </summary>
-        private async Task<bool?> MoveInterceptor(AwnSend send, AwnHeader header, Stream blobStream, CancellationToken cancellationToken)
+        private async Task<bool?> ReceiveBlockAsync(AwnSend send, AwnHeader header, Stream blobStream, CancellationToken cancellationToken)
         {
             try
             {
@@ -69,16 +69,16 @@ namespace CyneRa.Shared
                 {
                     Header = header
                 };
-                if (await infoTaskPool.LoadFromStreamAsync(_FacadeInterceptor, false, cancellationToken).ConfigureAwait(false))
+                if (await infoTaskPool.LoadFromStreamAsync(m_Stream, false, cancellationToken).ConfigureAwait(false))
                 {
-                    decoratorInterceptor.WriteLine("Received block: " + infoTaskPool?.ToString());
+                    m_Debug.WriteLine("Received block: " + infoTaskPool?.ToString());
                 }
                 else
                 {
                     // An invalid block is not kept: the stream is out of step, so the link is
                     // closed and the transfer fails.
-                    decoratorInterceptor.WriteLine("Invalid block: " + infoTaskPool?.ToString(), true);
-                    await _PublisherInterceptor.DisconnectAsync(cancellationToken).ConfigureAwait(false);
+                    m_Debug.WriteLine("Invalid block: " + infoTaskPool?.ToString(), true);
+                    await m_Service.DisconnectAsync(cancellationToken).ConfigureAwait(false);
                     return null;
                 }
 
@@ -86,43 +86,43 @@ namespace CyneRa.Shared
                 await blobStream.FlushAsync(cancellationToken).ConfigureAwait(false);
                 if (infoTaskPool.GetMarker() == InfoTaskPool.ExtraInfo.End)
                 {
-                    CompareInterceptor(send, blobStream);
+                    CompleteTransfer(send, blobStream);
                     return false;
                 }
 
-                await StopModel(cancellationToken).ConfigureAwait(false);
+                await SendReadyAsync(cancellationToken).ConfigureAwait(false);
                 return true;
             }
             catch (SocketException ex)
             {
-                await PushModel(ex).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex).ConfigureAwait(false);
             }
             catch (EndOfStreamException ex2)
             {
-                await PushModel(ex2).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex2).ConfigureAwait(false);
             }
             catch (IOException ex3)
             {
-                await PushModel(ex3).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex3).ConfigureAwait(false);
             }
             catch (AwnIllegalNumberException ex5)
             {
-                decoratorInterceptor.WriteLine("Illegal number: " + ex5.Message);
-                await PushModel(ex5).ConfigureAwait(false);
+                m_Debug.WriteLine("Illegal number: " + ex5.Message);
+                await HandleConnectionLostAsync(ex5).ConfigureAwait(false);
             }
             catch (NotSupportedException ex4)
             {
-                await PushModel(ex4).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex4).ConfigureAwait(false);
             }
 
             return null;
         }
 
-        private void CompareInterceptor(AwnSend send, Stream blobStream)
+        private void CompleteTransfer(AwnSend send, Stream blobStream)
         {
             try
             {
-                if(_PublisherInterceptor.UseMemory)
+                if(m_Service.UseMemory)
                 {
                     var awnMemory = new AwnMemory((MemoryStream)blobStream);
                     send.Data = awnMemory;
@@ -133,11 +133,11 @@ namespace CyneRa.Shared
             }
             catch (IOException ex)
             {
-                decoratorInterceptor.WriteLine("<TRANSMISSION>File could not be closed: " + ex.Message);
+                m_Debug.WriteLine("<TRANSMISSION>File could not be closed: " + ex.Message);
             }
         }
 
-        private async Task<AwnSend> DefineInterceptor(AwnHeader header, CancellationToken cancellationToken)
+        private async Task<AwnSend> DispatchHeaderAsync(AwnHeader header, CancellationToken cancellationToken)
         {
             AwnSend send = null;
             if (header != null)
@@ -145,13 +145,13 @@ namespace CyneRa.Shared
                 switch (header.Id)
                 {
                     case AwnHeaderId.MessageId:
-                        await MapInterceptor(header, cancellationToken).ConfigureAwait(false);
+                        await ReceiveMessageAsync(header, cancellationToken).ConfigureAwait(false);
                         break;
                     case AwnHeaderId.SendId:
-                        send = await CallInterceptor(header, cancellationToken).ConfigureAwait(false);
+                        send = await ReceiveSendAsync(header, cancellationToken).ConfigureAwait(false);
                         break;
                     default:
-                        decoratorInterceptor.WriteLine("Warning: Could not identify header id: " + header);
+                        m_Debug.WriteLine("Warning: Could not identify header id: " + header);
                         break;
                 }
             }
@@ -159,7 +159,7 @@ namespace CyneRa.Shared
             return send;
         }
 
-        private async Task MapInterceptor(AwnHeader header, CancellationToken cancellationToken)
+        private async Task ReceiveMessageAsync(AwnHeader header, CancellationToken cancellationToken)
         {
             Message = new AwnMessage
             {
@@ -167,43 +167,43 @@ namespace CyneRa.Shared
             };
             try
             {
-                await Message.LoadFromStreamAsync(_FacadeInterceptor, false, cancellationToken).ConfigureAwait(false);
+                await Message.LoadFromStreamAsync(m_Stream, false, cancellationToken).ConfigureAwait(false);
                 if (Message.Severity == AwnMessageSeverity.Fatal)
                 {
-                    await _PublisherInterceptor.DisconnectAsync(cancellationToken);
+                    await m_Service.DisconnectAsync(cancellationToken);
                 }
 
                 throw new AwnMessageException(Message);
             }
             catch (SocketException ex)
             {
-                await PushModel(ex).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex).ConfigureAwait(false);
             }
             catch (EndOfStreamException ex2)
             {
-                await PushModel(ex2).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex2).ConfigureAwait(false);
             }
             catch (IOException ex3)
             {
-                await PushModel(ex3).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex3).ConfigureAwait(false);
             }
             catch (NotSupportedException ex4)
             {
-                await PushModel(ex4).ConfigureAwait(false);
+                await HandleConnectionLostAsync(ex4).ConfigureAwait(false);
             }
         }
 
-        private async Task<AwnSend> CallInterceptor(AwnHeader header, CancellationToken cancellationToken)
+        private async Task<AwnSend> ReceiveSendAsync(AwnHeader header, CancellationToken cancellationToken)
         {
             var awnSend = new AwnSend
             {
                 Header = header
             };
-            await awnSend.LoadFromStreamAsync(_FacadeInterceptor, false, cancellationToken).ConfigureAwait(false);
-            return await ConnectInterceptor(awnSend, cancellationToken).ConfigureAwait(false);
+            await awnSend.LoadFromStreamAsync(m_Stream, false, cancellationToken).ConfigureAwait(false);
+            return await ProcessSendAsync(awnSend, cancellationToken).ConfigureAwait(false);
         }
 
-        private async Task<AwnSend> ConnectInterceptor(AwnSend send, CancellationToken cancellationToken)
+        private async Task<AwnSend> ProcessSendAsync(AwnSend send, CancellationToken cancellationToken)
         {
             switch (send.Reference?.Id)
             {
@@ -220,19 +220,19 @@ namespace CyneRa.Shared
                 case AwnReferenceId.VehicleIdentificationNumber:
                 case AwnReferenceId.Order:
                     // A file transfer that did not complete gives no send.
-                    if ((send.CallError() is AwnDataType.File or AwnDataType.EncryptedFile) && !await ResolveInterceptor(send, cancellationToken).ConfigureAwait(false))
+                    if ((send.GetDataType() is AwnDataType.File or AwnDataType.EncryptedFile) && !await ReceiveFileAsync(send, cancellationToken).ConfigureAwait(false))
                     {
                         return null;
                     }
 
                     return send;
                 case AwnReferenceId.TimeSync:
-                    SortModel();
+                    LogResponseTime();
                     return send;
                 case AwnReferenceId.Echo:
                     return send;
                 default:
-                    decoratorInterceptor.WriteLine("Warning: Could not identify reference id: " + send.Reference?.Id);
+                    m_Debug.WriteLine("Warning: Could not identify reference id: " + send.Reference?.Id);
                     return null;
             }
         }
@@ -240,20 +240,20 @@ namespace CyneRa.Shared
         /// <summary>
         /// True when the end block arrived; a transfer that broke off releases its target.
         /// </summary>
-        private async Task<bool> ResolveInterceptor(AwnSend send, CancellationToken cancellationToken)
+        private async Task<bool> ReceiveFileAsync(AwnSend send, CancellationToken cancellationToken)
         {
-            var blobStream = await SetModel(send, send.CallError() == AwnDataType.EncryptedFile, cancellationToken).ConfigureAwait(false);
+            var blobStream = await OpenTargetStreamAsync(send, send.GetDataType() == AwnDataType.EncryptedFile, cancellationToken).ConfigureAwait(false);
             if (blobStream == null)
             {
                 return false;
             }
 
-            var header = await FillInterceptor(cancellationToken).ConfigureAwait(false);
+            var header = await ReadHeaderAsync(cancellationToken).ConfigureAwait(false);
             while (header != null && blobStream != null)
             {
                 if (header.Id == AwnHeaderId.SeqId)
                 {
-                    var more = await MoveInterceptor(send, header, blobStream, cancellationToken).ConfigureAwait(false);
+                    var more = await ReceiveBlockAsync(send, header, blobStream, cancellationToken).ConfigureAwait(false);
                     if (more != true)
                     {
                         if (more == null)
@@ -262,87 +262,87 @@ namespace CyneRa.Shared
                     }
                 }
 
-                header = await FillInterceptor(cancellationToken).ConfigureAwait(false);
+                header = await ReadHeaderAsync(cancellationToken).ConfigureAwait(false);
             }
 
             blobStream?.Dispose();
             return false;
         }
 
-        private async Task RevertInterceptor(IAwnObject awnObject, CancellationToken cancellationToken)
+        private async Task SendAsync(IAwnObject awnObject, CancellationToken cancellationToken)
         {
-            await awnObject.SaveToStreamAsync(_FacadeInterceptor, true, cancellationToken).ConfigureAwait(false);
-            await _FacadeInterceptor.FlushAsync(cancellationToken).ConfigureAwait(false);
+            await awnObject.SaveToStreamAsync(m_Stream, true, cancellationToken).ConfigureAwait(false);
+            await m_Stream.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        private async Task StopModel(CancellationToken cancellationToken)
+        private async Task SendReadyAsync(CancellationToken cancellationToken)
         {
-            if (paramsInterceptor == null)
+            if (m_Ready == null)
             {
-                paramsInterceptor = new AwnReady(_PublisherInterceptor.InterruptDefinition())
+                m_Ready = new AwnReady(m_Service.InterruptDefinition())
                 {
                     Repeat = AwnRepeat.Last,
-                    RepeatSince = (DateTime)new AwnDateTime(AwnDateTimeType.NotUsed)
+                    RepeatSince = new AwnDateTime(AwnDateTimeType.NotUsed)
                 };
             }
 
-            paramsInterceptor.Header.Time = new AwnDateTime(DateTime.Now);
-            await RevertInterceptor(paramsInterceptor, cancellationToken).ConfigureAwait(false);
+            m_Ready.Header.Time = new AwnDateTime(DateTime.Now);
+            await SendAsync(m_Ready, cancellationToken).ConfigureAwait(false);
         }
 
-        private string DeleteModel()
+        private string CreateTempFileName()
         {
             return "blob_" + Guid.NewGuid().ToString() + ".tmp";
         }
 
-        private async Task<Stream> SetModel(AwnSend send, bool encrypted, CancellationToken cancellationToken)
+        private async Task<Stream> OpenTargetStreamAsync(AwnSend send, bool encrypted, CancellationToken cancellationToken)
         {
             Stream blobStream = null;
-            await StopModel(cancellationToken).ConfigureAwait(false);
+            await SendReadyAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                if (_PublisherInterceptor.UseMemory)
+                if (m_Service.UseMemory)
                 {
                     IAwnMemory memory = encrypted ? new AwnEncryptedMemory(send.Data) : new AwnMemory(send.Data);
                     send.Data = memory;
                     blobStream = memory.MemoryData;
-                    decoratorInterceptor.WriteLine("Receiving data into memory.");
+                    m_Debug.WriteLine("Receiving data into memory.");
                 }
                 else
                 {
-                    if (string.IsNullOrEmpty(_PublisherInterceptor.TempDir) || !Directory.Exists(_PublisherInterceptor.TempDir))
+                    if (string.IsNullOrEmpty(m_Service.TempDir) || !Directory.Exists(m_Service.TempDir))
                     {
-                        _PublisherInterceptor.TempDir = Path.GetTempPath();
+                        m_Service.TempDir = Path.GetTempPath();
                     }
 
-                    var fileName = _PublisherInterceptor.TempDir + Path.DirectorySeparatorChar + DeleteModel();
+                    var fileName = m_Service.TempDir + Path.DirectorySeparatorChar + CreateTempFileName();
                     blobStream = new BufferedStream(new FileStream(fileName, FileMode.Create));
                     IAwnFile file = encrypted ? new AwnEncryptedFile(send.Data) : new AwnFile(send.Data);
                     file.FileName = fileName;
                     send.Data = file;
-                    decoratorInterceptor.WriteLine("Receiving data into file: " + fileName);
+                    m_Debug.WriteLine("Receiving data into file: " + fileName);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 // Without a target the blocks cannot be taken off the stream, so the link is closed.
-                decoratorInterceptor.WriteLine(ex.Message);
+                m_Debug.WriteLine(ex.Message);
                 blobStream = null;
-                await _PublisherInterceptor.DisconnectAsync(cancellationToken).ConfigureAwait(false);
+                await m_Service.DisconnectAsync(cancellationToken).ConfigureAwait(false);
             }
 
             return blobStream;
         }
 
-        private void SortModel()
+        private void LogResponseTime()
         {
-            decoratorInterceptor.WriteLine("Got new time synchronization.");
+            m_Debug.WriteLine("Got new time synchronization.");
         }
 
-        private async Task PushModel(Exception e)
+        private async Task HandleConnectionLostAsync(Exception e)
         {
-            decoratorInterceptor.WriteLine("<RESPONSE>Connection lost: " + e.Message);
-            await _PublisherInterceptor.DisconnectAsync().ConfigureAwait(false);
+            m_Debug.WriteLine("<RESPONSE>Connection lost: " + e.Message);
+            await m_Service.DisconnectAsync().ConfigureAwait(false);
         }
     }
 }
