@@ -124,8 +124,7 @@ namespace CyneRa.Shared
             {
                 if(m_Service.UseMemory)
                 {
-                    var awnMemory = new AwnMemory((MemoryStream)blobStream);
-                    send.Data = awnMemory;
+                    send.Data = new AwnMemory((MemoryStream)blobStream);
                 }
 
                 blobStream.Close();

@@ -133,8 +133,7 @@ namespace PelleRio.Net.Descriptors
                 // In file mode _send.Data already holds the file name set by PrepareStorage, so
                 // only memory mode needs to attach the received bytes here.
                 if (_service.UseMemory) {
-                    var AwnMemory = new AwnMemory((MemoryStream) _dataStream);
-                    _send.Data = AwnMemory;
+                    _send.Data = new AwnMemory((MemoryStream) _dataStream);
                 }
             }
             catch (IOException E) {
@@ -298,15 +297,15 @@ namespace PelleRio.Net.Descriptors
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void LoadRecord() {
-            var AwnMessage = new MapperProxyStructBuilder {Header = _header};
+            var record = new MapperProxyStructBuilder {Header = _header};
             try {
-                if (AwnMessage.LoadFromStream(_stream)) {
-                    _debug.WriteLine("Successfully Loaded Record:" + AwnMessage);
+                if (record.LoadFromStream(_stream)) {
+                    _debug.WriteLine("Successfully Loaded Record:" + record);
                 }
                 else {
                     // An incomplete record is neither stored nor acknowledged: the stream is out
                     // of step, so processing stops as after a header that could not be read.
-                    _debug.WriteLine("Loading Record has not enough data. Incomplete: " + AwnMessage, true);
+                    _debug.WriteLine("Loading Record has not enough data. Incomplete: " + record, true);
                     _processing = false;
                     _service?.OnLinkLost();
                     return;
@@ -316,14 +315,14 @@ namespace PelleRio.Net.Descriptors
                 // is still read and acknowledged, only its payload is not kept.
                 if (_dataStream != null) {
                     // Copy the payload from the stream to memory or the local temp file
-                    AwnMessage.WriteData(_dataStream);
+                    record.WriteData(_dataStream);
                     _dataStream.Flush();
                 }
 
                 // The last record of a transfer closes the storage and hands the send to the
                 // service; every other record is answered with a ready message so the peer sends
                 // the next one.
-                switch (AwnMessage.GetMarker()) {
+                switch (record.GetMarker()) {
                     case MapperProxyStructBuilder.AccessibleObjectType.End:
                         StoreContent();
                         break;
@@ -502,10 +501,10 @@ namespace PelleRio.Net.Descriptors
         ///     Write AwnObject to Stream
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void Write(IAwnObject Object) {
+        private void Write(IAwnObject record) {
             // Every write is flushed at once so the peer receives the acknowledgement without
             // waiting for more output.
-            Object.SaveToStream(_stream, true);
+            record.SaveToStream(_stream, true);
             _stream.Flush();
         }
 
