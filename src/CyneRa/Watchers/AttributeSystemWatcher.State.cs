@@ -36,8 +36,8 @@ namespace CyneRa.Watchers
 
                 m_Running = value;
 
-                // Only a transition to true starts a search thread; setting false just makes
-                // SearchLoop's loop exit.
+                // Only a transition to true starts a search thread; setting false just lets
+                // SearchLoop exit.
                 if(value)
                     StartSearch();
             }
